@@ -1,0 +1,9 @@
+namespace NortaVan;
+
+public partial class AppShell : Shell
+{
+    public AppShell()
+    {
+        InitializeComponent();
+    }
+}
