@@ -48,5 +48,9 @@ while (Console.ReadLine() is { } input)
         host.Print("error: " + (e is AggregateException a ? a.InnerException!.Message : e.Message));
     }
     host.Settle();
+    // the page shown again when a command changed what it shows
+    var screen = host.Screen();
+    lock (host.Log) if (host.Log.FindLast(l => l.StartsWith("page: ")) == screen) continue;
+    host.Print(screen);
 }
 host.Settle();
