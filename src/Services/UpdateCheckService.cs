@@ -11,12 +11,12 @@ public class UpdateCheckResult
 
 /// <summary>
 /// يتحقق عند بدء التطبيق إذا كان يوجد تحديث إلزامي من الموقع.
-/// يقرأ version.json من https://api2.app-backend.example/version.json
+/// يقرأ version.json من عنوان السيرفر (ApiConfig.BaseUrl)
 /// ويقارن MinBuild مع رقم البناء الحالي للتطبيق (AppInfo.BuildString)
 /// </summary>
 public class UpdateCheckService
 {
-    private const string VersionUrl = "https://api2.app-backend.example/version.json";
+    private static string VersionUrl => ApiConfig.BaseUrl + "/version.json";
 
     /// <summary>
     /// يقارن رقم البناء الحالي (AppInfo.BuildString) مع ما في version.json.
