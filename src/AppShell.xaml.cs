@@ -1,3 +1,5 @@
+using NortaVan.Pages;
+
 namespace NortaVan;
 
 public partial class AppShell : Shell
@@ -5,5 +7,18 @@ public partial class AppShell : Shell
     public AppShell()
     {
         InitializeComponent();
+
+        // relative routes (GoToAsync("route"))
+
+        // smart passport
+
+        // articles and videos
+
+        // tasks, activities, avatar
+
+        // QR scanner and partners
+
+        // games and places
+
     }
 }

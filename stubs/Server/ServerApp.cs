@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace NortaVan.Server;
@@ -13,14 +14,71 @@ public static class ServerApp
 
         seedPath ??= Path.Combine(AppContext.BaseDirectory, "seed.json");
         var store = new Store(JsonNode.Parse(File.ReadAllText(seedPath))!.AsObject());
+
         app.MapUpdate(store);
+
         return app;
     }
 }
 
-/// <summary>All the server's data, in memory; each area keeps its part in its own file.</summary>
-public partial class Store(JsonObject seed)
+/// <summary>
+/// All the server's data, in memory: the users and what they did here; each area keeps the rest
+/// of its part in its own file.
+/// </summary>
+public partial class Store
 {
-    public JsonObject Seed { get; } = seed;
+    public JsonObject Seed { get; }
     public object Lock { get; } = new();
+    public List<UserRecord> Users { get; } = [];
+    public List<ActivityRecord> Activities { get; } = [];
+
+    public Store(JsonObject seed)
+    {
+        Seed = seed;
+        foreach (var u in seed["users"]?.AsArray() ?? [])
+            Users.Add(u.Deserialize<UserRecord>(Json.Options)!);
+    }
+
+    public UserRecord? FindUser(int id) => Users.FirstOrDefault(u => u.Id == id);
+
+    /// <summary>Adds points to a user and records what earned them; returns the new total.</summary>
+    public int Earn(UserRecord user, ActivityRecord activity)
+    {
+        user.CurrentPoints += activity.Points;
+        activity.UserId = user.Id;
+        Activities.Add(activity);
+        return user.CurrentPoints;
+    }
+}
+
+public class UserRecord
+{
+    public int Id { get; set; }
+    public string Name { get; set; } = "";
+    public string NfcId { get; set; } = "";
+    public int CurrentPoints { get; set; }
+    public string SessionToken { get; set; } = Guid.NewGuid().ToString("N");
+    public string? Gender { get; set; }
+    public string? Avatar { get; set; }
+    public string? City { get; set; }
+    public string? School { get; set; }
+    public string? AvatarUrl { get; set; }
+}
+
+/// <summary>One thing a user completed, as /api/Users/{id}/activities reports it.</summary>
+public class ActivityRecord
+{
+    public int UserId { get; set; }
+    public string ActivityType { get; set; } = "";
+    public int ContentId { get; set; }
+    public string ActivityTitle { get; set; } = "";
+    public string Description { get; set; } = "";
+    public int Points { get; set; }
+    public int Score { get; set; }
+    public DateTime CompletedAt { get; set; } = DateTime.Now;
+}
+
+public static class Json
+{
+    public static readonly System.Text.Json.JsonSerializerOptions Options = new(System.Text.Json.JsonSerializerDefaults.Web);
 }
