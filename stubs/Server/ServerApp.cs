@@ -16,6 +16,7 @@ public static class ServerApp
         var store = new Store(JsonNode.Parse(File.ReadAllText(seedPath))!.AsObject());
 
         app.MapUpdate(store);
+        app.MapUsers(store);
 
         return app;
     }
