@@ -8,12 +8,13 @@ public static class ServerApp
 {
     public static WebApplication Build(string[] args, string? seedPath = null)
     {
-        var builder = WebApplication.CreateBuilder(args);
-        builder.Logging.SetMinimumLevel(LogLevel.Warning);
-        var app = builder.Build();
-
         seedPath ??= Path.Combine(AppContext.BaseDirectory, "seed.json");
         var store = new Store(JsonNode.Parse(File.ReadAllText(seedPath))!.AsObject());
+
+        var builder = WebApplication.CreateBuilder(args);
+        builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        builder.Services.AddSingleton(store);
+        var app = builder.Build();
 
         app.MapUpdate(store);
         app.MapUsers(store);
