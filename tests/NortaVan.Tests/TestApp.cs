@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using NortaVan.Host;
 using NortaVan.Server;
+using NortaVan.Services;
 
 // The app and its host are process-wide: tests run one after another.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -52,6 +53,9 @@ public sealed class TestApp : IDisposable
         }
         Environment.SetEnvironmentVariable("NORTAVAN_SERVER", url);
         var app = HeadlessApp.Start(Directory.CreateTempSubdirectory("nortavan-app").FullName, preferences);
+        // the language is kept in memory for the process: start from the stored one, as a new process would
+        app.Run(() => LocalizationService.Instance.SetLanguage(
+            app.Preferences.TryGetValue("app_language", out var lang) ? (string)lang : "ar", false));
         return new TestApp(app, server, url);
     }
 
