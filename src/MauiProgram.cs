@@ -1,4 +1,6 @@
 using NortaVan.Services;
+using Plugin.Maui.Audio;
+using Plugin.Maui.Pedometer;
 
 namespace NortaVan;
 
@@ -10,6 +12,8 @@ public static class MauiProgram
         builder.UseMauiApp<App>();
 
         builder.Services.AddSingleton<PointsAnimationService>();
+        builder.Services.AddSingleton<IPedometer>(Pedometer.Default);
+        builder.Services.AddSingleton<IAudioManager>(AudioManager.Current);
 
         return builder.Build();
     }

@@ -50,7 +50,7 @@ public class WeatherService
             // take up to about 20 seconds.
             httpClient.Timeout = TimeSpan.FromSeconds(10);
 
-            var ipApiJson = await httpClient.GetStringAsync("http://ip-api.com/json/");
+            var ipApiJson = await httpClient.GetStringAsync(ApiConfig.Outside("http://ip-api.com/json/"));
             var ipResponse = JsonSerializer.Deserialize<IpApiComResponse>(ipApiJson);
             // Without coordinates, no forecast can be requested, so the method returns null
             // instead of a default location.
@@ -61,7 +61,7 @@ public class WeatherService
             // commas, 24.7 would otherwise become "24,7" and break the query.
             var weatherUrl = $"https://api.open-meteo.com/v1/forecast?latitude={ipResponse.lat.Value.ToString(System.Globalization.CultureInfo.InvariantCulture)}&longitude={ipResponse.lon.Value.ToString(System.Globalization.CultureInfo.InvariantCulture)}&current=temperature_2m,weather_code&timezone=auto";
 
-            var weatherJson = await httpClient.GetStringAsync(weatherUrl);
+            var weatherJson = await httpClient.GetStringAsync(ApiConfig.Outside(weatherUrl));
             var weatherApi = JsonSerializer.Deserialize<OpenMeteoResponse>(weatherJson);
             if (weatherApi?.current == null)
                 return null;

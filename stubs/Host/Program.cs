@@ -1,6 +1,9 @@
 // Stands in for the phone's launcher and its user: starts the app headless, prints each page shown and
 // each dialog, and reads the user's actions from standard input (see README).
 using NortaVan.Host;
+using Plugin.Maui.Pedometer;
+
+HeadlessApp.Commands["steps"] = (_, n) => Pedometer.Default.Report(int.Parse(n)); // the step sensor counts N
 
 var dataDir = Environment.GetEnvironmentVariable("NORTAVAN_DATA") is { Length: > 0 } d ? d
     : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", "NortaVan");

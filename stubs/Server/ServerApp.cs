@@ -18,6 +18,7 @@ public static class ServerApp
 
         app.MapUpdate(store);
         app.MapUsers(store);
+        app.MapWeather(store);
 
         return app;
     }

@@ -1,0 +1,42 @@
+// Stands in for the phone's audio playback: no speaker here, so a player reads its sound and the
+// manager records each sound played (its length in bytes).
+namespace Plugin.Maui.Audio;
+
+public interface IAudioPlayer : IDisposable
+{
+    bool IsPlaying { get; }
+    void Play();
+}
+
+public interface IAudioManager
+{
+    IAudioPlayer CreatePlayer(Stream audioStream);
+}
+
+public class AudioManager : IAudioManager
+{
+    public static AudioManager Current { get; } = new();
+
+    /// <summary>Each sound played, by its length in bytes.</summary>
+    public List<long> Played { get; } = [];
+
+    public IAudioPlayer CreatePlayer(Stream audioStream)
+    {
+        using var copy = new MemoryStream();
+        audioStream.CopyTo(copy);
+        return new AudioPlayer(this, copy.ToArray());
+    }
+
+    private sealed class AudioPlayer(AudioManager manager, byte[] sound) : IAudioPlayer
+    {
+        public bool IsPlaying { get; private set; }
+
+        public void Play()
+        {
+            IsPlaying = true;
+            lock (manager.Played) manager.Played.Add(sound.Length);
+        }
+
+        public void Dispose() => IsPlaying = false;
+    }
+}
