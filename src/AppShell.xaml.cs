@@ -11,6 +11,7 @@ public partial class AppShell : Shell
         // relative routes (GoToAsync("route"))
 
         // smart passport
+        Routing.RegisterRoute("qrdisplay", typeof(QrDisplayPage));
 
         // articles and videos
 

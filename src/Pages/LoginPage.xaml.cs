@@ -83,7 +83,7 @@ namespace NortaVan.Pages
                 var json = JsonSerializer.Serialize(activityData);
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                var response = await httpClient.PostAsync("https://api.greenapp.example/api/UserProgress", content);
+                var response = await httpClient.PostAsync($"{ApiConfig.ApiUrl}/UserProgress", content);
                 // تحديث صامت - لا نعرض رسائل للمستخدم عند الفشل
                 var success = response.IsSuccessStatusCode;
             }
@@ -402,7 +402,7 @@ namespace NortaVan.Pages
                     try
                     {
                         using var httpClient = new HttpClient();
-                        var resp = await httpClient.GetAsync($"https://api.greenapp.example/api/Users/{authResult.UserId}");
+                        var resp = await httpClient.GetAsync($"{ApiConfig.ApiUrl}/Users/{authResult.UserId}");
                         if (resp.IsSuccessStatusCode)
                         {
                             var respJson = await resp.Content.ReadAsStringAsync();

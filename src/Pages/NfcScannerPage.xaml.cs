@@ -301,7 +301,7 @@ namespace NortaVan.Pages
                     json, System.Text.Encoding.UTF8, "application/json");
 
                 var response = await httpClient.PostAsync(
-                    "https://api.service.example/api/UserNfcs", content);
+                    $"{ApiConfig.ApiUrl}/UserNfcs", content);
 
                 HideLoading();
 
@@ -341,7 +341,7 @@ namespace NortaVan.Pages
             try
             {
                 using var httpClient = new System.Net.Http.HttpClient();
-                var response = await httpClient.GetAsync("https://api.service.example/api/UserNfcs");
+                var response = await httpClient.GetAsync($"{ApiConfig.ApiUrl}/UserNfcs");
 
                 if (response.IsSuccessStatusCode)
                 {
