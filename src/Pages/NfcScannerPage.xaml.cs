@@ -68,6 +68,11 @@ namespace NortaVan.Pages
                     "Scan the new necklace/watch/card");
                 ContinueBtn.IsVisible = false;
             }
+            else
+            {
+                // الصفحة نفسها تُعاد في كل زيارة: زر الدخول يعود بعد وضع QR أو إضافة NFC
+                ContinueBtn.IsVisible = true;
+            }
 
             await Task.Delay(500);
             await CheckNfcAndStartScanning();
@@ -564,7 +569,8 @@ namespace NortaVan.Pages
         private async void OnCancelClicked(object sender, EventArgs e)
         {
             StopScanning();
-            await Shell.Current.GoToAsync("..");
+            // الصفحة جذر قسمها (///nfcscanner) فلا صفحة تحتها: نعود إلى الدخول أو الرئيسية
+            await Shell.Current.GoToAsync(Navigation.NavigationStack.Count > 1 ? ".." : Microsoft.Maui.Storage.Preferences.Get("is_logged_in", false) ? "//home" : "//login");
         }
 
         private void ShowScanningUI()

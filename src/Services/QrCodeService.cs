@@ -14,10 +14,16 @@ namespace NortaVan.Services
         private const string SigningKey = "NortaVan-passport-qr-2024-7f3c9a51e2b84d06";
         public static readonly TimeSpan Validity = TimeSpan.FromMinutes(5);
 
+        private readonly TimeProvider _clock;
+
+        public QrCodeService() : this(TimeProvider.System) { }
+
+        public QrCodeService(TimeProvider clock) => _clock = clock;
+
         public string GenerateSecureQrCode(string nfcId)
         {
-            // rounded up to the next second, so a new code shows its full minutes
-            var expiry = DateTimeOffset.UtcNow.Add(Validity).ToUnixTimeSeconds() + 1;
+            // rounded up to the next second
+            var expiry = _clock.GetUtcNow().Add(Validity).ToUnixTimeSeconds() + 1;
             var json = JsonSerializer.Serialize(new
             {
                 d = new { t = "l", n = nfcId, x = expiry },
@@ -32,8 +38,9 @@ namespace NortaVan.Services
             try
             {
                 var (_, expiry, _) = Read(qrData, includeOldFormat: true);
-                var left = DateTimeOffset.FromUnixTimeSeconds(expiry) - DateTimeOffset.UtcNow;
-                return left > TimeSpan.Zero ? left : TimeSpan.Zero;
+                // whole seconds, rounded up as the expiry is
+                var left = Math.Ceiling((DateTimeOffset.FromUnixTimeSeconds(expiry) - _clock.GetUtcNow()).TotalSeconds);
+                return left > 0 ? TimeSpan.FromSeconds(left) : TimeSpan.Zero;
             }
             catch
             {
@@ -57,7 +64,7 @@ namespace NortaVan.Services
             if (!CryptographicOperations.FixedTimeEquals(expected, given))
                 throw new Exception(Tr.L("رمز QR غير صالح أو تم التلاعب به", "کۆدی QR نادروستە یان دەستکاری کراوە", "The QR code is invalid or has been altered"));
 
-            if (DateTimeOffset.UtcNow.ToUnixTimeSeconds() >= expiry)
+            if (_clock.GetUtcNow().ToUnixTimeSeconds() >= expiry)
                 throw new Exception(Tr.L("انتهت صلاحية رمز QR، اطلب رمزاً جديداً", "ماوەی کۆدی QR بەسەرچووە، داوای کۆدێکی نوێ بکە", "The QR code has expired; ask for a new one"));
 
             return nfcId;

@@ -1,6 +1,6 @@
 // Stands in for the phone's NFC reader (Android's NfcAdapter): whether the phone has one and whether
 // it is switched on can be set, and a tag can be held to it. A read waits for the next tag held, up to
-// its time limit; a tag held while nobody reads stays on the reader until the next read takes it.
+// its time limit; as on a phone, a tag held while nothing reads is not read.
 namespace NortaVan.Stubs.Nfc;
 
 public sealed class NfcReader
@@ -9,7 +9,6 @@ public sealed class NfcReader
     public static NfcReader Default { get; } = new();
 
     private readonly object _lock = new();
-    private string? _heldTag;
     private TaskCompletionSource<string>? _pending;
 
     public bool IsSupported { get; set; } = true;
@@ -21,17 +20,12 @@ public sealed class NfcReader
     /// <summary>True while a read waits for a tag.</summary>
     public bool IsReading { get { lock (_lock) return _pending is not null; } }
 
-    /// <summary>Holds a tag with this id to the reader.</summary>
-    public void Hold(string tagId)
+    /// <summary>Holds a tag with this id to the reader; returns whether a read took it.</summary>
+    public bool Hold(string tagId)
     {
         TaskCompletionSource<string>? pending;
-        lock (_lock)
-        {
-            pending = _pending;
-            _pending = null;
-            if (pending is null) _heldTag = tagId;
-        }
-        pending?.TrySetResult(tagId);
+        lock (_lock) { pending = _pending; _pending = null; }
+        return pending?.TrySetResult(tagId) == true;
     }
 
     /// <summary>Ends the read in progress as if its time limit had passed with no tag.</summary>
@@ -51,11 +45,6 @@ public sealed class NfcReader
         var tcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         lock (_lock)
         {
-            if (_heldTag is { } held)
-            {
-                _heldTag = null;
-                return held;
-            }
             _pending?.TrySetCanceled();
             _pending = tcs;
         }
