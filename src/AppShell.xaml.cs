@@ -19,6 +19,8 @@ public partial class AppShell : Shell
         // QR scanner and partners
 
         // games and places
+        Routing.RegisterRoute("games", typeof(GamesPage));
+        Routing.RegisterRoute("locations", typeof(LocationsListPage));
 
     }
 }

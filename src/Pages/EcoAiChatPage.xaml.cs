@@ -222,7 +222,7 @@ namespace NortaVan.Pages
         /// </summary>
         private async Task<string> GetAIResponse()
         {
-            var client = new ChatClient("gpt-4o-mini", _apiKey);
+            var client = new ChatClient("gpt-4o-mini", new System.ClientModel.ApiKeyCredential(_apiKey), new OpenAI.OpenAIClientOptions { Endpoint = new Uri(ApiConfig.Outside("https://api.openai.com/v1")) });
             var response = await client.CompleteChatAsync(_conversationHistory);
             string responseText = response.Value.Content[0].Text.Trim();
             _conversationHistory.Add(new AssistantChatMessage(responseText));

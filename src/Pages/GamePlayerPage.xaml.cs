@@ -391,7 +391,7 @@ namespace NortaVan.Pages
                     return;
                 }
 
-                if (!await _signalRService.ConnectAsync("https://api.example/gameHub"))
+                if (!await _signalRService.ConnectAsync($"{ApiConfig.BaseUrl}/gameHub"))
                 {
                     await DisplayAlert("خطأ", "فشل الاتصال بالخادم", "موافق");
                     return;
@@ -436,7 +436,7 @@ namespace NortaVan.Pages
                     return;
                 }
 
-                if (!await _signalRService.ConnectAsync("https://api.example/gameHub"))
+                if (!await _signalRService.ConnectAsync($"{ApiConfig.BaseUrl}/gameHub"))
                 {
                     await DisplayAlert("خطأ", "فشل الاتصال بالخادم", "موافق");
                     return;
@@ -487,7 +487,7 @@ namespace NortaVan.Pages
                     return;
                 }
 
-                if (!await _signalRService.ConnectAsync("https://api.example/gameHub"))
+                if (!await _signalRService.ConnectAsync($"{ApiConfig.BaseUrl}/gameHub"))
                 {
                     await DisplayAlert("خطأ", "فشل الاتصال بالخادم", "موافق");
                     return;
@@ -559,7 +559,7 @@ namespace NortaVan.Pages
                 var content = new System.Net.Http.StringContent(json, System.Text.Encoding.UTF8, "application/json");
 
                 using var httpClient = new System.Net.Http.HttpClient();
-                var response = await httpClient.PostAsync($"https://api.example/api/Articles/{gameId}/complete-game", content);
+                var response = await httpClient.PostAsync($"{ApiConfig.ApiUrl}/Articles/{gameId}/complete-game", content);
 
                 if (response.IsSuccessStatusCode)
                 {

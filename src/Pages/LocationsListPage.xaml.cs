@@ -482,7 +482,7 @@ namespace NortaVan.Pages
         }
 
         // إضافة event handler للزر المرجعي
-        private async void OnRefreshTapped(object sender, EventArgs e)
+        private async void OnRefreshClicked(object sender, EventArgs e)
         {
             await LoadLocations();
         }

@@ -95,7 +95,7 @@ namespace NortaVan.Pages
                         var handler = new HttpClientHandler();
                         using var http = new HttpClient(handler);
                         
-                        var response = await http.GetAsync($"https://api2.backend.example/api/Users/{_userId}/luck-wheel-status");
+                        var response = await http.GetAsync($"{ApiConfig.ApiUrl}/Users/{_userId}/luck-wheel-status");
                         if (response.IsSuccessStatusCode)
                         {
                             var result = JsonSerializer.Deserialize<JsonElement>(await response.Content.ReadAsStringAsync());
@@ -177,7 +177,7 @@ namespace NortaVan.Pages
 
                     var json = JsonSerializer.Serialize(new { Points = isPositive ? points : 0 });
                     var content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
-                    var response = await httpClient.PostAsync($"https://api2.backend.example/api/Users/{_userId}/luck-wheel-spin", content);
+                    var response = await httpClient.PostAsync($"{ApiConfig.ApiUrl}/Users/{_userId}/luck-wheel-spin", content);
 
                     if (response.IsSuccessStatusCode && isPositive)
                     {

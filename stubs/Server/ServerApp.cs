@@ -10,6 +10,7 @@ public static class ServerApp
     {
         var builder = WebApplication.CreateBuilder(args);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        builder.Services.AddGames();
         var app = builder.Build();
 
         seedPath ??= Path.Combine(AppContext.BaseDirectory, "seed.json");
@@ -17,6 +18,7 @@ public static class ServerApp
 
         app.MapUpdate(store);
         app.MapUsers(store);
+        app.MapGames(store);
 
         return app;
     }
