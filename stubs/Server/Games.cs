@@ -10,10 +10,6 @@ namespace NortaVan.Server;
 /// </summary>
 public static class GamesEndpoints
 {
-    /// <summary>The hub's services; called before the app is built.</summary>
-    public static IServiceCollection AddGames(this IServiceCollection services) =>
-        services.AddSingleton<GameLobby>().AddSignalR().Services;
-
     public static void MapGames(this WebApplication app, Store store)
     {
         app.MapGet("/api/Games", () =>
@@ -119,6 +115,7 @@ public partial class Store
     public List<GameRecord> Games => _games ??= Seed["games"]?.Deserialize<List<GameRecord>>(Json.Options) ?? [];
     public HashSet<(int UserId, int GameId)> CompletedGames { get; } = [];
     public Dictionary<int, DateTime> LastSpins { get; } = [];
+    public GameLobby Lobby { get; } = new();
 
     public TimeSpan LuckWheelTimeLeft(int userId) =>
         LastSpins.TryGetValue(userId, out var last) ? last.AddHours(24) - DateTime.Now : TimeSpan.Zero;
@@ -154,8 +151,10 @@ public class GameLobby
              .Select(r => ((string, List<Player>)?)(r.Key, r.Value)).FirstOrDefault();
 }
 
-public class GameHub(GameLobby lobby) : Hub
+public class GameHub(Store store) : Hub
 {
+    private GameLobby lobby => store.Lobby;
+
     private static object Info(GameLobby.Player p) => new { userId = p.UserId, userName = p.UserName, symbol = p.Symbol };
 
     public async Task<string> CreateRoom(int userId, string userName)
