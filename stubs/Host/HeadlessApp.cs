@@ -329,6 +329,7 @@ public sealed class HeadlessApp : IDisposable
         {
             if (x is Button or ImageButton or RadioButton) return x;
             if (x is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any()) return x;
+            if (x.Parent is SelectableItemsView { SelectionMode: not SelectionMode.None }) return x; // an item: tapping selects it
         }
         return null;
     }
@@ -362,6 +363,10 @@ public sealed class HeadlessApp : IDisposable
                 break;
             case RadioButton r:
                 r.IsChecked = true;
+                break;
+            case View { Parent: SelectableItemsView items } item when !item.GestureRecognizers.Any():
+                if (items.SelectionMode == SelectionMode.Single) items.SelectedItem = item.BindingContext;
+                else items.SelectedItems.Add(item.BindingContext);
                 break;
             case View v:
                 foreach (var g in v.GestureRecognizers.OfType<TapGestureRecognizer>().ToList())
