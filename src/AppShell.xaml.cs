@@ -15,6 +15,9 @@ public partial class AppShell : Shell
         // articles and videos
 
         // tasks, activities, avatar
+        Routing.RegisterRoute("tasks", typeof(TasksPage));
+        Routing.RegisterRoute("activities", typeof(ActivitiesPage));
+        Routing.RegisterRoute("avatareditor", typeof(AvatarEditorPage));
 
         // QR scanner and partners
 

@@ -83,11 +83,12 @@ public partial class ActivitiesPage : ContentPage
 
     private string GetIcon(string contentType)
     {
-        // Matching ignores case. A null or unrecognised type falls through to the default icon;
-        // GetIconBackgroundColor and OnActivityTapped use the same type strings.
+        // Matching ignores case. Articles come as "article" (or "text"). A null or unrecognised
+        // type falls through to the default icon; GetIconBackgroundColor and OnActivityTapped use
+        // the same type strings.
         return contentType?.ToLower() switch
         {
-            "text" => "📖",
+            "text" or "article" => "📖",
             "video" => "🎥",
             "game" => "🎮",
             _ => "✅"
@@ -98,7 +99,7 @@ public partial class ActivitiesPage : ContentPage
     {
         return contentType?.ToLower() switch
         {
-            "text" => "#E8F5E8",
+            "text" or "article" => "#E8F5E8",
             "video" => "#FFEBEE",
             "game" => "#FFF3E0",
             _ => "#F5F5F5"
@@ -148,6 +149,7 @@ public partial class ActivitiesPage : ContentPage
                 switch (activity.ContentType?.ToLower())
                 {
                     case "text":
+                    case "article":
                         // Articles open in review mode because this list only shows completed
                         // activities.
                         await Shell.Current.GoToAsync($"articlereader?articleId={activity.ContentId}&reviewMode=true");

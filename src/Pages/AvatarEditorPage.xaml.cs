@@ -5,6 +5,7 @@ using System.Text.Json;
 using Microsoft.Maui.Networking;
 using Microsoft.Maui.Storage;
 using NortaVan.Helpers;
+using NortaVan.Services;
 
 namespace NortaVan.Pages
 {
@@ -293,7 +294,7 @@ namespace NortaVan.Pages
             {
                 // A new HttpClient is created for each call and disposed at the end of it.
                 using var httpClient = new HttpClient();
-                var response = await httpClient.GetAsync($"https://api.backend.example/api/Users/{_userId}");
+                var response = await httpClient.GetAsync($"{ApiConfig.ApiUrl}/Users/{_userId}");
                 
                 if (response.IsSuccessStatusCode)
                 {
@@ -646,7 +647,7 @@ namespace NortaVan.Pages
                 // whether a query string already exists. BuildAvatarUrl always has one, so this
                 // normally appends "&format=svg".
                 var svgUrl = avatarUrl + (avatarUrl.Contains("?") ? "&format=svg" : "?format=svg");
-                var svgContent = await httpClient.GetStringAsync(svgUrl);
+                var svgContent = await httpClient.GetStringAsync(ApiConfig.Outside(svgUrl));
                 
                 AvatarPreviewWebView.Source = new HtmlWebViewSource
                 {
@@ -697,7 +698,7 @@ namespace NortaVan.Pages
             {
                 // If the SVG fetch fails, the WebView is pointed straight at the avatar URL so the
                 // service renders it. The status shows orange so the fallback is visible.
-                AvatarPreviewWebView.Source = BuildAvatarUrl();
+                AvatarPreviewWebView.Source = ApiConfig.Outside(BuildAvatarUrl());
                 AvatarStatusLabel.Text = Tr.L("تم تحديث الأفاتار (وضع الطوارئ)", "ئاڤاتار نوێکرایەوە (دۆخی فریاگوزاری)", "Avatar updated (fallback mode)");
                 AvatarStatusLabel.TextColor = Color.FromArgb("#FF9800");
             }
@@ -1138,7 +1139,7 @@ namespace NortaVan.Pages
                     svgUrl += ".svg";
                 }
                 
-                var response = await httpClient.GetAsync(svgUrl);
+                var response = await httpClient.GetAsync(ApiConfig.Outside(svgUrl));
                 response.EnsureSuccessStatusCode();
 
                 var svgContent = await response.Content.ReadAsStringAsync();
@@ -1191,7 +1192,7 @@ namespace NortaVan.Pages
                 var json = JsonSerializer.Serialize(new { AvatarUrl = avatarUrl });
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                var response = await httpClient.PostAsync($"https://api.backend.example/api/Users/{_userId}/update-avatar", content);
+                var response = await httpClient.PostAsync($"{ApiConfig.ApiUrl}/Users/{_userId}/update-avatar", content);
                 
                 if (response.IsSuccessStatusCode)
                 {
@@ -1231,7 +1232,7 @@ namespace NortaVan.Pages
                     svgUrl += svgUrl.Contains("?") ? "&format=svg" : "?format=svg";
                 }
                 
-                var response = await httpClient.GetAsync(svgUrl);
+                var response = await httpClient.GetAsync(ApiConfig.Outside(svgUrl));
                 response.EnsureSuccessStatusCode();
 
                 var svgContent = await response.Content.ReadAsStringAsync();
@@ -1263,7 +1264,7 @@ namespace NortaVan.Pages
             try
             {
                 using var httpClient = new HttpClient();
-                var response = await httpClient.GetStringAsync($"https://api.backend.example/api/Users/{userId}");
+                var response = await httpClient.GetStringAsync($"{ApiConfig.ApiUrl}/Users/{userId}");
                 // The JsonDocument is disposed at the end of the method, so the string is read out
                 // before returning.
                 using var userData = JsonDocument.Parse(response);

@@ -43,11 +43,6 @@ public partial class CarbonCalculatorPage : ContentPage
     Label ResultMessageLabel;
     VerticalStackLayout TipsContainer;
 
-    public CarbonCalculatorPage()
-    {
-        InitializeComponent();
-    }
-
     void InitializeComponent()
     {
         SetBinding(TitleProperty, Translate("Carbon_Title"));
@@ -332,6 +327,16 @@ public partial class CarbonCalculatorPage : ContentPage
         return button;
     }
 
+    // النص العربي لكل خيار مترجم، كما في معالجات الأسئلة
+    static readonly Dictionary<string, string> ArabicAnswers = new()
+    {
+        ["Carbon_Q1_Walk"] = "مشياً", ["Carbon_Q1_Bike"] = "دراجة", ["Carbon_Q1_Car"] = "سيارة خاصة", ["Carbon_Q1_Bus"] = "مواصلات عامة",
+        ["Carbon_Q3_Short"] = "أقل من 5", ["Carbon_Q7_Short"] = "أقل من 2",
+        ["Carbon_Q4_A"] = "0-1 مرات", ["Carbon_Q4_B"] = "2-4 مرات", ["Carbon_Q4_C"] = "يومياً",
+        ["Carbon_Q5_Always"] = "دائماً", ["Carbon_Q5_Sometimes"] = "أحياناً", ["Carbon_Q5_Rarely"] = "نادراً",
+        ["Carbon_Q8_Imported"] = "مستوردة"
+    };
+
     /// <summary>
     /// Row defaults to 0. Only the 2×2 transport question places buttons in row 1.
     /// </summary>
@@ -339,266 +344,9 @@ public partial class CarbonCalculatorPage : ContentPage
     {
         var button = OptionButton(column, clicked, row);
         button.SetBinding(Button.TextProperty, Translate(key));
+        // معالجات الأسئلة تطابق النص العربي للخيار، فتُسجَّل الإجابة أياً كانت لغة العرض
+        button.ClassId = ArabicAnswers[key];
         return button;
-    }
-
-    // في كل مرة يتغير فيها اختيار السؤال الأول
-    void OnQuestion1Changed(object sender, EventArgs e)
-    {
-        if (sender is Button btn)
-        {
-            // Every option of the question is reset before the tapped one is enlarged, so the quiz
-            // keeps at most one choice per question.
-            Q1Walk.Scale = 1.0;
-            Q1Bike.Scale = 1.0;
-            Q1Car.Scale = 1.0;
-            Q1Public.Scale = 1.0;
-
-            btn.Scale = 1.1; // تكبير الزر المختار
-        }
-    }
-    void OnQuestion2Changed(object sender, EventArgs e)
-    {
-        if (sender is Button btn)
-        {
-            Q2AC1.Scale = 1.0;
-            Q2AC2.Scale = 1.0;
-            Q2AC3.Scale = 1.0;
-            Q2AC4.Scale = 1.0;
-            btn.Scale = 1.1;
-        }
-    }
-
-    void OnQuestion3Changed(object sender, EventArgs e)
-    {
-        if (sender is Button btn)
-        {
-            Q3S1.Scale = 1.0;
-            Q3S2.Scale = 1.0;
-            Q3S3.Scale = 1.0;
-            Q3S4.Scale = 1.0;
-            btn.Scale = 1.1;
-        }
-    }
-
-    void OnQuestion4Changed(object sender, EventArgs e)
-    {
-        if (sender is Button btn)
-        {
-            Q4Meat1.Scale = 1.0;
-            Q4Meat2.Scale = 1.0;
-            Q4Meat3.Scale = 1.0;
-            btn.Scale = 1.1;
-        }
-    }
-
-    void OnQuestion5Changed(object sender, EventArgs e)
-    {
-        if (sender is Button btn)
-        {
-            Q5Recycle1.Scale = 1.0;
-            Q5Recycle2.Scale = 1.0;
-            Q5Recycle3.Scale = 1.0;
-            btn.Scale = 1.1;
-        }
-    }
-
-
-    /// <summary>
-    /// Same answer keys as question five, so the three labels read the same.
-    /// </summary>
-    void OnQuestion6Changed(object sender, EventArgs e)
-    {
-        if (sender is Button btn)
-        {
-            Q6Light1.Scale = 1.0;
-            Q6Light2.Scale = 1.0;
-            Q6Light3.Scale = 1.0;
-            btn.Scale = 1.1;
-        }
-    }
-    void OnQuestion7Changed(object sender, EventArgs e)
-    {
-        if (sender is Button btn)
-        {
-            Q7Screen1.Scale = 1.0;
-            Q7Screen2.Scale = 1.0;
-            Q7Screen3.Scale = 1.0;
-            Q7Screen4.Scale = 1.0;
-            btn.Scale = 1.1;
-        }
-    }
-    void OnQuestion8Changed(object sender, EventArgs e)
-    {
-        if (sender is Button btn)
-        {
-            Q8Local1.Scale = 1.0;
-            Q8Local2.Scale = 1.0;
-            Q8Local3.Scale = 1.0;
-            btn.Scale = 1.1;
-        }
-    }
-
-    async void OnCalculateClicked(object sender, EventArgs e)
-    {
-        int carbonPoints = 0;
-
-        // Selection lives only in each button's Scale: a chosen option sits at 1.1 and the rest at
-        // 1.0, so this check counts just the highlighted option. A question left unanswered adds
-        // nothing, and pressing Calculate with no choices gives 0 points and the lowest level.
-        void CalcPoints(Button[] buttons, int[] values)
-        {
-            for (int i = 0; i < buttons.Length; i++)
-                if (buttons[i].Scale > 1) carbonPoints += values[i];
-        }
-
-        // حساب النقاط
-        CalcPoints(new[] { Q1Walk, Q1Bike, Q1Car, Q1Public }, new[] { 0, 1, 4, 2 });
-        // Each values array lines up with its buttons array by position, so reordering either one
-        // silently changes the score. At most one button per question is enlarged, so each
-        // question adds one value at most.
-        CalcPoints(new[] { Q2AC1, Q2AC2, Q2AC3, Q2AC4 }, new[] { 0, 1, 3, 4 });
-        CalcPoints(new[] { Q3S1, Q3S2, Q3S3, Q3S4 }, new[] { 1, 2, 3, 4 });
-        CalcPoints(new[] { Q4Meat1, Q4Meat2, Q4Meat3 }, new[] { 0, 1, 3 });
-        CalcPoints(new[] { Q5Recycle1, Q5Recycle2, Q5Recycle3 }, new[] { 0, 1, 2 });
-        CalcPoints(new[] { Q6Light1, Q6Light2, Q6Light3 }, new[] { 0, 1, 2 });
-        CalcPoints(new[] { Q7Screen1, Q7Screen2, Q7Screen3, Q7Screen4 }, new[] { 0, 1, 2, 3 });
-        CalcPoints(new[] { Q8Local1, Q8Local2, Q8Local3 }, new[] { 0, 1, 3 });
-
-        // تحديد مستوى البصمة
-        string level;
-        string message;
-        // Levels are checked from highest down: 40 or more is High, 25 to 39 is Medium, and
-        // anything below is Low.
-        if (carbonPoints >= 40)
-        {
-            level = LocalizationResourceManager.Instance.GetString("Carbon_High");
-            message = LocalizationResourceManager.Instance.GetString("Msg_High");
-        }
-        else if (carbonPoints >= 25)
-        {
-            level = LocalizationResourceManager.Instance.GetString("Carbon_Medium");
-            message = LocalizationResourceManager.Instance.GetString("Msg_Medium");
-        }
-        else
-        {
-            level = LocalizationResourceManager.Instance.GetString("Carbon_Low");
-            message = LocalizationResourceManager.Instance.GetString("Msg_Low");
-        }
-
-        // عرض النتائج
-        ResultLevel.Text = "🌿 " + LocalizationResourceManager.Instance.GetString("Carbon_Level") + ": " + level;
-        // Integer arithmetic, so this is simply twice the points. For example, 13 points gives 130
-        // / 10 = 26 KgCO₂.
-        ResultValueLabel.Text = $"📊 {LocalizationResourceManager.Instance.GetString("Carbon_Footprint")}: {(carbonPoints * 20) / 10} KgCO₂";
-        ResultMessageLabel.Text = message;
-        // This must stay the same formula as the displayed figure, because the tips are chosen
-        // from it.
-        int estimatedMonthlyCO2 = (carbonPoints * 20) / 10;
-
-        // نصائح حسب النقاط
-        TipsContainer.Children.Clear();
-        // The tips language falls back to "en" when no AppLanguage preference has been stored.
-        string language = Preferences.Get("AppLanguage", "en");
-        var tips = NortaVan.Helpers.TipsManager.Instance.GetCarbonTips(carbonPoints, estimatedMonthlyCO2, language);
-
-        foreach (var tip in tips)
-        {
-            TipsContainer.Children.Add(new Label
-            {
-                Text = $"• {tip}",
-                FontSize = 14,
-                TextColor = Colors.Gray,
-                HorizontalTextAlignment = TextAlignment.Center
-            });
-        }
-
-        // The questions are hidden rather than reset. Their Scale state stays as it was, and the
-        // back button navigates away instead of reopening the quiz.
-        QuestionsSection.IsVisible = false;
-        ResultsSection.IsVisible = true;
-
-        // حفظ النقاط في Preferences دايمًا
-        Preferences.Set("CarbonPoints", carbonPoints);
-
-        // إرسال تتبع الاستبيان
-        await ApiService.TrackSurveyCompletion("Carbon_Footprint", 5, "الأسئلة", carbonPoints);
-
-        // لو المستخدم لسه مش عامل حساب أو تسجيل دخول، نسأله
-        if (string.IsNullOrEmpty(Preferences.Get("Username", "")) || string.IsNullOrEmpty(Preferences.Get("UserId", "")))
-        {
-            bool added = await DisplayAlert(
-                LocalizationResourceManager.Instance.GetString("Carbon_RankTitle"),
-                LocalizationResourceManager.Instance.GetString("Carbon_RankMsg"),
-                LocalizationResourceManager.Instance.GetString("OK"),
-                LocalizationResourceManager.Instance.GetString("Catch_Cancel"));
-
-            if (added)
-            {
-                // The flag is set before navigating so the login flow can see it and return here.
-                Preferences.Set("LoginReturnToCarbon", true);
-
-                await Shell.Current.GoToAsync("LoginPage"); // الانتقال لتسجل الدخول
-            }
-            else
-            {
-                await Shell.Current.GoToAsync("//MainPage"); // لو رفض التسجيل يرجع للصفحة الرئيسية
-            }
-        }
-    }
-
-    async void OnClaimPointsClicked(object sender, EventArgs e)
-    {
-        bool result = await DisplayAlert(
-            LocalizationResourceManager.Instance.GetString("Alert_ConfirmTitle"),
-            LocalizationResourceManager.Instance.GetString("Alert_ConfirmMsg"),
-            LocalizationResourceManager.Instance.GetString("Yes"), 
-            LocalizationResourceManager.Instance.GetString("Catch_Cancel"));
-        if (result)
-        {
-            // جلب النقاط اللي حسبناها في الصفحة
-            int pointsToClaim = Preferences.Get("CarbonPoints", 0);
-
-            // إضافة النقاط لحساب المستخدم
-            var success = await ApiService.AddPointsAsync(pointsToClaim, "الكربون");
-            NortaVan.Helpers.AppLogger.Log($"[DEBUG] Claim points result: {success}");
-
-            // إظهار رسالة تهنئة بدل التنبيه الثاني
-            if (success)
-            {
-                // The claim reads whatever score was last stored, and 0 if the quiz was never
-                // calculated on this device.
-                NortaVan.Helpers.AppLogger.Log($"[DEBUG] SUCCESS PATH TRIGGERED - IsLoggedIn: {Preferences.Get("IsLoggedIn", false)}, UserId: {Preferences.Get("UserId", "")}");
-
-                if (Preferences.Get("IsLoggedIn", false))
-                {
-                    // The success page is pushed first, then Shell navigates to the absolute
-                    // MainPage route.
-                    await Navigation.PushAsync(new SuccessPage(pointsToClaim));
-                    await Shell.Current.GoToAsync($"///MainPage"); // يرجع للصفحة الرئيسية مع الحفاظ على الشكل
-                }
-                else
-                {
-                    NortaVan.Helpers.AppLogger.Log("[DEBUG] User NOT logged in after success");
-                    Preferences.Set("LoginReturnToCarbon", true);
-                    await Shell.Current.GoToAsync("LoginPage");
-                    
-
-                    // بعد إضافة النقاط
-                    Preferences.Set("AddPointsReturnTarget", "CarbonCalculatorPage");
-                }
-            }
-            else
-            {
-                await DisplayAlert(LocalizationResourceManager.Instance.GetString("P_Error"), LocalizationResourceManager.Instance.GetString("P_Error_Rank"), LocalizationResourceManager.Instance.GetString("OK"));
-            }
-        }
-    }
-
-
-    async void OnBackClicked(object sender, EventArgs e)
-    {
-        await Shell.Current.GoToAsync($"..?choice=back");
     }
 
 }

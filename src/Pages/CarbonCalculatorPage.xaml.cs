@@ -25,10 +25,11 @@ public partial class CarbonCalculatorPage : ContentPage
         ResetButtons(Q1Walk, Q1Bike, Q1Car, Q1Public);
         if (sender is Button btn)
         {
-            // The match is on the button's displayed text, so each label here must equal the Text
-            // of the button in the XAML exactly. Any other text maps to 0, which counts the same
-            // as an unanswered question. Each question handler works the same way.
-            _answers["transport"] = btn.Text switch
+            // The match is on the option's Arabic text (ClassId, set for the translated options;
+            // else the displayed numeric text), so the answer is recorded whatever language is
+            // shown, and each label here must equal it exactly. Any other text maps to 0, which
+            // counts the same as an unanswered question. Each question handler works the same way.
+            _answers["transport"] = (btn.ClassId ?? btn.Text) switch
             {
                 "مشياً" => 0,
                 "دراجة" => 0,
@@ -45,7 +46,7 @@ public partial class CarbonCalculatorPage : ContentPage
         ResetButtons(Q2AC1, Q2AC2, Q2AC3, Q2AC4);
         if (sender is Button btn)
         {
-            _answers["ac"] = btn.Text switch
+            _answers["ac"] = (btn.ClassId ?? btn.Text) switch
             {
                 "0-3" => 50,
                 "4-6" => 100,
@@ -62,7 +63,7 @@ public partial class CarbonCalculatorPage : ContentPage
         ResetButtons(Q3S1, Q3S2, Q3S3, Q3S4);
         if (sender is Button btn)
         {
-            _answers["shower"] = btn.Text switch
+            _answers["shower"] = (btn.ClassId ?? btn.Text) switch
             {
                 "أقل من 5" => 365,
                 "5-10" => 730,
@@ -79,7 +80,7 @@ public partial class CarbonCalculatorPage : ContentPage
         ResetButtons(Q4Meat1, Q4Meat2, Q4Meat3);
         if (sender is Button btn)
         {
-            _answers["meat"] = btn.Text switch
+            _answers["meat"] = (btn.ClassId ?? btn.Text) switch
             {
                 "0-1 مرات" => 300,
                 "2-4 مرات" => 600,
@@ -95,7 +96,7 @@ public partial class CarbonCalculatorPage : ContentPage
         ResetButtons(Q5Recycle1, Q5Recycle2, Q5Recycle3);
         if (sender is Button btn)
         {
-            _answers["recycle"] = btn.Text switch
+            _answers["recycle"] = (btn.ClassId ?? btn.Text) switch
             {
                 "دائماً" => 100,
                 "أحياناً" => 200,
@@ -111,7 +112,7 @@ public partial class CarbonCalculatorPage : ContentPage
         ResetButtons(Q6Light1, Q6Light2, Q6Light3);
         if (sender is Button btn)
         {
-            _answers["lights"] = btn.Text switch
+            _answers["lights"] = (btn.ClassId ?? btn.Text) switch
             {
                 "دائماً" => 50,
                 "أحياناً" => 100,
@@ -127,7 +128,7 @@ public partial class CarbonCalculatorPage : ContentPage
         ResetButtons(Q7Screen1, Q7Screen2, Q7Screen3, Q7Screen4);
         if (sender is Button btn)
         {
-            _answers["screen"] = btn.Text switch
+            _answers["screen"] = (btn.ClassId ?? btn.Text) switch
             {
                 "أقل من 2" => 30,
                 "2-4" => 60,
@@ -144,7 +145,7 @@ public partial class CarbonCalculatorPage : ContentPage
         ResetButtons(Q8Local1, Q8Local2, Q8Local3);
         if (sender is Button btn)
         {
-            _answers["local"] = btn.Text switch
+            _answers["local"] = (btn.ClassId ?? btn.Text) switch
             {
                 "دائماً" => 200,
                 "أحياناً" => 400,

@@ -24,7 +24,7 @@ namespace NortaVan.Services
 
         public ApiService()
         {
-            _baseUrl = "https://api.example/api";
+            _baseUrl = ApiConfig.ApiUrl;
         }
 
         #region Authorization Headers
@@ -39,12 +39,9 @@ namespace NortaVan.Services
             if (!string.IsNullOrEmpty(token))
             {
                 // The header lives on the static client, so it is shared by every ApiService
-                // instance. Once set, the first non-empty token stays for all later requests until
-                // the process ends. A token saved later is not picked up while the header exists.
-                if (!_httpClient.DefaultRequestHeaders.Contains("Authorization"))
-                {
-                    _httpClient.DefaultRequestHeaders.Add("Authorization", $"Bearer {token}");
-                }
+                // instance. It is replaced on each call, so after logging out and in as another
+                // child the update carries the current child's token.
+                _httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
             }
         }
 

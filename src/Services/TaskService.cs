@@ -17,8 +17,8 @@ public class TaskService : IDisposable
     {
         _httpClient = new HttpClient();
         
-        // سيتم تعديل هذا الرابط حسب بيئة التطوير/الإنتاج
-        _baseUrl = "https://api2.app-backend.example/api/Tasks";
+        // الرابط من ApiConfig حسب بيئة التطوير/الإنتاج
+        _baseUrl = $"{ApiConfig.ApiUrl}/Tasks";
     }
     
     /// <summary>
@@ -46,8 +46,8 @@ public class TaskService : IDisposable
             // This request goes out without calling AddAuthorizationHeader, so it carries a token
             // only if a submit on this instance already added one.
             var response = await _httpClient.GetAsync($"{_baseUrl}/active");
-            // A non-success status throws here and ends in the catch, so callers see an empty list
-            // rather than an error.
+            // A non-success status throws here and ends in the catch, which rethrows it so the
+            // caller can tell the user.
             response.EnsureSuccessStatusCode();
             
             var json = await response.Content.ReadAsStringAsync();
@@ -64,9 +64,9 @@ public class TaskService : IDisposable
         }
         catch (Exception ex)
         {
-            // في حالة فشل الاتصال، إرجاع قائمة فارغة
+            // في حالة فشل الاتصال، يُعاد رمي الخطأ ليعرضه المتصل
             System.Diagnostics.Debug.WriteLine($"خطأ في جلب المهام: {ex.Message}");
-            return new List<EcoTask>();
+            throw;
         }
     }
     
@@ -77,8 +77,8 @@ public class TaskService : IDisposable
     {
         try
         {
-            // GetActiveTasksAsync already swallows its own failures, so an offline call yields an
-            // empty filtered list here.
+            // GetActiveTasksAsync rethrows its failures; the catch below turns an offline call
+            // into an empty list here.
             var allTasks = await GetActiveTasksAsync();
             return allTasks.Where(t => t.IsCarbonCalculator).ToList();
         }
