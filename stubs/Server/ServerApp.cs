@@ -21,6 +21,7 @@ public static class ServerApp
         app.MapUsers(store);
         app.MapSmartPassport(store);
         app.MapGames(store);
+        app.MapTasks(store);
 
         return app;
     }
