@@ -11,14 +11,20 @@ public partial class AppShell : Shell
         // relative routes (GoToAsync("route"))
 
         // smart passport
+        Routing.RegisterRoute("qrdisplay", typeof(QrDisplayPage));
 
         // articles and videos
 
         // tasks, activities, avatar
+        Routing.RegisterRoute("tasks", typeof(TasksPage));
+        Routing.RegisterRoute("activities", typeof(ActivitiesPage));
+        Routing.RegisterRoute("avatareditor", typeof(AvatarEditorPage));
 
         // QR scanner and partners
 
         // games and places
+        Routing.RegisterRoute("games", typeof(GamesPage));
+        Routing.RegisterRoute("locations", typeof(LocationsListPage));
 
     }
 }

@@ -68,6 +68,11 @@ namespace NortaVan.Pages
                     "Scan the new necklace/watch/card");
                 ContinueBtn.IsVisible = false;
             }
+            else
+            {
+                // الصفحة نفسها تُعاد في كل زيارة: زر الدخول يعود بعد وضع QR أو إضافة NFC
+                ContinueBtn.IsVisible = true;
+            }
 
             await Task.Delay(500);
             await CheckNfcAndStartScanning();
@@ -301,7 +306,7 @@ namespace NortaVan.Pages
                     json, System.Text.Encoding.UTF8, "application/json");
 
                 var response = await httpClient.PostAsync(
-                    "https://api.service.example/api/UserNfcs", content);
+                    $"{ApiConfig.ApiUrl}/UserNfcs", content);
 
                 HideLoading();
 
@@ -341,7 +346,7 @@ namespace NortaVan.Pages
             try
             {
                 using var httpClient = new System.Net.Http.HttpClient();
-                var response = await httpClient.GetAsync("https://api.service.example/api/UserNfcs");
+                var response = await httpClient.GetAsync($"{ApiConfig.ApiUrl}/UserNfcs");
 
                 if (response.IsSuccessStatusCode)
                 {
@@ -564,7 +569,8 @@ namespace NortaVan.Pages
         private async void OnCancelClicked(object sender, EventArgs e)
         {
             StopScanning();
-            await Shell.Current.GoToAsync("..");
+            // الصفحة جذر قسمها (///nfcscanner) فلا صفحة تحتها: نعود إلى الدخول أو الرئيسية
+            await Shell.Current.GoToAsync(Navigation.NavigationStack.Count > 1 ? ".." : Microsoft.Maui.Storage.Preferences.Get("is_logged_in", false) ? "//home" : "//login");
         }
 
         private void ShowScanningUI()
