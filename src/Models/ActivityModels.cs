@@ -15,6 +15,34 @@ namespace NortaVan.Models
         public int Points { get; set; }
         public int Score { get; set; }
         public DateTime CompletedAt { get; set; }
+
+        // "منذ ..." كما يكتبها RecentActivity
+        public string TimeAgo => new RecentActivity { Date = CompletedAt }.TimeAgo;
+
+        public string GetActivityIcon() => ActivityType?.ToLower() switch
+        {
+            "article" or "text" => "📖",
+            "video" => "🎥",
+            "game" => "🎮",
+            "luckwheel" => "🎡",
+            _ => "🌱"
+        };
+
+        public string GetActivityColor() => ActivityType?.ToLower() switch
+        {
+            "article" or "text" => "#1976D2",
+            "video" => "#C62828",
+            "game" => "#7B1FA2",
+            _ => "#2E7D32"
+        };
+
+        public string GetActivityBackgroundColor() => ActivityType?.ToLower() switch
+        {
+            "article" or "text" => "#E3F2FD",
+            "video" => "#FFEBEE",
+            "game" => "#F3E5F5",
+            _ => "#E8F5E8"
+        };
     }
 
     // تقدم المستخدم في محتوى واحد (Users/{id}/progress/{type}/{id} و recent-progress)

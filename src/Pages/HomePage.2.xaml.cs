@@ -76,10 +76,15 @@ namespace NortaVan.Pages
         {
             try
             {
+#if ANDROID
                 var nfcAdapter = Android.Nfc.NfcAdapter.GetDefaultAdapter(Android.App.Application.Context);
                 // A device without NFC has no default adapter, so this is null. An adapter that
                 // exists but is turned off also falls back to the QR flow.
                 var isNfcAvailable = nfcAdapter != null && nfcAdapter.IsEnabled;
+#else
+                var nfcService = new NfcService();
+                var isNfcAvailable = nfcService.IsNfcSupported() && nfcService.IsNfcEnabled();
+#endif
                 if (isNfcAvailable)
                     await Shell.Current.GoToAsync($"///nfcscanner?mode=addnfc&userId={_userId}");
                 else
@@ -154,7 +159,7 @@ namespace NortaVan.Pages
                 // Without a positive user id nothing is fetched and the activity area is left
                 // untouched.
                 if (_userId <= 0) return;
-                var activities = await _activitiesService.GetUserActivitiesAsync(_userId, 10);
+                var activities = await _activitiesService.GetUserActivities(_userId, 10);
                 // The await may resume off the UI thread, so the view changes are posted to the
                 // main thread.
                 MainThread.BeginInvokeOnMainThread(() => UpdateActivitiesUI(activities));
@@ -164,7 +169,7 @@ namespace NortaVan.Pages
             }
         }
 
-        private void UpdateActivitiesUI(List<UserActivity> activities)
+        private void UpdateActivitiesUI(List<UserActivityDto> activities)
         {
             try
             {
@@ -204,7 +209,7 @@ namespace NortaVan.Pages
             }
         }
 
-        private Border CreateActivityBorder(UserActivity activity)
+        private Border CreateActivityBorder(UserActivityDto activity)
         {
             var activityBorder = new Border
             {
@@ -220,14 +225,14 @@ namespace NortaVan.Pages
             {
                 // Only rows with a positive content id can be opened. Their background is replaced
                 // with a fixed light green, overriding the activity's own color.
-                if (activity.ContentId.HasValue && activity.ContentId.Value > 0)
+                if (activity.ContentId > 0)
                 {
                     var tapGesture = new TapGestureRecognizer();
                     tapGesture.Tapped += async (sender, e) =>
                     {
                         // The lambda captures the activity, so ContentId is read when the row is
-                        // tapped. It was checked to have a value when the row was built.
-                        await OnArticleActivityTapped(activity.ContentId.Value);
+                        // tapped.
+                        await OnArticleActivityTapped(activity.ContentId);
                     };
                     activityBorder.GestureRecognizers.Add(tapGesture);
                     activityBorder.BackgroundColor = Color.FromArgb("#E8F5E8");
@@ -332,7 +337,8 @@ namespace NortaVan.Pages
         {
             try
             {
-                string[] smartPassportOptions = { Tr.L("تسجيل دخول لطفل آخر 👶", "چوونەژوورەوە بۆ منداڵێکی تر 👶", "Login for another child 👶") };
+                string[] smartPassportOptions = { Tr.L("تسجيل دخول لطفل آخر 👶", "چوونەژوورەوە بۆ منداڵێکی تر 👶", "Login for another child 👶"),
+                                                  Tr.L("ربط جواز جديد 📿", "بەستنەوەی پاسپۆرتێکی نوێ 📿", "Link a new passport 📿") };
                 string action = await DisplayActionSheet(Tr.L("الجواز الذكي", "پاسپۆرتی زیرەک", "Smart Passport"), Tr.L("إلغاء", "هەڵوەشاندنەوە", "Cancel"), null, smartPassportOptions);
                 // Dismissing the sheet without a choice can yield null or empty, which is treated
                 // the same as Cancel.
@@ -341,6 +347,8 @@ namespace NortaVan.Pages
                 // leaves out.
                 if (action.Contains(Tr.L("تسجيل دخول لطفل آخر", "چوونەژوورەوە بۆ منداڵێکی تر", "Login for another child")))
                     await LoginForAnotherChild();
+                else if (action.Contains(Tr.L("ربط جواز جديد", "بەستنەوەی پاسپۆرتێکی نوێ", "Link a new passport")))
+                    await AddNewNfc();
             }
             catch (Exception ex) { await DisplayAlert(Tr.L("خطأ", "هەڵە", "Error"), ex.Message, Tr.L("موافق", "باشە", "OK")); }
         }
@@ -400,13 +408,21 @@ namespace NortaVan.Pages
                 new MenuItemModel { Title = Tr.L("المتجر", "فرۆشگا", "Store"), IconSource = "gift.png", BackgroundColor = "#26A69A", ActionName = "Store" },
                 new MenuItemModel { Title = Tr.L("المهام البيئية", "ئەرکە ژینگەییەکان", "Eco Tasks"), IconSource = "map_48_white_fill.png", BackgroundColor = "#FF9800", ActionName = "EcoTasks" },
                 new MenuItemModel { Title = Tr.L("الهدايا", "دیارییەکان", "Rewards"), IconSource = "gift.png", BackgroundColor = "#E91E63", ActionName = "Partners" },
-                new MenuItemModel { Title = Tr.L("إعدادات", "ڕێکخستنەکان", "Settings"), IconSource = "settings.png", BackgroundColor = "#888888", ActionName = "Settings" }
+                new MenuItemModel { Title = Tr.L("إعدادات", "ڕێکخستنەکان", "Settings"), IconSource = "settings.png", BackgroundColor = "#888888", ActionName = "Settings" },
+                new MenuItemModel { Title = LocalizationService.Instance["Menu_Carbon"], IconSource = "carboon_calc_48_white.png", BackgroundColor = "#2C3E50", ActionName = "Tasks" },
+                new MenuItemModel { Title = LocalizationService.Instance["Menu_Map"], IconSource = "map_48_white_fill.png", BackgroundColor = "#4ECDC4", ActionName = "Map" },
+                new MenuItemModel { Title = LocalizationService.Instance["Menu_Games"], IconSource = "sports_esports_48_white_fill.png", BackgroundColor = "#6BCF7F", ActionName = "Games" },
+                new MenuItemModel { Title = Tr.L("الجواز الذكي", "پاسپۆرتی زیرەک", "Smart Passport"), IconSource = "nfc_48_white.png", BackgroundColor = "#3F51B5", ActionName = "Nfc" },
+                new MenuItemModel { Title = LocalizationService.Instance["Menu_EcoAi"], IconSource = "ecobot.png", BackgroundColor = "#F38181", ActionName = "EcoAi" },
+                new MenuItemModel { Title = LocalizationService.Instance["Menu_LuckWheel"], IconSource = "luck_wheel.png", BackgroundColor = "#9C27B0", ActionName = "LuckWheel" },
+                new MenuItemModel { Title = LocalizationService.Instance["Menu_EmotionExplorer"], IconSource = "emotion_wheel_icon.png", BackgroundColor = "#EC407A", ActionName = "EmotionExplorer" }
             };
             var infiniteItems = new List<MenuItemModel>();
             // Three copies of the menu are laid end to end so that the scroll view can start on
             // the middle copy and be scrolled either way before reaching an end.
             for (int i = 0; i < 3; i++) infiniteItems.AddRange(items);
             _menuItemBorders.Clear();
+            MenuItemsContainer.Children.Clear();
             foreach (var item in infiniteItems)
             {
                 var border = CreateMenuItemBorder(item);

@@ -1,5 +1,3 @@
-using NortaVan.Views;
-using NortaVan.AI;
 using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Controls.Shapes;
 using NortaVan.Services;
@@ -139,7 +137,7 @@ private async void OnMenuItemTapped(string actionName)
                 break;
             case "Partners":
                 _ = ShowSplashScreen("#E91E63", "gift.png");
-                await Navigation.PushAsync(new Views.PartnersRewardsPage());
+                await Navigation.PushAsync(new PartnersRewardsPage());
                 break;
             case "LuckWheel":
                 _ = ShowSplashScreen("#9C27B0", "luck_wheel.png");

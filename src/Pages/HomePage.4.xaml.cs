@@ -46,33 +46,16 @@ namespace NortaVan.Pages
 
         /// <summary>
         /// The file saver is optional and may be null, so code that uses _fileSaverService must
-        /// handle that case.
+        /// handle that case. The page always starts through HomePage(), which builds the page and
+        /// loads the user, the steps, the menu and the weather; the app's services pick this
+        /// longer constructor.
         /// </summary>
-        public HomePage(IFileSaverService fileSaverService = null)
+        public HomePage(IFileSaverService fileSaverService = null) : this()
         {
-            InitializeComponent();
             _httpClient = new HttpClient();
             _fileSaverService = fileSaverService;
 
             _httpClient.Timeout = TimeSpan.FromSeconds(30);
-            _currentLanguage = LanguageService.CurrentLanguage;
-            _dailyNotFoundCount = 0;
-            // These loads start without being awaited, so they run alongside the rest of the
-            // constructor and finish in any order; exceptions they throw are not observed here.
-            _ = LoadUserDataAsync();
-            _ = InitializeEcoBotNotifications();
-            _ = LoadCurrentWeatherAsync();
-            UpdatePlayerSummary();
-            RunMenuLoadAnimationAsync();
-            // Subscribing to a static event keeps this page reachable from LanguageService until
-            // the handler is removed.
-            LanguageService.LanguageChanged += OnLanguageChanged;
-            UpdateAllTexts();
-            _ = LoadUserAvatarAsync();
-
-            _ = EnsureLogoutButtonExistsAsync();
-            _ = LoadLastActivitiesAsync();
-            _ = CheckSplashSequenceAsync();
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using Microsoft.Maui.Devices;
 using Plugin.Maui.Pedometer;
-using NortaVan.Pages.Components;
 using Microsoft.Maui.Storage;
 using System.Text.Json;
 using System.Text.Json.Serialization;

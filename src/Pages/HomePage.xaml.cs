@@ -17,7 +17,7 @@ namespace NortaVan.Pages
         private string _userGender;
         private string _userCity;
         private int _userPoints;
-        private readonly ActivitiesService _activitiesService;
+        private readonly ApiService _activitiesService;
         private readonly WeatherService _weatherService;
         private readonly IPedometer _pedometer;
         private readonly PointsAnimationService _pointsAnimationService;
@@ -39,7 +39,7 @@ namespace NortaVan.Pages
             InitializeComponent();
 
             // Initialize services
-            _activitiesService = new ActivitiesService();
+            _activitiesService = new ApiService();
             _weatherService = new WeatherService();
             _pedometer = IPlatformApplication.Current.Services.GetService<IPedometer>();
             _pointsAnimationService = IPlatformApplication.Current.Services.GetService<PointsAnimationService>();
@@ -53,9 +53,6 @@ namespace NortaVan.Pages
 
             // Load user data
             LoadUserData();
-
-            // Initialize step counter
-            InitializeStepCounter();
 
             // Load wave-animated menu items
             LoadMenuItems();
@@ -165,6 +162,9 @@ namespace NortaVan.Pages
             _cachedWaveType = Preferences.Get("wave_animation_type", 1);
             _screenCenterX = DeviceDisplay.MainDisplayInfo.Width / DeviceDisplay.MainDisplayInfo.Density / 2;
 
+            // عداد الخطوات يعمل من جديد كلما ظهرت الصفحة (يتوقف عند مغادرتها)
+            InitializeStepCounter();
+
             // ⭐ عند الظهور، نتحقق إذا تاريخنا تغير منذ آخر قراءة
             if (_lastStepCountDate.Date != DateTime.Now.Date)
             {
@@ -255,7 +255,7 @@ namespace NortaVan.Pages
 
             if (permissionGranted && _pedometer != null && _pedometer.IsSupported)
             {
-                _pedometer.PedometerStateChanged += OnStepCountChanged;
+                _pedometer.ReadingChanged += OnStepCountChanged;
                 _pedometer.Start();
             }
             else if (_pedometer?.PedometerData is { } data)
@@ -298,7 +298,7 @@ namespace NortaVan.Pages
                 if (_userId > 0)
                 {
                     using var httpClient = new System.Net.Http.HttpClient();
-                    var url = $"https://api.greenapp.example/api/Users/{_userId}";
+                    var url = $"{ApiConfig.ApiUrl}/Users/{_userId}";
 
                     var response = await httpClient.GetAsync(url);
                     if (response.IsSuccessStatusCode)
@@ -438,7 +438,7 @@ namespace NortaVan.Pages
                 using var httpClient = new System.Net.Http.HttpClient();
                 httpClient.Timeout = TimeSpan.FromSeconds(30);
 
-                var apiUrl = $"https://api.greenapp.example/api/Users/{_userId}";
+                var apiUrl = $"{ApiConfig.ApiUrl}/Users/{_userId}";
                 var response = await httpClient.GetAsync(apiUrl);
 
                 if (response.IsSuccessStatusCode)
@@ -481,7 +481,7 @@ namespace NortaVan.Pages
                 }
 
 
-                var response = await httpClient.GetAsync(svgUrl);
+                var response = await httpClient.GetAsync(ApiConfig.Outside(svgUrl));
                 response.EnsureSuccessStatusCode();
 
                 var svgContent = await response.Content.ReadAsStringAsync();

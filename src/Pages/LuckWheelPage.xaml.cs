@@ -187,7 +187,7 @@ namespace NortaVan.Pages
                             _earnedPoints = points;
                             Preferences.Set("user_points", _userPoints);
                             // إرسال رسالة لتحديث نقاط الصفحة الرئيسية
-                            MessagingCenter.Send(this, "PointsUpdated", _userPoints);
+                            MessagingCenter.Send(PointsNotificationService.Instance, "PointsUpdated", _userPoints);
                             
                             // إظهار زر المطالبة بالنقاط
                             await MainThread.InvokeOnMainThreadAsync(() =>
