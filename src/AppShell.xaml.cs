@@ -13,6 +13,11 @@ public partial class AppShell : Shell
         // smart passport
 
         // articles and videos
+        Routing.RegisterRoute("articles", typeof(ArticlesListPage));
+        Routing.RegisterRoute("articlereader", typeof(ArticleReaderPage));
+        Routing.RegisterRoute("articlequiz", typeof(ArticleQuizPage));
+        Routing.RegisterRoute("quizresult", typeof(QuizResultPage));
+        Routing.RegisterRoute("videoplayer", typeof(VideoPlayerPage));
 
         // tasks, activities, avatar
 

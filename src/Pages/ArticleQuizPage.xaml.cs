@@ -417,6 +417,9 @@ namespace NortaVan.Pages
                     {
                         PointsEarned = 0,
                         CurrentPoints = Preferences.Get("user_points", 0),
+                        ScorePercentage = scorePercentage,
+                        CorrectAnswers = _quizProgress.CorrectAnswers,
+                        TotalQuestions = _quizProgress.TotalQuestions,
                         Message = Tr.L("لم تحقق الحد الأدنى للنجاح (70%). حاول مرة أخرى!", "نەتگەیشتیتە کەمترین ئاستی سەرکەوتن (70%). دووبارە هەوڵ بدەرەوە!", "You didn't reach the minimum passing score (70%). Try again!")
                     };
                     var failJson = JsonSerializer.Serialize(resultFail);

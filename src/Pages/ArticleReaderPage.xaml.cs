@@ -3,6 +3,7 @@ using System.Threading;
 using NortaVan.Services;
 using NortaVan.Models;
 using NortaVan.Helpers;
+using Markdig;
 
 namespace NortaVan.Pages;
 
@@ -227,8 +228,10 @@ public partial class ArticleReaderPage : ContentPage
                                 window.isQuizReady = finalPercent >= 95;
                                 
                                 console.log('ScrollProgress: ' + finalPercent); 
+                                window.location.href = 'eco://scroll/' + finalPercent;
                                 if (finalPercent >= 95) {{
                                     console.log('QuizReady: true');
+                                    setTimeout(function() {{ window.location.href = 'eco://quiz-ready'; }}, 50);
                                 }}
                             }}
                         }} catch (e) {{
@@ -340,7 +343,7 @@ public partial class ArticleReaderPage : ContentPage
             {
                 if (_isReviewMode)
                 {
-                    await Shell.Current.GoToAsync("//main");
+                    await Shell.Current.GoToAsync("//home");
                 }
                 else
                 {
@@ -427,7 +430,7 @@ public partial class ArticleReaderPage : ContentPage
                 return;
             }
             
-            var progress = await _apiService.CheckUserProgress(userId, "Article", ArticleId);
+            var progress = await _apiService.CheckUserProgress(userId, _currentArticle!.Article.ContentType, ArticleId);
             
             // Only the exact, case-sensitive status "Completed" marks the article as done.
             if (progress != null && progress.Status == "Completed")
@@ -547,9 +550,9 @@ public partial class ArticleReaderPage : ContentPage
         try
         {
             var parts = url.Split('/');
-            // With the index used here, parts[2] is "scroll" and TryParse fails. Any URL that does
-            // not parse is ignored without an error.
-            if (parts.Length >= 3 && int.TryParse(parts[2], out int scrollPercent))
+            // "eco://scroll/N" splits into "eco:", "", "scroll", "N", so the number is parts[3]. Any
+            // URL that does not parse is ignored without an error.
+            if (parts.Length >= 4 && int.TryParse(parts[3], out int scrollPercent))
             {
                 if (scrollPercent > _maxScrollProgress)
                 {

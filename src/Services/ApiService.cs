@@ -24,7 +24,7 @@ namespace NortaVan.Services
 
         public ApiService()
         {
-            _baseUrl = "https://api.example/api";
+            _baseUrl = ApiConfig.ApiUrl;
         }
 
         #region Authorization Headers

@@ -17,6 +17,7 @@ public static class ServerApp
 
         app.MapUpdate(store);
         app.MapUsers(store);
+        app.MapArticles(store);
 
         return app;
     }
