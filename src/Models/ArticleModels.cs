@@ -76,17 +76,6 @@ namespace NortaVan.Models
         public List<AnswerRequest> UserAnswers { get; set; } = new();
     }
 
-    // جواب Articles/{id}/complete (و complete-game)
-    public class ArticleCompletionResult
-    {
-        public int PointsEarned { get; set; }
-        public int CurrentPoints { get; set; }
-        public double ScorePercentage { get; set; }
-        public int CorrectAnswers { get; set; }
-        public int TotalQuestions { get; set; }
-        public string? Message { get; set; }
-    }
-
     // تقييم الإجابات على الهاتف
     public class QuizEvaluation
     {

@@ -14,11 +14,13 @@ public static class ServerApp
         var builder = WebApplication.CreateBuilder(args);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         builder.Services.AddSingleton(store);
+        builder.Services.AddSignalR();
         var app = builder.Build();
 
         app.MapUpdate(store);
         app.MapUsers(store);
         app.MapArticles(store);
+        app.MapGames(store);
 
         return app;
     }
