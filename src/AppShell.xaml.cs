@@ -14,6 +14,11 @@ public partial class AppShell : Shell
         Routing.RegisterRoute("qrdisplay", typeof(QrDisplayPage));
 
         // articles and videos
+        Routing.RegisterRoute("articles", typeof(ArticlesListPage));
+        Routing.RegisterRoute("articlereader", typeof(ArticleReaderPage));
+        Routing.RegisterRoute("articlequiz", typeof(ArticleQuizPage));
+        Routing.RegisterRoute("quizresult", typeof(QuizResultPage));
+        Routing.RegisterRoute("videoplayer", typeof(VideoPlayerPage));
 
         // tasks, activities, avatar
         Routing.RegisterRoute("tasks", typeof(TasksPage));
