@@ -44,8 +44,6 @@ public class TaskTests
         using var t = Start(0, "en", s => s["activities"] = new JsonArray(
             Activity("article", 1, "Saving water", 20, 90, TimeSpan.FromMinutes(30)),
             Activity("video", 2, "The water cycle", 10, 0, TimeSpan.FromDays(2))));
-        if (Type.GetType("NortaVan.Pages.ArticleReaderPage, NortaVan") == null) // the articles issue brings the reader
-            t.App.Run(() => Routing.RegisterRoute("articlereader", typeof(ArticleReaderPage)));
         Go<ActivitiesPage>(t, "activities");
         Assert.True(Shows(t, "You must log in first"));
 
@@ -56,10 +54,9 @@ public class TaskTests
         Assert.True(screen.IndexOf("Saving water") < screen.IndexOf("The water cycle")); // newest first
 
         t.App.Tap("Saving water");
-        Assert.True(t.App.WaitFor(() => t.App.CurrentPage?.GetType().Name == "ArticleReaderPage", TestApp.Wait));
-        var reader = t.App.CurrentPage!;
-        Assert.Equal(1, t.App.Run(() => Property(reader, "ArticleId")));
-        Assert.Equal("true", t.App.Run(() => Property(reader, "ReviewMode")));
+        var reader = t.Page<ArticleReaderPage>();
+        Assert.Equal(1, reader.ArticleId);
+        Assert.Equal("true", reader.ReviewMode);
     }
 
     // ---------- carbon calculator ----------
@@ -250,7 +247,6 @@ public class TaskTests
     static bool Shows(TestApp t, params string[] texts) =>
         t.App.WaitFor(() => texts.All(x => t.App.Screen().Contains(x)), TestApp.Wait);
 
-    static object? Property(object o, string name) => o.GetType().GetProperty(name)!.GetValue(o);
 
     /// <summary>Taps the avatar part's tile (its picture).</summary>
     static void TapTile(TestApp t, AvatarEditorPage page, string image) => t.App.Run(() =>
@@ -271,13 +267,4 @@ public class TaskTests
         var svg = Svg(t, query);
         return t.App.WaitFor(() => Preview(page)?.Contains(svg) == true, TestApp.Wait);
     }
-}
-
-/// <summary>Stands at the reader's route until the articles issue brings the reader.</summary>
-[QueryProperty(nameof(ArticleId), "articleId")]
-[QueryProperty(nameof(ReviewMode), "reviewMode")]
-public class ArticleReaderPage : ContentPage
-{
-    public int ArticleId { get; set; }
-    public string ReviewMode { get; set; } = "";
 }
