@@ -20,6 +20,7 @@ public static class ServerApp
         app.MapUpdate(store);
         app.MapUsers(store);
         app.MapSmartPassport(store);
+        app.MapArticles(store);
         app.MapGames(store);
         app.MapTasks(store);
         app.MapWeather(store);
