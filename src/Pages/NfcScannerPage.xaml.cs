@@ -540,6 +540,9 @@ namespace NortaVan.Pages
                 Microsoft.Maui.Storage.Preferences.Set("user_name", authResult.UserName);
                 Microsoft.Maui.Storage.Preferences.Set("user_nfc_id", authResult.NfcId);
                 Microsoft.Maui.Storage.Preferences.Set("user_points", authResult.CurrentPoints);
+                // المدينة والجنس تعرضهما الصفحة الرئيسية (المدينة والصورة الرمزية)
+                Microsoft.Maui.Storage.Preferences.Set("user_city", authResult.City ?? "غير محدد");
+                Microsoft.Maui.Storage.Preferences.Set("user_gender", authResult.Gender ?? "ذكر");
                 Microsoft.Maui.Storage.Preferences.Set("session_token", authResult.SessionToken ?? "");
                 Microsoft.Maui.Storage.Preferences.Set("is_logged_in", true);
                 Microsoft.Maui.Storage.Preferences.Set("login_date", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
