@@ -21,6 +21,8 @@ public partial class AppShell : Shell
         Routing.RegisterRoute("avatareditor", typeof(AvatarEditorPage));
 
         // QR scanner and partners
+        Routing.RegisterRoute("qrscanner", typeof(QRScannerPage));
+        Routing.RegisterRoute("redeemScanner", typeof(RedeemScannerPage));
 
         // games and places
         Routing.RegisterRoute("games", typeof(GamesPage));

@@ -208,7 +208,7 @@ public partial class QRScannerPage : ContentPage
             "application/json");
 
         var response = await httpClient.PostAsync(
-            "https://api.greenrewards.example/api/AccessCards/redeem",
+            $"{ApiConfig.ApiUrl}/AccessCards/redeem",
             content);
 
         var json = JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
@@ -353,7 +353,7 @@ public partial class QRScannerPage : ContentPage
             var content = new StringContent(json2, System.Text.Encoding.UTF8, "application/json");
 
             var response = await httpClient.PostAsync(
-                "https://api.greenrewards.example/api/Tasks/complete-recycling",
+                $"{ApiConfig.ApiUrl}/Tasks/complete-recycling",
                 content);
 
             System.Diagnostics.Debug.WriteLine($"📊 StatusCode: {response.StatusCode}");
@@ -489,7 +489,7 @@ public partial class QRScannerPage : ContentPage
                 "application/json");
 
             var response = await httpClient.PostAsync(
-                "https://api.greenrewards.example/api/EnvironmentalActivities/complete",
+                $"{ApiConfig.ApiUrl}/EnvironmentalActivities/complete",
                 content);
 
             if (response.IsSuccessStatusCode)
@@ -796,7 +796,7 @@ public partial class QRScannerPage : ContentPage
                 "application/json");
 
             var response = await httpClient.PostAsync(
-                "https://api.greenrewards.example/api/Qr/verify",
+                $"{ApiConfig.ApiUrl}/Qr/verify",
                 content);
 
             var json = System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;

@@ -64,7 +64,7 @@ namespace NortaVan.Pages
             isLoading = true;
             
             // تحميل نوع حركة الموجات
-            int savedWaveType = Preferences.Get("wave_animation_type", 0);
+            int savedWaveType = Preferences.Get("wave_animation_type", 1); // the home page's default: a wave
             // A saved value outside 0..1 is passed straight to the picker; UpdateEffectDescription
             // then leaves the description text unchanged for it.
             WaveAnimationPicker.SelectedIndex = savedWaveType;
@@ -168,10 +168,15 @@ namespace NortaVan.Pages
         {
             try
             {
+#if ANDROID
                 var adapter = Android.Nfc.NfcAdapter.GetDefaultAdapter(Android.App.Application.Context);
                 // Shown only when the device has an NFC adapter and it is switched on; re-checked
                 // on every OnAppearing, so toggling NFC in system settings takes effect on return.
                 NfcSection.IsVisible = adapter != null && adapter.IsEnabled;
+#else
+                using var nfc = new NfcService();
+                NfcSection.IsVisible = nfc.IsNfcSupported() && nfc.IsNfcEnabled();
+#endif
             }
             catch (Exception)
             {

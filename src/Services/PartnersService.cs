@@ -10,7 +10,7 @@ namespace NortaVan.Services
 {
     public class PartnersService
     {
-        private readonly string _baseUrl = "https://api.partner-hub.example/api";
+        private readonly string _baseUrl = ApiConfig.ApiUrl;
         private static readonly HttpClient _httpClient;
 
         static PartnersService()

@@ -330,6 +330,7 @@ public sealed class HeadlessApp : IDisposable
             if (x is Button or ImageButton or RadioButton) return x;
             if (x is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any()) return x;
             if (x.Parent is SelectableItemsView { SelectionMode: not SelectionMode.None }) return x; // an item: tapping selects it
+            if (x is Cell { Parent: ListView }) return x; // a list row: tapping it taps the row
         }
         return null;
     }
@@ -363,6 +364,9 @@ public sealed class HeadlessApp : IDisposable
                 break;
             case RadioButton r:
                 r.IsChecked = true;
+                break;
+            case Cell { Parent: ListView list } row:
+                list.NotifyRowTapped(((ITemplatedItemsView<Cell>)list).TemplatedItems.IndexOf(row), row);
                 break;
             case View { Parent: SelectableItemsView items } item when !item.GestureRecognizers.Any():
                 if (items.SelectionMode == SelectionMode.Single) items.SelectedItem = item.BindingContext;

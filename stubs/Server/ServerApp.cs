@@ -22,6 +22,7 @@ public static class ServerApp
         app.MapSmartPassport(store);
         app.MapGames(store);
         app.MapTasks(store);
+        app.MapQrPartners(store);
 
         return app;
     }

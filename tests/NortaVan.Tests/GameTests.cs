@@ -288,7 +288,7 @@ public class GameTests
     }
 
     /// <summary>Until the home issue brings its page, //home is a blank page.</summary>
-    private static void StandInHome(TestApp t) => t.App.Run(() =>
+    internal static void StandInHome(TestApp t) => t.App.Run(() =>
     {
         if (!Shell.Current.Items.SelectMany(i => i.Items).SelectMany(s => s.Items).Any(c => c.Route == "home"))
             Shell.Current.Items.Add(new ShellContent { Route = "home", Content = new ContentPage() });
@@ -298,14 +298,14 @@ public class GameTests
         JsonSerializer.Serialize(new { level1, level2 = "مبتهج", level3 = "متحمس", emoji = "😊", action },
             new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
 
-    private static void Until(TestApp t, Func<bool> condition) =>
+    internal static void Until(TestApp t, Func<bool> condition) =>
         Assert.True(t.App.WaitFor(condition, TestApp.Wait), t.App.Screen());
 
-    private static void Shows(TestApp t, params string[] texts) =>
+    internal static void Shows(TestApp t, params string[] texts) =>
         Until(t, () => texts.All(t.App.Screen().Contains));
 
     /// <summary>Waits for the dialog saying <paramref name="says"/>, answers it, and returns its message.</summary>
-    private static string Answer(TestApp t, string says, string answer)
+    internal static string Answer(TestApp t, string says, string answer)
     {
         DialogRecord? dialog = null;
         Until(t, () => (dialog = t.App.PendingDialog) != null);
