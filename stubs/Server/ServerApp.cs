@@ -23,6 +23,7 @@ public static class ServerApp
         app.MapArticles(store);
         app.MapGames(store);
         app.MapTasks(store);
+        app.MapQrPartners(store);
 
         return app;
     }
