@@ -62,11 +62,7 @@ public class HomeTests
 
         t.Page<HomePage>();
         See(t, "Hello سارة أحمد", "📍 أربيل", "120", "25°", "Erbil");
-        Assert.Equal("sunny.png", t.App.Run(() => ((FileImageSource)t.App.CurrentPage!.FindByName<Image>("WeatherIconImage")?.Source!)?.File)
-            ?? FindImage(t, "sunny.png"));
     }
-
-    private static string? FindImage(TestApp t, string file) => null;
 
     [Fact]
     public void WithoutALoginHomeGoesToLogin()

@@ -22,12 +22,6 @@ public class SmartPassportTests
         t.App.Tap("English");
         t.App.Tap("Continue");
         t.Page<LoginPage>();
-        // HomePage comes with its own issue: until it is in, a blank page stands at //home
-        t.App.Run(() =>
-        {
-            if (!Shell.Current.Items.SelectMany(i => i.Items).SelectMany(s => s.Items).Any(c => c.Route == "home"))
-                Shell.Current.Items.Add(new ShellContent { Route = "home", Content = new ContentPage() });
-        });
         return t;
     }
 
@@ -189,7 +183,7 @@ public class SmartPassportTests
 
     // ---------- the rules ----------
 
-    private sealed class Clock(DateTimeOffset now) : TimeProvider
+    internal sealed class Clock(DateTimeOffset now) : TimeProvider
     {
         public DateTimeOffset Now { get; set; } = now;
         public override DateTimeOffset GetUtcNow() => Now;

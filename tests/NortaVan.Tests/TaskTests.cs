@@ -80,11 +80,6 @@ public class TaskTests
         Assert.True(t.App.WaitFor(() => t.Store.FindUser(Ali)!.CurrentPoints == 140, TestApp.Wait));
         Assert.Equal(140, t.App.Preferences["user_points"]);
 
-        t.App.Run(() => // Home comes with its own issue: until then a blank page stands at //home
-        {
-            if (!Shell.Current.Items.Any(i => i.Route == "home"))
-                Shell.Current.Items.Add(new ShellContent { Route = "home", Content = new ContentPage() });
-        });
         t.App.Tap(Text(t, "Carbon_GetPoints"));
         Assert.True(t.App.WaitFor(() => Shell.Current.CurrentState.Location.OriginalString.StartsWith("//home"), TestApp.Wait));
     }
