@@ -332,7 +332,10 @@ public sealed class HeadlessApp : IDisposable
             if (x.Parent is SelectableItemsView { SelectionMode: not SelectionMode.None }) return x; // an item: tapping selects it
             if (x is Cell { Parent: ListView }) return x; // a list row: tapping it taps the row
         }
-        return null;
+        // a caption beside a tappable picture (a menu tile): tapping the caption taps the picture
+        return e is Label { Parent: Layout tile }
+            ? tile.OfType<View>().FirstOrDefault(v => v.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
+            : null;
     }
 
     // ---------- the user ----------
