@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Text.Json.Nodes;
 using NortaVan.Host;
 using NortaVan.Pages;
 using NortaVan.Services;
@@ -14,9 +15,9 @@ public class HomeTests
     private const int Sara = 1; // seed: passport NFC001, 120 points
 
     /// <summary>The app on Home, for Sara logged in, in English.</summary>
-    private static TestApp AtHome(Action<IDictionary<string, object>>? preferences = null)
+    private static TestApp AtHome(Action<IDictionary<string, object>>? preferences = null, Action<JsonObject>? seed = null)
     {
-        var t = TestApp.Start(preferences: p =>
+        var t = TestApp.Start(seed, p =>
         {
             TestApp.LoggedIn(Sara, "Sara", 120, "token-sara-1")(p);
             p.Remove("language_selected");
@@ -29,16 +30,10 @@ public class HomeTests
         return t;
     }
 
-    private static void See(TestApp t, params string[] texts) =>
-        Assert.True(t.App.WaitFor(() => texts.All(t.App.Screen().Contains), TestApp.Wait), t.App.Screen());
+    private static void See(TestApp t, params string[] texts) => GameTests.Shows(t, texts);
 
-    private static DialogRecord Reply(TestApp t, string answer)
-    {
-        Assert.True(t.App.WaitFor(() => t.App.PendingDialog != null, TestApp.Wait), "no dialog\n" + t.App.Screen());
-        var dialog = t.App.PendingDialog!;
-        t.App.Answers.Enqueue(answer);
-        return dialog;
-    }
+    /// <summary>Answers the next dialog and returns what it said.</summary>
+    private static string Reply(TestApp t, string answer, string says = "") => GameTests.Answer(t, says, answer);
 
     private static void BackHome(TestApp t)
     {
@@ -120,8 +115,77 @@ public class HomeTests
         Assert.Equal(3, t.App.Screen().Split('\n').Count(l => l.Trim() == "* Emotion Explorer"));
 
         t.App.Tap("Smart Passport");
-        Assert.Contains("Login for another child 👶", Reply(t, "Link a new passport 📿").Buttons);
+        Reply(t, "Link a new passport 📿", says: "Login for another child 👶");
         t.Page<NfcScannerPage>();
         Assert.Equal(("addnfc", Sara), t.App.Run(() => (((NfcScannerPage)t.App.CurrentPage!).Mode, ((NfcScannerPage)t.App.CurrentPage!).UserId)));
     }
+
+    [Fact]
+    public void TheProfileMenuEditsTheNameShowsStatsAndLogsOut()
+    {
+        using var t = AtHome();
+        t.App.Tap("My Profile");
+        Reply(t, "Edit Avatar");
+        t.Page<AvatarEditorPage>();
+        BackHome(t);
+
+        t.App.Tap("My Profile");
+        Reply(t, "Edit Information");
+        Reply(t, "Rima");
+        Reply(t, "Excellent", says: "Updated");
+        See(t, "Hello Rima");
+        t.App.Tap("My Profile");
+        Reply(t, "View Detailed Stats");
+        Assert.Contains("Rima", Reply(t, "OK"));
+
+        t.App.Tap("My Profile");
+        Reply(t, "Log Out");
+        Reply(t, "yes");
+        t.Page<LoginPage>();
+        Assert.False(t.App.Preferences.ContainsKey("is_logged_in"));
+    }
+
+    [Fact]
+    public void PointsEarnedOnAnotherPagePlayTheCoinsAndEndAtTheNewTotal()
+    {
+        using var t = AtHome();
+        var played = AudioManager.Current.Played.Count;
+        t.App.RunAsync(() => Shell.Current.Navigation.PushAsync(new LuckWheelPage())).Wait();
+        t.Page<LuckWheelPage>();
+        t.App.Web("eco://spin_result/positive/10");
+        Assert.True(t.App.WaitFor(() => t.Store.FindUser(Sara)!.CurrentPoints == 130, TestApp.Wait));
+        t.App.Tap("Get points");
+
+        t.Page<HomePage>();
+        Assert.True(t.App.WaitFor(() => AudioManager.Current.Played.Count > played, TestApp.Wait));
+        See(t, "+10");
+        Assert.True(t.App.WaitFor(() => t.App.Screen().Split('\n').Any(l => l.Trim() == "130"), TestApp.Wait), t.App.Screen());
+    }
+
+    [Fact]
+    public void TheWelcomeBonusShowsOnceAfterRegistration()
+    {
+        using var t = AtHome(p => { p["user_points"] = 50; p["is_first_visit_after_registration"] = true; },
+            seed: s => s["users"]![0]!["currentPoints"] = 50);
+        Assert.Contains("50", Reply(t, "Great"));
+        t.App.Tap("Settings");
+        BackHome(t);
+        Assert.False(t.App.WaitFor(() => t.App.PendingDialog != null, TimeSpan.FromSeconds(2)));
+    }
+
+    [Fact]
+    public void StepsCountFromTheFirstReadingAndAfterAnotherPage()
+    {
+        using var t = AtHome();
+        t.App.Run(() => Pedometer.Default.Report(1000));
+        t.App.Run(() => Pedometer.Default.Report(1003)); // below the sensitivity: not shown yet
+        t.App.Run(() => Pedometer.Default.Report(1040));
+        See(t, "40");
+        t.App.Tap("Settings");
+        t.Page<SettingsPage>();
+        BackHome(t);
+        t.App.Run(() => Pedometer.Default.Report(1100));
+        See(t, "100");
+    }
 }
+
