@@ -743,6 +743,7 @@ public partial class QRScannerPage : ContentPage
             Preferences.Set("user_gender", authResult.Gender ?? Tr.L("غير معروف", "نادیار", "Unknown"));
 
             Preferences.Set("user_avatar", authResult.Avatar ?? "🌱");
+            Preferences.Set("user_city", authResult.City ?? "غير محدد");
 
             HideLoading();
 

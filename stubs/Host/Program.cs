@@ -10,12 +10,6 @@ var dataDir = Environment.GetEnvironmentVariable("NORTAVAN_DATA") is { Length: >
 using var host = HeadlessApp.Start(dataDir);
 host.Settle();
 
-// go ROUTE: Shell navigation; go PAGE: a new app page of that class pushed, as a menu would
-static Task Go(string target) =>
-    typeof(NortaVan.App).Assembly.GetType("NortaVan.Pages." + target) is { } page
-        ? Shell.Current.Navigation.PushAsync((Page)Activator.CreateInstance(page)!)
-        : Shell.Current.GoToAsync(target);
-
 while (Console.ReadLine() is { } input)
 {
     var line = input.Trim();
@@ -40,14 +34,13 @@ while (Console.ReadLine() is { } input)
                 break;
             case "web": host.Web(rest); break;
             case "back": host.Back().Wait(); break;
-            case "go": host.RunAsync(() => Go(rest)).Wait(); break;
             case "show": host.Print(host.Screen()); break;
             default:
                 if (HeadlessApp.Commands.TryGetValue(verb, out var command)) host.Run(() => command(host, rest));
                 else
                 {
                     host.Answers.Enqueue(line); // no dialog yet: kept for the next one
-                    host.Print($"answer queued: {line} (commands: tap, type, web, back, go, show, quit"
+                    host.Print($"answer queued: {line} (commands: tap, type, web, back, show, quit"
                         + string.Concat(HeadlessApp.Commands.Keys.Select(k => ", " + k)) + ")");
                 }
                 break;
