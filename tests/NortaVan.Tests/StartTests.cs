@@ -18,7 +18,8 @@ public class StartTests
         Assert.False(t.App.Preferences.ContainsKey("app_language")); // a preview only
 
         t.App.Tap("Continue");
-        Assert.True(t.App.WaitFor(() => t.App.Preferences.ContainsKey("language_selected"), TestApp.Wait));
+        t.Page<LoginPage>();
+        Assert.Equal(true, t.App.Preferences["language_selected"]);
         Assert.Equal("en", t.App.Preferences["app_language"]);
     }
 
@@ -40,11 +41,11 @@ public class StartTests
     }
 
     [Fact]
-    public void ALaterStartShowsTheSponsorsThenTheShell()
+    public void ALaterStartShowsTheSponsorsThenHome()
     {
-        using var t = TestApp.Start(preferences: p => p["language_selected"] = true);
+        using var t = TestApp.Start(preferences: TestApp.LoggedIn(1, "Sara", 120, "token-sara-1"));
         t.Page<PartnersIntroPage>();
-        Assert.True(t.App.WaitFor(() => t.App.Run(() => Application.Current!.Windows[0].Page is AppShell),
-            TimeSpan.FromSeconds(15)));
+        Assert.True(t.App.WaitFor(() => t.App.CurrentPage is HomePage, TimeSpan.FromSeconds(15)), t.App.Screen());
+        Assert.IsType<AppShell>(t.App.Window.Page);
     }
 }
