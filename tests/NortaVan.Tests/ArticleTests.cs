@@ -4,6 +4,8 @@ using NortaVan.Pages;
 using NortaVan.Server;
 using NortaVan.Services;
 
+using static NortaVan.Tests.TestApp;
+
 namespace NortaVan.Tests;
 
 /// <summary>Articles and videos: browse, read, quiz, result, video; the server's grading and points.</summary>
@@ -24,7 +26,6 @@ public class ArticleTests
         return t;
     }
 
-    private static void Go(TestApp t, string route) => t.App.RunAsync(() => Shell.Current.GoToAsync(route)).Wait();
 
     private static T Get<T>(Page page, string name) where T : Element => (T)page.FindByName(name);
 

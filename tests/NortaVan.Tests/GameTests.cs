@@ -7,6 +7,8 @@ using NortaVan.Host;
 using NortaVan.Pages;
 using NortaVan.Services;
 
+using static NortaVan.Tests.TestApp;
+
 namespace NortaVan.Tests;
 
 /// <summary>Games, dice, the luck wheel, the emotion wheel, the eco chat and the eco places.</summary>
@@ -271,8 +273,6 @@ public class GameTests
         return t;
     }
 
-    private static void Go(TestApp t, string route) => t.App.RunAsync(() => Shell.Current.GoToAsync(route)).Wait();
-
     /// <summary>A page pushed as the home menu pushes it.</summary>
     private static void Open(TestApp t, Func<Page> page) =>
         t.App.RunAsync(() => Shell.Current.Navigation.PushAsync(page())).Wait();
@@ -288,21 +288,4 @@ public class GameTests
     private static string Emotion(string level1, string action) => "eco://emotion_selected/" + Uri.EscapeDataString(
         JsonSerializer.Serialize(new { level1, level2 = "مبتهج", level3 = "متحمس", emoji = "😊", action },
             new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
-
-    internal static void Until(TestApp t, Func<bool> condition) =>
-        Assert.True(t.App.WaitFor(condition, TestApp.Wait), t.App.Screen());
-
-    internal static void Shows(TestApp t, params string[] texts) =>
-        Until(t, () => texts.All(t.App.Screen().Contains));
-
-    /// <summary>Waits for the dialog saying <paramref name="says"/>, answers it, and returns its message.</summary>
-    internal static string Answer(TestApp t, string says, string answer)
-    {
-        DialogRecord? dialog = null;
-        Until(t, () => (dialog = t.App.PendingDialog) != null);
-        Assert.Contains(says, dialog!.ToString());
-        t.App.Answers.Enqueue(answer);
-        Until(t, () => t.App.PendingDialog != dialog);
-        return dialog.Message ?? "";
-    }
 }

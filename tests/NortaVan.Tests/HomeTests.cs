@@ -7,6 +7,8 @@ using NortaVan.Stubs.Nfc;
 using Plugin.Maui.Audio;
 using Plugin.Maui.Pedometer;
 
+using static NortaVan.Tests.TestApp;
+
 namespace NortaVan.Tests;
 
 /// <summary>Home: the dashboard that joins every page.</summary>
@@ -30,10 +32,6 @@ public class HomeTests
         return t;
     }
 
-    private static void See(TestApp t, params string[] texts) => GameTests.Shows(t, texts);
-
-    /// <summary>Answers the next dialog and returns what it said.</summary>
-    private static string Reply(TestApp t, string answer, string says = "") => GameTests.Answer(t, says, answer);
 
     private static void BackHome(TestApp t)
     {
@@ -62,7 +60,7 @@ public class HomeTests
         t.App.Tap("ContinueBtn");
 
         t.Page<HomePage>();
-        See(t, "Hello سارة أحمد", "📍 أربيل", "120", "25°", "Erbil");
+        Shows(t, "Hello سارة أحمد", "📍 أربيل", "120", "25°", "Erbil");
     }
 
     [Fact]
@@ -78,13 +76,13 @@ public class HomeTests
     public void RecentActivitiesShowWhatTheChildDidAndOpenIt()
     {
         using var t = AtHome();
-        See(t, "Start your eco journey!");
+        Shows(t, "Start your eco journey!");
         var answers = new[] { (101, "صحيح"), (102, "خطأ"), (103, "نغسلها"), (104, "نطويه") }
             .Select(a => new { questionId = a.Item1, selectedAnswer = a.Item2 });
         t.Http.PostAsJsonAsync("/api/Articles/1/complete", new { userId = Sara, answers }).Result.EnsureSuccessStatusCode();
 
         t.App.Run(() => { ((IPageController)t.App.CurrentPage!).SendDisappearing(); ((IPageController)t.App.CurrentPage!).SendAppearing(); });
-        See(t, "إعادة التدوير في البيت", "+10 🌱", "View all");
+        Shows(t, "إعادة التدوير في البيت", "+10 🌱", "View all");
         t.App.Tap("إعادة التدوير في البيت");
         var reader = t.Page<ArticleReaderPage>();
         Assert.Equal((1, "true"), (reader.ArticleId, reader.ReviewMode));
@@ -115,7 +113,7 @@ public class HomeTests
         Assert.Equal(3, t.App.Screen().Split('\n').Count(l => l.Trim() == "* Emotion Explorer"));
 
         t.App.Tap("Smart Passport");
-        Reply(t, "Link a new passport 📿", says: "Login for another child 👶");
+        Answer(t, "Login for another child 👶", "Link a new passport 📿");
         t.Page<NfcScannerPage>();
         Assert.Equal(("addnfc", Sara), t.App.Run(() => (((NfcScannerPage)t.App.CurrentPage!).Mode, ((NfcScannerPage)t.App.CurrentPage!).UserId)));
     }
@@ -125,22 +123,22 @@ public class HomeTests
     {
         using var t = AtHome();
         t.App.Tap("My Profile");
-        Reply(t, "Edit Avatar");
+        Answer(t, "", "Edit Avatar");
         t.Page<AvatarEditorPage>();
         BackHome(t);
 
         t.App.Tap("My Profile");
-        Reply(t, "Edit Information");
-        Reply(t, "Rima");
-        Reply(t, "Excellent", says: "Updated");
-        See(t, "Hello Rima");
+        Answer(t, "", "Edit Information");
+        Answer(t, "", "Rima");
+        Answer(t, "Updated", "Excellent");
+        Shows(t, "Hello Rima");
         t.App.Tap("My Profile");
-        Reply(t, "View Detailed Stats");
-        Assert.Contains("Rima", Reply(t, "OK"));
+        Answer(t, "", "View Detailed Stats");
+        Assert.Contains("Rima", Answer(t, "", "OK"));
 
         t.App.Tap("My Profile");
-        Reply(t, "Log Out");
-        Reply(t, "yes");
+        Answer(t, "", "Log Out");
+        Answer(t, "", "yes");
         t.Page<LoginPage>();
         Assert.False(t.App.Preferences.ContainsKey("is_logged_in"));
     }
@@ -158,7 +156,7 @@ public class HomeTests
 
         t.Page<HomePage>();
         Assert.True(t.App.WaitFor(() => AudioManager.Current.Played.Count > played, TestApp.Wait));
-        See(t, "+10");
+        Shows(t, "+10");
         Assert.True(t.App.WaitFor(() => t.App.Screen().Split('\n').Any(l => l.Trim() == "130"), TestApp.Wait), t.App.Screen());
     }
 
@@ -167,7 +165,7 @@ public class HomeTests
     {
         using var t = AtHome(p => { p["user_points"] = 50; p["is_first_visit_after_registration"] = true; },
             seed: s => s["users"]![0]!["currentPoints"] = 50);
-        Assert.Contains("50", Reply(t, "Great"));
+        Assert.Contains("50", Answer(t, "", "Great"));
         t.App.Tap("Settings");
         BackHome(t);
         Assert.False(t.App.WaitFor(() => t.App.PendingDialog != null, TimeSpan.FromSeconds(2)));
@@ -180,12 +178,12 @@ public class HomeTests
         t.App.Run(() => Pedometer.Default.Report(1000));
         t.App.Run(() => Pedometer.Default.Report(1003)); // below the sensitivity: not shown yet
         t.App.Run(() => Pedometer.Default.Report(1040));
-        See(t, "40");
+        Shows(t, "40");
         t.App.Tap("Settings");
         t.Page<SettingsPage>();
         BackHome(t);
         t.App.Run(() => Pedometer.Default.Report(1100));
-        See(t, "100");
+        Shows(t, "100");
     }
 }
 

@@ -5,7 +5,7 @@ using NortaVan.Pages;
 using NortaVan.Services;
 using NortaVan.Stubs.Nfc;
 using ZXing.Net.Maui.Controls;
-using static NortaVan.Tests.GameTests;
+using static NortaVan.Tests.TestApp;
 
 namespace NortaVan.Tests;
 
@@ -258,7 +258,6 @@ public class QrPartnerTests
         return t;
     }
 
-    static void Go(TestApp t, string route) => t.App.RunAsync(() => Shell.Current.GoToAsync(route)).Wait();
 
     static QRScannerPage Scanner(TestApp t)
     {

@@ -73,6 +73,26 @@ public sealed class TestApp : IDisposable
     /// <summary>Waits until the page shown is a T, and returns it.</summary>
     public T Page<T>() where T : Page => App.WaitForPage<T>(Wait).GetAwaiter().GetResult();
 
+    /// <summary>Shell navigation to <paramref name="route"/>, as the app's own pages navigate.</summary>
+    public static void Go(TestApp t, string route) => t.App.RunAsync(() => Shell.Current.GoToAsync(route)).Wait();
+
+    public static void Until(TestApp t, Func<bool> condition) =>
+        Assert.True(t.App.WaitFor(condition, TestApp.Wait), t.App.Screen());
+
+    public static void Shows(TestApp t, params string[] texts) =>
+        Until(t, () => texts.All(t.App.Screen().Contains));
+
+    /// <summary>Waits for the dialog saying <paramref name="says"/>, answers it, and returns its message.</summary>
+    public static string Answer(TestApp t, string says, string answer)
+    {
+        DialogRecord? dialog = null;
+        Until(t, () => (dialog = t.App.PendingDialog) != null);
+        Assert.Contains(says, dialog!.ToString());
+        t.App.Answers.Enqueue(answer);
+        Until(t, () => t.App.PendingDialog != dialog);
+        return dialog.Message ?? "";
+    }
+
     public void Dispose()
     {
         App.Dispose();
