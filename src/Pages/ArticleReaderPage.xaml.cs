@@ -333,6 +333,11 @@ public partial class ArticleReaderPage : ContentPage
         }
     }
     
+    private async void OnBackClicked(object? sender, EventArgs e)
+    {
+        await Shell.Current.GoToAsync("..");
+    }
+
     private async void OnStartQuizClicked(object? sender, EventArgs e)
     {
         try

@@ -87,6 +87,12 @@ public partial class QRScannerPage : ContentPage
                     Tr.L("الذهاب إلى الهدايا", "بڕۆ بۆ خەلاتەکان", "Go to rewards"));
                 await Shell.Current.GoToAsync("//partners");
             }
+            else if (manifest == "AddNfc")
+            {
+                // رمز إضافة جواز من هاتف بلا NFC: نمسح الجواز الجديد هنا ونربطه بحساب صاحب الرمز
+                HideLoading();
+                await Shell.Current.GoToAsync($"///nfcscanner?mode=addnfc&userId={qrContent.Split(':')[1]}");
+            }
             else
             {
                 throw new Exception(Tr.L("نوع QR Code غير مدعوم", "جۆری کۆدی QR پشتگیری نەکراوە", "Unsupported QR Code type"));
@@ -111,6 +117,12 @@ public partial class QRScannerPage : ContentPage
             if (qrContent.StartsWith("ECOCARD:", StringComparison.OrdinalIgnoreCase))
             {
                 return "AccessCard";
+            }
+
+            // ✅ 1a. رمز إضافة جواز: "PRILELIN_ADD_NFC:userId:userName:guid"
+            if (qrContent.StartsWith("PRILELIN_ADD_NFC:"))
+            {
+                return "AddNfc";
             }
 
             // ✅ 1b. رمز شريك: مرجع خام "pid.nonce" أو رابط عميق "eco://partner/pid.nonce"

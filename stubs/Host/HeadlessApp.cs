@@ -5,7 +5,9 @@
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Reflection;
+using System.Net;
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Dispatching;
@@ -243,7 +245,9 @@ public sealed class HeadlessApp : IDisposable
                 InputView i => $"<{NameOf(i) ?? i.Placeholder ?? i.GetType().Name}: {(string.IsNullOrEmpty(i.Text) ? "(" + i.Placeholder + ")" : i.Text)}>",
                 Picker p => $"<{NameOf(p) ?? "Picker"}: {p.SelectedItem ?? "(" + p.Title + ")"}>",
                 RadioButton r => (r.IsChecked ? "(o) " : "( ) ") + r.Content,
+                WebView { Source: HtmlWebViewSource h } => "<web:" + WebText(h.Html) + ">",
                 WebView w => $"<web: {(w.Source as UrlWebViewSource)?.Url ?? w.Source?.GetType().Name}>",
+                ZXing.Net.Maui.Controls.BarcodeGeneratorView g => $"<qr: {g.Value}>",
                 ActivityIndicator { IsRunning: true } => "(loading)",
                 ImageButton ib when NameOf(ib) != null => $"[{NameOf(ib)}]",
                 TextCell c => c.Text + (string.IsNullOrEmpty(c.Detail) ? "" : " — " + c.Detail),
@@ -251,9 +255,28 @@ public sealed class HeadlessApp : IDisposable
             };
             if (string.IsNullOrWhiteSpace(text)) continue;
             var tappable = e is Label && Tappable(e, page) != null;
-            lines.Add((tappable ? "  * " : "  ") + text.Replace("\n", " ").Trim());
+            lines.Add((tappable ? "  * " : "  ") + (e is WebView ? text : text.Replace("\n", " ")).Trim());
         }
         return string.Join(Environment.NewLine, lines);
+    }
+
+    /// <summary>What a person sees of an HTML page: its text by blocks, without scripts and styles; a picture or
+    /// video by its address, a drawn picture by its colours.</summary>
+    private static string WebText(string? html)
+    {
+        const RegexOptions all = RegexOptions.Singleline | RegexOptions.IgnoreCase;
+        const string tag = @"(?:[^>""']|""[^""]*""|'[^']*')*>"; // the rest of a tag, its quoted values whole
+        static string Src(Match m, string kind) => string.Concat(Regex.Matches(m.Value, @"\bsrc\s*=\s*['""]([^'""]*)['""]")
+            .Select(s => $" [{kind}: {WebUtility.HtmlDecode(s.Groups[1].Value)}] "));
+        html = Regex.Replace(html ?? "", @"<(script|style|head)\b.*?</\1>", " ", all);
+        html = Regex.Replace(html, @"<svg\b.*?</svg>", m => "[picture: " + string.Join(" ", Regex.Matches(m.Value, @"fill=""(#\w+)""")
+            .Select(f => f.Groups[1].Value).Distinct()) + "]", all);
+        html = Regex.Replace(html, @"<video\b.*?</video>", m => Src(m, "video"), all); // its fallback text is not shown
+        html = Regex.Replace(html, @"<img\b" + tag, m => Src(m, "image"), all);
+        html = Regex.Replace(html, @"<(br|/p|/div|/h\d|/li|/tr|/blockquote)\b[^>]*>", "\n", all);
+        var text = WebUtility.HtmlDecode(Regex.Replace(html, "<" + tag, ""));
+        return string.Concat(text.Split('\n').Select(l => Regex.Replace(l, @"\s+", " ").Trim())
+            .Where(l => l.Length > 0).Select(l => Environment.NewLine + "    " + l));
     }
 
     private static string? NameOf(Element e) =>
@@ -341,16 +364,19 @@ public sealed class HeadlessApp : IDisposable
     // ---------- the user ----------
 
     /// <summary>Taps the button or tappable element showing <paramref name="text"/> (or a Label in it), or named so
-    /// (x:Name, StyleId, AutomationId); failing those, the first whose text contains it. Throws if there is none.</summary>
+    /// (x:Name, StyleId, AutomationId); failing those, the first whose text contains it. "TEXT#N" takes the N-th of
+    /// those, in the order printed. Throws if there is none.</summary>
     public void Tap(string text) => Run(() =>
     {
         var page = FindCurrentPage() ?? throw new InvalidOperationException("tap: no page shown");
         var shown = Visible(page).ToList();
-        var target = Find(shown, e => Same(OwnText(e), text, StringComparison.Ordinal), page)
-            ?? Find(shown, e => Same(OwnText(e), text, StringComparison.OrdinalIgnoreCase), page)
+        var nth = Regex.Match(text, @"^(.+)#(\d+)$");
+        var (label, skip) = nth.Success ? (nth.Groups[1].Value, int.Parse(nth.Groups[2].Value) - 1) : (text, 0);
+        var target = Find(shown, e => Same(OwnText(e), label, StringComparison.Ordinal), page, skip)
+            ?? Find(shown, e => Same(OwnText(e), label, StringComparison.OrdinalIgnoreCase), page, skip)
             ?? Find(shown, e => NameOf(e) == text, page)
             ?? (page.FindByName(text) is Element named && shown.Contains(named) ? Tappable(named, page) : null)
-            ?? Find(shown, e => OwnText(e)?.Contains(text.Trim(), StringComparison.OrdinalIgnoreCase) == true, page)
+            ?? Find(shown, e => OwnText(e)?.Contains(label.Trim(), StringComparison.OrdinalIgnoreCase) == true, page, skip)
             ?? throw new InvalidOperationException($"tap: nothing tappable shows or is named '{text}'\n{Describe(page)}");
         Print("tap: " + text);
         if (target is VisualElement { IsEnabled: false })
@@ -382,8 +408,8 @@ public sealed class HeadlessApp : IDisposable
         }
     });
 
-    private static Element? Find(List<Element> shown, Func<Element, bool> match, Page page) =>
-        shown.Where(match).Select(e => Tappable(e, page)).FirstOrDefault(t => t != null);
+    private static Element? Find(List<Element> shown, Func<Element, bool> match, Page page, int skip = 0) =>
+        shown.Where(match).Select(e => Tappable(e, page)).OfType<Element>().Distinct().Skip(skip).FirstOrDefault();
 
     private static bool Same(string? a, string b, StringComparison c) => a != null && string.Equals(a.Trim(), b.Trim(), c);
 
@@ -399,6 +425,19 @@ public sealed class HeadlessApp : IDisposable
             ?? throw new InvalidOperationException($"type: no entry named '{name}'\n{Describe(page)}");
         Print($"type: {name} = {text}");
         input.Text = text;
+    });
+
+    /// <summary>The picker named <paramref name="name"/> takes the item showing <paramref name="item"/>: its selection
+    /// changes and its event fires, as a phone's does.</summary>
+    public void Pick(string name, string item) => Run(() =>
+    {
+        var page = FindCurrentPage() ?? throw new InvalidOperationException("pick: no page shown");
+        var picker = Visible(page).OfType<Picker>().FirstOrDefault(p => NameOf(p) == name)
+            ?? throw new InvalidOperationException($"pick: no picker named '{name}'\n{Describe(page)}");
+        var index = picker.Items.ToList().FindIndex(i => Same(i, item, StringComparison.OrdinalIgnoreCase));
+        if (index < 0) throw new InvalidOperationException($"pick: {name} has no '{item}' ({string.Join(", ", picker.Items)})");
+        Print($"pick: {name} = {item}");
+        picker.SelectedIndex = index;
     });
 
     /// <summary>The phone's back button: the top modal page is popped, else the page (or Shell) handles it.</summary>

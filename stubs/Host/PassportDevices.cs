@@ -1,5 +1,5 @@
 // Stands in for the user's hands at the phone's NFC reader and camera: "nfc ID" holds a tag to the
-// reader (stubs/Nfc), "scan TEXT" puts a QR code holding TEXT before the camera view on the page shown
+// reader (stubs/Nfc), "nfcreader off|on|none" switches it off or on or takes it away, "scan TEXT" puts a QR code holding TEXT before the camera view on the page shown
 // (stubs/ZXing.Net.Maui).
 using System.Runtime.CompilerServices;
 using NortaVan.Stubs.Nfc;
@@ -17,6 +17,18 @@ internal static class PassportDevices
             if (id.Length == 0) throw new InvalidOperationException("nfc: which tag? (nfc ID)");
             host.Print("nfc: " + id);
             if (!NfcReader.Default.Hold(id)) host.Print("nfc: nothing is reading; the tag was not read");
+        };
+        HeadlessApp.Commands["nfcreader"] = (host, state) =>
+        {
+            var reader = NfcReader.Default;
+            (reader.IsSupported, reader.IsEnabled) = state.ToLowerInvariant() switch
+            {
+                "on" => (true, true),
+                "off" => (true, false),
+                "none" => (false, false),
+                _ => throw new InvalidOperationException("nfcreader: off, on or none?"),
+            };
+            host.Print("nfcreader: " + state);
         };
         HeadlessApp.Commands["scan"] = (host, text) => Scan(host, text);
     }

@@ -1,9 +1,11 @@
 // Stands in for the phone's launcher and its user: starts the app headless, prints each page shown and
 // each dialog, and reads the user's actions from standard input (see README).
 using NortaVan.Host;
+using Plugin.Maui.Audio;
 using Plugin.Maui.Pedometer;
 
 HeadlessApp.Commands["steps"] = (_, n) => Pedometer.Default.Report(int.Parse(n)); // the step sensor counts N
+AudioManager.Current.Playing += name => HeadlessApp.Current?.Print("sound: " + name); // the speaker plays a sound
 
 var dataDir = Environment.GetEnvironmentVariable("NORTAVAN_DATA") is { Length: > 0 } d ? d
     : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", "NortaVan");
@@ -32,6 +34,10 @@ while (Console.ReadLine() is { } input)
                 var parts = rest.Split(' ', 2);
                 host.Type(parts[0], parts.Length > 1 ? parts[1] : "");
                 break;
+            case "pick":
+                var pick = rest.Split(' ', 2);
+                host.Pick(pick[0], pick.Length > 1 ? pick[1] : "");
+                break;
             case "web": host.Web(rest); break;
             case "back": host.Back().Wait(); break;
             case "show": host.Print(host.Screen()); break;
@@ -40,7 +46,7 @@ while (Console.ReadLine() is { } input)
                 else
                 {
                     host.Answers.Enqueue(line); // no dialog yet: kept for the next one
-                    host.Print($"answer queued: {line} (commands: tap, type, web, back, show, quit"
+                    host.Print($"answer queued: {line} (commands: tap, type, pick, web, back, show, quit"
                         + string.Concat(HeadlessApp.Commands.Keys.Select(k => ", " + k)) + ")");
                 }
                 break;

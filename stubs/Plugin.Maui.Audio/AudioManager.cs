@@ -1,5 +1,5 @@
 // Stands in for the phone's audio playback: no speaker here, so a player reads its sound and the
-// manager records each sound played (its length in bytes).
+// manager records each sound played (its length in bytes) and tells its file's name to Playing.
 namespace Plugin.Maui.Audio;
 
 public interface IAudioPlayer : IDisposable
@@ -20,14 +20,17 @@ public class AudioManager : IAudioManager
     /// <summary>Each sound played, by its length in bytes.</summary>
     public List<long> Played { get; } = [];
 
+    /// <summary>Told the file name of each sound played.</summary>
+    public event Action<string>? Playing;
+
     public IAudioPlayer CreatePlayer(Stream audioStream)
     {
         using var copy = new MemoryStream();
         audioStream.CopyTo(copy);
-        return new AudioPlayer(this, copy.ToArray());
+        return new AudioPlayer(this, copy.ToArray(), Path.GetFileName((audioStream as FileStream)?.Name) ?? "sound");
     }
 
-    private sealed class AudioPlayer(AudioManager manager, byte[] sound) : IAudioPlayer
+    private sealed class AudioPlayer(AudioManager manager, byte[] sound, string name) : IAudioPlayer
     {
         public bool IsPlaying { get; private set; }
 
@@ -35,6 +38,7 @@ public class AudioManager : IAudioManager
         {
             IsPlaying = true;
             lock (manager.Played) manager.Played.Add(sound.Length);
+            manager.Playing?.Invoke(name);
         }
 
         public void Dispose() => IsPlaying = false;

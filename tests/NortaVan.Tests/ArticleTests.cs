@@ -76,7 +76,7 @@ public class ArticleTests
 
         t.App.Tap("إعادة التدوير في البيت");
         Assert.Equal(1, t.Page<ArticleReaderPage>().ArticleId);
-        t.App.Back().Wait();
+        t.App.Tap("رجوع"); // the reader's Back button
         Shown(t, t.Page<ArticlesListPage>(), "ArticlesCollectionView");
         t.App.Tap("رحلة علبة بلاستيك");
         Assert.Equal(4, t.Page<VideoPlayerPage>().VideoId);

@@ -6,6 +6,7 @@ using NortaVan.Services;
 using NortaVan.Stubs.Nfc;
 using Plugin.Maui.Audio;
 using Plugin.Maui.Pedometer;
+using ZXing.Net.Maui.Controls;
 
 using static NortaVan.Tests.TestApp;
 
@@ -116,6 +117,32 @@ public class HomeTests
         Answer(t, "Login for another child 👶", "Link a new passport 📿");
         t.Page<NfcScannerPage>();
         Assert.Equal(("addnfc", Sara), t.App.Run(() => (((NfcScannerPage)t.App.CurrentPage!).Mode, ((NfcScannerPage)t.App.CurrentPage!).UserId)));
+    }
+
+    [Fact]
+    public void APhoneWithoutNfcShowsACodeThatAnotherPhoneScansToLinkTheNewPassport()
+    {
+        NfcReader.Default.IsSupported = true;
+        NfcReader.Default.IsEnabled = false;
+        using var t = AtHome();
+        t.App.Tap("Smart Passport");
+        Answer(t, "Login for another child 👶", "Link a new passport 📿");
+        var shown = t.Page<AddNfcQrDisplayPage>();
+        var code = t.App.Run(() => shown.FindByName<BarcodeGeneratorView>("QrCodeView").Value)!;
+        t.App.Tap("إغلاق");
+        t.Page<HomePage>();
+
+        // the other phone, with NFC: its QR scanner takes the code, then the new tag is held to it
+        NfcReader.Default.IsEnabled = true;
+        t.App.Tap("QR");
+        t.Page<QRScannerPage>();
+        QrPartnerTests.Scan(t, code);
+        Assert.True(t.App.WaitFor(() => NfcReader.Default.IsReading, TestApp.Wait), t.App.Screen());
+        NfcReader.Default.Hold("NFC003");
+        Assert.Contains("linked to your account", Answer(t, "Success", "Great!"));
+        Assert.Equal(Sara, t.Store.OwnerOf("NFC003")!.Id);
+        var login = t.Http.PostAsJsonAsync("/api/Users/login-nfc", new { nfcId = "NFC003" }).Result;
+        Assert.Equal(Sara, JsonNode.Parse(login.Content.ReadAsStringAsync().Result)!["userId"]!.GetValue<int>());
     }
 
     [Fact]

@@ -273,7 +273,7 @@ public class QrPartnerTests
     }
 
     /// <summary>The camera on the page shown sees the code, once it is detecting again.</summary>
-    static void Scan(TestApp t, string code) => Until(t, () =>
+    internal static void Scan(TestApp t, string code) => Until(t, () =>
         t.App.CurrentPage!.GetVisualTreeDescendants().OfType<CameraBarcodeReaderView>().FirstOrDefault(c => c.IsVisible)?.See(code) == true);
 
     static void AtHome(TestApp t) => Until(t, () => Shell.Current.CurrentState.Location.OriginalString == "//home");
