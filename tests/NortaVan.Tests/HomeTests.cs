@@ -179,6 +179,7 @@ public class HomeTests
         t.Page<LuckWheelPage>();
         t.App.Web("eco://spin_result/positive/10");
         Assert.True(t.App.WaitFor(() => t.Store.FindUser(Sara)!.CurrentPoints == 130, TestApp.Wait));
+        Shows(t, "[Get points]"); // the page shows it once the server has answered
         t.App.Tap("Get points");
 
         t.Page<HomePage>();
