@@ -4,8 +4,8 @@
 // and tap, type, go back and drive the web view.
 using System.Collections;
 using System.Collections.Concurrent;
-using System.Reflection;
 using System.Net;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
