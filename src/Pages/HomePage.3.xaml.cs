@@ -256,7 +256,9 @@ private async void OnMenuItemTapped(string actionName)
             // A missing or unplayable sound is ignored so the animation still runs.
             try
             {
-                var player = _audioManager.CreatePlayer(await FileSystem.OpenAppPackageFileAsync("points_earned.mp3"));
+                var sound = await FileSystem.OpenAppPackageFileAsync("points_earned.mp3");
+                var player = _audioManager.CreatePlayer(sound);
+                player.PlaybackEnded += (_, _) => { player.Dispose(); sound.Dispose(); };
                 player.Play();
             }
             catch { }

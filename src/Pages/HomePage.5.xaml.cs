@@ -21,7 +21,7 @@ public partial class HomePage : ContentPage
         {
             if (_pedometer != null && _pedometer.IsSupported)
             {
-                _baselineSteps = 0;
+                _baselineSteps = null;
                 _lastStepCountDate = DateTime.Now;
                 _todaySteps = 0;
                 

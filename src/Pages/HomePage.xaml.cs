@@ -23,7 +23,7 @@ namespace NortaVan.Pages
         private readonly PointsAnimationService _pointsAnimationService;
         private readonly IAudioManager _audioManager;
         private int _todaySteps = 0;
-        private int _baselineSteps = 0;
+        private int? _baselineSteps;
         private DateTime _lastStepCountDate = DateTime.Now;
         private double _singleSetWidth = 0;
         private bool _isResettingScroll = false;
@@ -168,7 +168,7 @@ namespace NortaVan.Pages
             // ⭐ عند الظهور، نتحقق إذا تاريخنا تغير منذ آخر قراءة
             if (_lastStepCountDate.Date != DateTime.Now.Date)
             {
-                _baselineSteps = 0; // نرجع الأساس صفر
+                _baselineSteps = null; // نمسح الأساس لتكون القراءة التالية أساساً جديداً
                 _todaySteps = 0;
                 _lastStepCountDate = DateTime.Now;
             }
@@ -270,14 +270,14 @@ namespace NortaVan.Pages
             // استخدام MainThread لضمان تحديث الواجهة بأمان
             MainThread.BeginInvokeOnMainThread(() =>
             {
-                if (_baselineSteps == 0)
+                if (_baselineSteps == null)
                 {
                     _baselineSteps = e.NumberOfSteps;
                     _todaySteps = 0;
                 }
                 else
                 {
-                    int rawSteps = e.NumberOfSteps - _baselineSteps;
+                    int rawSteps = e.NumberOfSteps - _baselineSteps.Value;
                     int sensitivity = Preferences.Get("step_counter_sensitivity", 5);
 
                     // ✅ التحقق من وصول الخطوات للحد الأدنى المطلوب للعرض

@@ -111,7 +111,7 @@ public class WeatherService
     private string GetWeatherDescription(int weatherCode) => weatherCode switch
     {
         0 => "صافي", 1 or 2 or 3 => "غيوم متفرقة", 45 or 48 => "ضباب",
-        51 or 53 or 55 => "رذاذ", 61 or 63 or 65 => "أمطار", 71 or 73 or 75 => "ثلوج",
+        51 or 53 or 55 => "رذاذ", 61 or 63 or 65 => "أمطار", 71 or 73 or 75 or 77 or 85 or 86 => "ثلوج",
         80 or 81 or 82 => "زخات مطر", 95 or 96 or 99 => "عاصفة رعدية", _ => "غائم"
     };
 }

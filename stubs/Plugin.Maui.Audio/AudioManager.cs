@@ -1,10 +1,12 @@
 // Stands in for the phone's audio playback: no speaker here, so a player reads its sound and the
-// manager records each sound played (its length in bytes) and tells its file's name to Playing.
+// manager records each sound played (its length in bytes) and tells its file's name to Playing;
+// the sound ends as soon as it is played.
 namespace Plugin.Maui.Audio;
 
 public interface IAudioPlayer : IDisposable
 {
     bool IsPlaying { get; }
+    event EventHandler? PlaybackEnded;
     void Play();
 }
 
@@ -33,12 +35,14 @@ public class AudioManager : IAudioManager
     private sealed class AudioPlayer(AudioManager manager, byte[] sound, string name) : IAudioPlayer
     {
         public bool IsPlaying { get; private set; }
+        public event EventHandler? PlaybackEnded;
 
         public void Play()
         {
             IsPlaying = true;
             lock (manager.Played) manager.Played.Add(sound.Length);
             manager.Playing?.Invoke(name);
+            PlaybackEnded?.Invoke(this, EventArgs.Empty); // no speaker: the sound ends at once
         }
 
         public void Dispose() => IsPlaying = false;
