@@ -143,9 +143,6 @@ namespace NortaVan.Pages
                             // The {0} placeholder is filled with Replace after translation, so
                             // each language string must keep the literal "{0}" token.
                             throw new Exception(Tr.L("رقم الجواز '{0}' غير صحيح أو غير مسجل في النظام.", "ژمارەی پاسپۆرت '{0}' هەڵەیە یان لە سیستەمدا تۆمار نەکراوە.", "Passport number '{0}' is invalid or not registered in the system.").Replace("{0}", nfcId) + "\n\n" +
-                                Tr.L("الأرقام الصحيحة للاختبار:", "ژمارە دروستەکان بۆ تاقیکردنەوە:", "Valid test numbers:") + "\n" +
-                                "• NFC001, NFC553CD4A5, NFC90614526\n" +
-                                "• NFC002, NFC003, NFC005\n\n" +
                                 Tr.L("يرجى التأكد من الرقم أو التواصل مع الإدارة.", "تکایە ژمارەکە دڵنیا بکەوە یان پەیوەندی بە بەڕێوەبردن بکە.", "Please check the number or contact the administration."));
                         }
 
@@ -280,7 +277,7 @@ namespace NortaVan.Pages
                     Tr.L("ابدأ الرحلة", "گەشتەکە دەست پێ بکە", "Start the journey"));
 
                 // إكمال عملية تسجيل الدخول
-                await CompleteLogin(result);
+                await CompleteLogin(result, isNewUser: true);
             }
             catch (Exception ex)
             {
@@ -357,7 +354,7 @@ namespace NortaVan.Pages
             }
         }
 
-        private async Task CompleteLogin(AuthResponse authResult)
+        private async Task CompleteLogin(AuthResponse authResult, bool isNewUser = false)
         {
             try
             {
@@ -422,7 +419,7 @@ namespace NortaVan.Pages
                 }
 
                 // تعيين علامة لعرض مكافأة الـ 50 إيكوز إذا كان مستخدماً جديداً
-                if (authResult.CurrentPoints == 50) // مستخدم جديد
+                if (isNewUser) // مستخدم جديد
                 {
                     Preferences.Set("is_first_visit_after_registration", true);
                     Preferences.Set("has_shown_welcome_bonus", false);

@@ -226,7 +226,7 @@ namespace NortaVan.Pages
 
                 HideLoading();
                 await Shell.Current.GoToAsync(
-                    $"qrdisplay?qrdata={Uri.EscapeDataString(qrData)}&nfcid={nfcId}&validity={validity.Minutes}");
+                    $"qrdisplay?qrdata={Uri.EscapeDataString(qrData)}&nfcid={nfcId}&validity={Math.Round(validity.TotalMinutes)}");
             }
             catch (Exception ex)
             {
@@ -347,6 +347,7 @@ namespace NortaVan.Pages
             {
                 using var httpClient = new System.Net.Http.HttpClient();
                 var response = await httpClient.GetAsync($"{ApiConfig.ApiUrl}/UserNfcs");
+                response.EnsureSuccessStatusCode();
 
                 if (response.IsSuccessStatusCode)
                 {
@@ -369,7 +370,8 @@ namespace NortaVan.Pages
             }
             catch
             {
-                return false;
+                // تعذّر الفحص لا يعني أن الجواز غير مستخدم: الخطأ يُعرض في AddNfcToAccount ولا يُربط الجواز
+                throw;
             }
         }
 
@@ -469,7 +471,7 @@ namespace NortaVan.Pages
                                  $"You earned {result.CurrentPoints} Ecos as a welcome bonus! 🌟"),
                     Helpers.Tr.L("ابدأ الرحلة", "گەشتەکە دەست پێ بکە", "Start the journey"));
 
-                await CompleteLogin(result);
+                await CompleteLogin(result, isNewUser: true);
             }
             catch (Exception ex)
             {
@@ -529,7 +531,7 @@ namespace NortaVan.Pages
             catch { return null; }
         }
 
-        private async Task CompleteLogin(AuthResponse authResult)
+        private async Task CompleteLogin(AuthResponse authResult, bool isNewUser = false)
         {
             try
             {
@@ -547,7 +549,7 @@ namespace NortaVan.Pages
                 Microsoft.Maui.Storage.Preferences.Set("is_logged_in", true);
                 Microsoft.Maui.Storage.Preferences.Set("login_date", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
-                if (authResult.CurrentPoints == 50)
+                if (isNewUser)
                 {
                     Microsoft.Maui.Storage.Preferences.Set("is_first_visit_after_registration", true);
                     Microsoft.Maui.Storage.Preferences.Set("has_shown_welcome_bonus", false);

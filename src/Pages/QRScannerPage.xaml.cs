@@ -467,7 +467,7 @@ public partial class QRScannerPage : ContentPage
                 qrUniqueId = json.TryGetProperty("qr_unique_id", out var qrId) ? qrId.GetString() : null;
                 if (json.TryGetProperty("expires_at", out var exp))
                 {
-                    var expiresAt = DateTime.Parse(exp.GetString()!);
+                    var expiresAt = DateTime.Parse(exp.GetString()!, null, System.Globalization.DateTimeStyles.AdjustToUniversal);
                     if (DateTime.UtcNow > expiresAt)
                         throw new Exception(Tr.L("انتهت صلاحية هذا الرمز!", "ماوەی ئەم کۆدە بەسەرچووە!", "This code has expired!"));
                 }

@@ -193,9 +193,8 @@ public partial class QrDisplayPage : ContentPage, System.ComponentModel.INotifyP
             // The setters redraw the QR view and the labels at once, so no separate update call is
             // needed.
             QrData = newQrData;
-            // TimeSpan.Minutes is only the minutes part, not the total: 1 h 5 min shows "5", and 4
-            // min 59 s shows "4".
-            ValidityMinutes = remainingTime.Minutes.ToString();
+            // The whole time left in minutes, rounded: 4 min 59 s shows "5", 1 h 5 min "65".
+            ValidityMinutes = Math.Round(remainingTime.TotalMinutes).ToString();
 
             await DisplayAlert(Tr.L("تم! ✅", "تەواوبوو! ✅", "Done! ✅"),
                 Tr.L("تم إنشاء رمز QR جديد بنجاح!", "کۆدی QR ی نوێ بە سەرکەوتوویی دروستکرا!", "A new QR code was created successfully!"),
@@ -225,17 +224,17 @@ public partial class QrDisplayPage : ContentPage, System.ComponentModel.INotifyP
     {
         await DisplayAlert(
             Tr.L("🔒 معلومات الأمان", "🔒 زانیاری ئاسایش", "🔒 Security Information"),
-            Tr.L("• هذا الرمز مشفر وآمن\\n" +
-                "• يصلح للاستخدام مرة واحدة فقط\\n" +
-                "• ينتهي تلقائياً بعد انتهاء المدة\\n" +
+            Tr.L("• هذا الرمز مشفر وآمن\n" +
+                "• يصلح للاستخدام مرة واحدة فقط\n" +
+                "• ينتهي تلقائياً بعد انتهاء المدة\n" +
                 "• لا يمكن لأحد آخر استخدامه",
-            "• ئەم کۆدە کۆدراو و ئارامە\\n" +
-                "• تەنها بۆ یەک جار بەکارهاتنە\\n" +
-                "• خۆکارانە لە کۆتایی ماوەکەدا بەسەردەچێت\\n" +
+            "• ئەم کۆدە کۆدراو و ئارامە\n" +
+                "• تەنها بۆ یەک جار بەکارهاتنە\n" +
+                "• خۆکارانە لە کۆتایی ماوەکەدا بەسەردەچێت\n" +
                 "• هیچ کەسێکی تر نەتوانێت بەکاری بهێنێت",
-            "• This code is encrypted and secure\\n" +
-                "• Valid for one-time use only\\n" +
-                "• Automatically expires after the time limit\\n" +
+            "• This code is encrypted and secure\n" +
+                "• Valid for one-time use only\n" +
+                "• Automatically expires after the time limit\n" +
                 "• No one else can use it"),
             Tr.L("فهمت", "تێگەیشتم", "Got it"));
     }

@@ -158,7 +158,7 @@ public partial class RedeemScannerPage : ContentPage
 
                 await DisplayAlert(
                     Tr.L("🎉 تم بنجاح!", "🎉 بە سەرکەوتوویی!", "🎉 Success!"),
-                    $"{Tr.L("تم استرداد", "وەرگیرایەوە", "Redeemed")}: {Uri.UnescapeDataString(RewardName!)}\n{Tr.L("النقاط المخصومة", "خاڵی کەمکراوەتەوە", "Points deducted")}: {Points}\n{Tr.L("الرصيد المتبقي", "باڵانسی ماوە", "Remaining balance")}: {result.RemainingPoints}",
+                    $"{Tr.L("تم استرداد", "وەرگیرایەوە", "Redeemed")}: {Uri.UnescapeDataString(RewardName ?? Tr.L("الهدية", "خەلات", "Reward"))}\n{Tr.L("النقاط المخصومة", "خاڵی کەمکراوەتەوە", "Points deducted")}: {Points}\n{Tr.L("الرصيد المتبقي", "باڵانسی ماوە", "Remaining balance")}: {result.RemainingPoints}",
                     Tr.L("رائع!", "نایاب!", "Great!")
                 );
 

@@ -77,9 +77,9 @@ namespace NortaVan.Services
                 }
                 else
                 {
-                    // If the error body is not JSON, this throws JsonException. That is not caught
-                    // here, so it reaches the caller instead of the fallback message.
-                    var errorResponse = JsonSerializer.Deserialize<ErrorResponse>(jsonResponse, GetJsonOptions());
+                    // An error body that is not JSON gives the fallback message.
+                    ErrorResponse? errorResponse = null;
+                    try { errorResponse = JsonSerializer.Deserialize<ErrorResponse>(jsonResponse, GetJsonOptions()); } catch (JsonException) { }
                     throw new Exception(errorResponse?.Message ?? "فشل في تسجيل الدخول");
                 }
             }
@@ -115,7 +115,8 @@ namespace NortaVan.Services
                 }
                 else
                 {
-                    var errorResponse = JsonSerializer.Deserialize<ErrorResponse>(jsonResponse, GetJsonOptions());
+                    ErrorResponse? errorResponse = null;
+                    try { errorResponse = JsonSerializer.Deserialize<ErrorResponse>(jsonResponse, GetJsonOptions()); } catch (JsonException) { }
                     throw new Exception(errorResponse?.Message ?? "فشل في تفعيل الحساب");
                 }
             }

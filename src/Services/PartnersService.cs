@@ -67,9 +67,9 @@ namespace NortaVan.Services
                 if (response.IsSuccessStatusCode)
                 {
                     var content = await response.Content.ReadAsStringAsync();
-                    // Deserializing to dynamic yields a boxed JsonElement, which the cast below
-                    // relies on.
-                    dynamic data = JsonSerializer.Deserialize<dynamic>(content);
+                    // Deserializing to object yields a boxed JsonElement (null for a JSON null),
+                    // which the cast below relies on.
+                    object? data = JsonSerializer.Deserialize<object>(content);
 
                     if (data != null)
                     {

@@ -146,6 +146,13 @@ public class QrPartnerTests
         Answer(t, "نقاطك غير كافية", "OK");
         Assert.Equal(20, t.Store.FindUser(Sara)!.CurrentPoints);
         Assert.Single(t.Store.Redemptions);
+
+        // a scanner opened without the reward's name redeems the same way
+        t.Store.FindUser(Sara)!.CurrentPoints = 60;
+        Go(t, "redeemScanner?rewardId=2&partnerId=1&points=40");
+        Scan(t, "1.K7P2QX");
+        Assert.Contains("Remaining balance: 20", Answer(t, "Success!", "Great!"));
+        Assert.Equal(2, t.Store.Redemptions.Count);
     }
 
     // ---------- settings ----------
