@@ -281,8 +281,8 @@ namespace NortaVan.Pages
         /// </summary>
         protected override bool OnBackButtonPressed()
         {
-            // Navigate back to home instead of going back to quiz
-            Task.Run(async () =>
+            // Navigate back to home instead of going back to quiz, on the UI thread as navigation needs
+            MainThread.BeginInvokeOnMainThread(async () =>
             {
                 await Shell.Current.GoToAsync("//home");
             });
