@@ -20,6 +20,7 @@ public partial class ArticleReaderPage : ContentPage
     private bool _isReviewMode = false;
 
     private int _maxScrollProgress = 0;
+    private int _progressCheckRun = 0;
 
     /// <summary>
     /// Raw HTML in article markdown is disabled, so the content is rendered as markdown only and
@@ -52,6 +53,7 @@ public partial class ArticleReaderPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
+        StartProgressCheckTimer();
         await LoadArticle();
     }
     
@@ -71,6 +73,7 @@ public partial class ArticleReaderPage : ContentPage
             // ReviewMode arrives as a query string, so only a case-insensitive "true" turns review
             // mode on. Null, empty or any other value means normal reading.
             _isReviewMode = ReviewMode?.ToLower() == "true";
+            var run = _progressCheckRun;
             _currentArticle = await _articleService.GetArticleWithQuestions(ArticleId);
             
             if (_currentArticle?.Article == null)
@@ -93,7 +96,8 @@ public partial class ArticleReaderPage : ContentPage
             
             DisplayArticle();
             
-            if (!_isReviewMode)
+            // A page left while it loaded (the run moved on) starts no reading timer.
+            if (!_isReviewMode && run == _progressCheckRun)
             {
                 StartReadingProgress();
             }
@@ -455,11 +459,15 @@ public partial class ArticleReaderPage : ContentPage
     
     private void StartProgressCheckTimer()
     {
-        // This runs every second from construction, before the article has loaded. It only stops
-        // once _isArticleCompleted is true. In review mode or for a finished article that happens
-        // in LoadArticle, so the first tick after that ends it.
+        // This runs every second from construction, before the article has loaded, and again from
+        // each appearance. It stops once _isArticleCompleted is true (in review mode or for a
+        // finished article that happens in LoadArticle, so the first tick after that ends it), when
+        // the page disappears, or when a newer start replaces it.
+        var run = ++_progressCheckRun;
         Device.StartTimer(TimeSpan.FromSeconds(1), () =>
         {
+            if (run != _progressCheckRun)
+                return false;
             // ArticleContentWebView is assigned by InitializeComponent, which runs before this
             // timer starts.
             if (!_isArticleCompleted && ArticleContentWebView != null)
@@ -467,7 +475,7 @@ public partial class ArticleReaderPage : ContentPage
                 CheckWebViewProgress();
             }
             // Returning false cancels the recurring timer. While the article is unfinished it
-            // keeps polling for as long as the page object lives, including after navigating away.
+            // keeps polling for as long as the page shows.
             return !_isArticleCompleted; // توقف عند اكتمال المقالة
         });
     }
@@ -523,6 +531,7 @@ public partial class ArticleReaderPage : ContentPage
     {
         base.OnDisappearing();
         _progressTimer?.Dispose();
+        _progressCheckRun++;
         // The service is disposed when the page disappears, but OnAppearing calls LoadArticle
         // again, which uses the same instance.
         _articleService?.Dispose();
