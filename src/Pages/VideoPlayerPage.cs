@@ -157,6 +157,7 @@ public partial class VideoPlayerPage : ContentPage
     {
         _startWatchingTime = DateTime.Now;
 
+        _progressTimer?.Dispose();
         _progressTimer = new Timer(UpdateWatchingProgress, null, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(10));
     }
 
