@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using NortaVan.Pages;
 using NortaVan.Server;
@@ -26,6 +27,15 @@ public class ArticleTests
         return t;
     }
 
+
+    /// <summary>The page shown, checked, then held weakly (in its own method, so that no local of the test keeps it).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static WeakReference Held<T>(TestApp t, Action<T> check) where T : Page
+    {
+        var page = t.Page<T>();
+        check(page);
+        return new(page);
+    }
 
     private static T Get<T>(Page page, string name) where T : Element => (T)page.FindByName(name);
 
@@ -75,9 +85,10 @@ public class ArticleTests
         Assert.DoesNotContain("مقال قديم", screen); // not active
 
         t.App.Tap("إعادة التدوير في البيت");
-        Assert.Equal(1, t.Page<ArticleReaderPage>().ArticleId);
+        var reader = Held<ArticleReaderPage>(t, r => Assert.Equal(1, r.ArticleId));
         t.App.Tap("رجوع"); // the reader's Back button
         Shown(t, t.Page<ArticlesListPage>(), "ArticlesCollectionView");
+        Until(t, () => { GC.Collect(); GC.WaitForPendingFinalizers(); return !reader.IsAlive; }); // no timer of its own keeps it running
         t.App.Tap("رحلة علبة بلاستيك");
         Assert.Equal(4, t.Page<VideoPlayerPage>().VideoId);
     }
@@ -157,6 +168,13 @@ public class ArticleTests
         Assert.Equal(1, t.Store.Activities.Single(a => a.UserId == UserId).ContentId);
         Assert.Equal("75%", Text(t, result, "ScorePercentageLabel"));
         Assert.Equal("10", Text(t, result, "PointsEarnedLabel"));
+
+        // the phone's back button leaves the result for Home, navigating on the UI thread as a phone requires
+        bool? onUiThread = null;
+        t.App.Run(() => Shell.Current.Navigating += (_, _) => onUiThread ??= t.App.Ui.IsCurrent);
+        t.App.Back().Wait();
+        t.Page<HomePage>();
+        Assert.True(onUiThread);
     }
 
     [Fact]
