@@ -208,8 +208,8 @@ namespace NortaVan.Pages
 
         /// <summary>
         /// User data must load before the avatar because _isMale and _userId decide the option
-        /// lists and cache keys. The connectivity handler is attached last and removed in
-        /// OnDisappearing.
+        /// lists and cache keys. The connectivity handler is attached last (and again in
+        /// OnAppearing) and removed in OnDisappearing.
         /// </summary>
         private async Task InitializeAsync()
         {
@@ -220,6 +220,7 @@ namespace NortaVan.Pages
             LoadSavedAvatar();
             UpdateUI();
             
+            Connectivity.Current.ConnectivityChanged -= OnConnectivityChanged;
             Connectivity.Current.ConnectivityChanged += OnConnectivityChanged;
         }
 
@@ -234,8 +235,18 @@ namespace NortaVan.Pages
         }
 
         /// <summary>
-        /// The handler is removed when the page disappears. Because it is attached only once,
-        /// during initialization, coming back to this same page instance does not re-attach it.
+        /// The handler is attached again when this page shows again, e.g. after a page pushed over
+        /// it is popped; removing it first keeps it attached once.
+        /// </summary>
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            Connectivity.Current.ConnectivityChanged -= OnConnectivityChanged;
+            Connectivity.Current.ConnectivityChanged += OnConnectivityChanged;
+        }
+
+        /// <summary>
+        /// The handler is removed when the page disappears, and OnAppearing attaches it again.
         /// </summary>
         protected override void OnDisappearing()
         {
@@ -648,6 +659,8 @@ namespace NortaVan.Pages
                 // normally appends "&format=svg".
                 var svgUrl = avatarUrl + (avatarUrl.Contains("?") ? "&format=svg" : "?format=svg");
                 var svgContent = await httpClient.GetStringAsync(ApiConfig.Outside(svgUrl));
+                // A later change started its own preview meanwhile; this older reply is dropped.
+                if (avatarUrl != BuildAvatarUrl()) return;
                 
                 AvatarPreviewWebView.Source = new HtmlWebViewSource
                 {
@@ -998,10 +1011,10 @@ namespace NortaVan.Pages
         }
 
         /// <summary>
-        /// Save continues when a sub-step fails. The local SVG download and the database update are
-        /// each in their own try, and a failure only changes the status text. The "Saved" alert and
-        /// the navigation back still happen. The outer catch only sees failures from the preference
-        /// writes, the alert or PopAsync.
+        /// Save continues when the local SVG download fails: that step is in its own try, and a
+        /// failure only changes the status text. A failed database update is rethrown to the outer
+        /// catch, which shows the error and stays on the page; it also sees failures from the
+        /// preference writes, the alert or PopAsync.
         /// </summary>
         private async void OnSaveClicked(object sender, EventArgs e)
         {
@@ -1050,6 +1063,7 @@ namespace NortaVan.Pages
                 catch (Exception)
                 {
                     AvatarStatusLabel.Text = Tr.L("تعذر حفظ في قاعدة البيانات (سيتم المتابعة)", "نەتوانرا لە بنکەدراوەدا پاشەکەوت بکرێت (بەردەوام دەبین)", "Couldn't save to database (continuing)");
+                    throw;
                 }
 
                 await DisplayAlert(

@@ -135,6 +135,10 @@ public class TaskTests
         Assert.True(Previews(t, page, shortRound));
         TapTile(t, page, "avatar_mouth.png");
         Assert.True(Previews(t, page, shortRound.Replace("Smile", "Tongue")));
+        t.App.Run(() => { for (var i = 0; i < 48; i++) TapTile(t, page, "avatar_mouth.png"); }); // quick taps, round to Tongue again
+        Assert.True(Previews(t, page, shortRound.Replace("Smile", "Tongue")));
+        var tongue = Svg(t, shortRound.Replace("Smile", "Tongue"));
+        Assert.False(t.App.WaitFor(() => Preview(page)?.Contains(tongue) != true, TimeSpan.FromSeconds(1))); // no older preview comes after it
 
         t.App.Tap(Text(t, "Avatar_Random"));
         Assert.True(t.App.WaitFor(() => Preview(page) is { } p && !p.Contains(Svg(t, shortRound.Replace("Smile", "Tongue"))) && p.Contains("<svg"), TestApp.Wait));
@@ -178,6 +182,16 @@ public class TaskTests
         t.App.Tap(Text(t, "Avatar_Cancel")); // loaded as saved: nothing to confirm
         t.Page<LanguageSelectionPage>();
         Assert.DoesNotContain(t.App.Dialogs, d => d.Title == "إلغاء التعديل");
+
+        page = Go<AvatarEditorPage>(t, "avatareditor");
+        Assert.True(Previews(t, page, saved.Split('?')[1]));
+        TapTile(t, page, "avatar_mouth.png");
+        t.Server!.StopAsync().Wait(); // the save can't reach the server: it says so and stays
+        t.App.Answers.Enqueue("موافق");
+        t.App.Tap(Text(t, "Avatar_Save"));
+        Assert.True(t.App.WaitFor(() => t.App.Dialogs.Any(d => d.Title == "خطأ" && d.Answer != null), TestApp.Wait));
+        Assert.IsType<AvatarEditorPage>(t.App.CurrentPage);
+        Assert.Single(t.App.Dialogs, d => d.Title == "تم الحفظ");
     }
 
     // ---------- helpers ----------
