@@ -125,9 +125,10 @@ public class TaskService : IDisposable
             var response = await _httpClient.PostAsync($"{_baseUrl}/complete-carbon-calculator", content);
             // The body is read before the status check so it is available whatever the outcome.
             var responseContent = await response.Content.ReadAsStringAsync();
+            // A non-success status throws here and ends in the catch, which rethrows it.
+            response.EnsureSuccessStatusCode();
 
-            // A non-success status or a null body falls through to the default result below
-            // instead of throwing, so the caller always gets a result.
+            // A null body falls through to the default result below instead of throwing.
             if (response.IsSuccessStatusCode)
             {
                 var result = JsonSerializer.Deserialize<CalculatorResult>(responseContent, new JsonSerializerOptions
@@ -141,7 +142,7 @@ public class TaskService : IDisposable
                 }
             }
             
-            // في حالة فشل السيرفر، إرجاع نتيجة افتراضية
+            // في حالة رد فارغ من السيرفر، إرجاع نتيجة افتراضية
             return new CalculatorResult
             {
                 Level = "مبتدئ بيئي",
@@ -154,20 +155,9 @@ public class TaskService : IDisposable
         }
         catch (Exception ex)
         {
-            // The exception path returns 5 points, while a server reply without a usable result
-            // returns 10.
+            // في حالة الخطأ، يُعاد رمي الخطأ ليعرضه المتصل
             System.Diagnostics.Debug.WriteLine($"خطأ في إرسال البيانات: {ex.Message}");
-            
-            // في حالة الخطأ، إرجاع نتيجة افتراضية
-            return new CalculatorResult
-            {
-                Level = "مبتدئ بيئي",
-                LevelIcon = "🌱",
-                Message = "شكراً لمشاركتك! تم حفظ نتائجك محلياً",
-                PointsEarned = 5,
-                Tips = new List<string> { "حاول الاتصال بالإنترنت لاحقاً لمزامنة النتائج" },
-                NextCalculatorDate = DateTime.Now.AddMonths(1)
-            };
+            throw;
         }
     }
     
