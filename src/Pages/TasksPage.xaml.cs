@@ -37,9 +37,9 @@ public partial class TasksPage : ContentPage
             var userTasks = tasks.Where(t => t.IsUserFacing).ToList();
             
             // Cleared only after the fetch succeeds, so old cards stay visible during a reload;
-            // this also removes the ActivityIndicator from the container, so later reloads toggle
-            // a detached indicator.
+            // the ActivityIndicator is put back so later reloads show it.
             TasksContainer.Children.Clear();
+            TasksContainer.Children.Add(LoadingIndicator);
             
             // An empty result, including when every task is filtered out, shows a message instead
             // of a blank list.
@@ -68,6 +68,7 @@ public partial class TasksPage : ContentPage
             // On any failure the list is replaced by the error label, so stale cards are not shown
             // next to the message.
             TasksContainer.Children.Clear();
+            TasksContainer.Children.Add(LoadingIndicator);
             TasksContainer.Children.Add(new Label
             {
                 Text = Tr.L("تعذر تحميل المهام. تحقق من الاتصال بالإنترنت.", "نەتوانرا ئەرکەکان باربکرێن. لە پەیوەندی ئینتەرنێت دڵنیابە.", "Couldn't load tasks. Check your internet connection."),
@@ -242,12 +243,12 @@ public partial class TasksPage : ContentPage
         
         details += $"{Tr.L("النقاط", "خاڵەکان", "Points")}: {(task.Points > 0 ? $"{task.Points} {Tr.L("نقطة", "خاڵ", "points")}" : Tr.L("حسب النشاط", "بەپێی چالاکییەکە", "Depends on activity"))}\n";
 
-        // The action sheet carries only the map option, so when a location exists the composed
-        // details text is never displayed; it reaches the user only through the alert below.
+        // When a location exists the details are shown in the action sheet's title, above the map
+        // option; otherwise in the alert below.
         if (!string.IsNullOrEmpty(task.LocalizedLocation))
         {
             var showMap = Tr.L("عرض الموقع على الخريطة", "پیشاندانی شوێن لەسەر نەخشە", "Show location on map");
-            var action = await DisplayActionSheet(task.DisplayName, Tr.L("إغلاق", "داخستن", "Close"), null, showMap);
+            var action = await DisplayActionSheet($"{task.DisplayName}\n{details.TrimEnd()}", Tr.L("إغلاق", "داخستن", "Close"), null, showMap);
             // Compared by text because DisplayActionSheet returns the chosen button's label, or
             // the cancel label or null when dismissed.
             if (action == showMap)
