@@ -66,9 +66,9 @@ namespace NortaVan.Pages
                 // sends "diceresult/0", which comes back as the single value [0] no matter how
                 // many dice are shown; callers can treat that as a dismissal.
                 var results = resultsStr.Split(',').Select(s => int.TryParse(s, out int v) ? v : 1).ToArray();
-                // TrySetResult only completes the task once; any later result URL is ignored here,
-                // though it still triggers another close attempt.
-                _resultTcs?.TrySetResult(results);
+                // TrySetResult only completes the task once; a later result URL (a roll ending after
+                // the close button) is ignored, so the page is closed only once.
+                if (_resultTcs?.TrySetResult(results) == false) return;
                 await CleanupAndClose();
             }
             else if (url.StartsWith("eco://diceroll"))
@@ -110,6 +110,8 @@ namespace NortaVan.Pages
             base.OnDisappearing();
             if (Accelerometer.Default.IsSupported)
                 Accelerometer.Default.ShakeDetected -= OnShakeDetected;
+            // Closed by the system back button: the caller still gets [0].
+            _resultTcs?.TrySetResult(new[] { 0 });
         }
 
         private string GetDiceHtml(int count)
