@@ -19,6 +19,7 @@ namespace NortaVan.Pages
         private readonly PointsAnimationService _pointsAnimationService;
         private GameItem _currentGame;
         private bool _isMultiplayer = false;
+        private bool _isRollingDice = false;
         private int _pendingPoints = 0;
 
         public GamePlayerPage(GameItem game)
@@ -225,7 +226,7 @@ namespace NortaVan.Pages
             else if (urlString.StartsWith("eco://multiplayer/"))
             {
                 e.Cancel = true;
-                await HandleMultiplayerAction(urlString);
+                await HandleMultiplayerAction(e.Url);
             }
             else if (urlString.StartsWith("eco://dice/"))
             {
@@ -252,9 +253,11 @@ namespace NortaVan.Pages
                 TaskCompletionSource<int[]> tcs = new TaskCompletionSource<int[]>();
 
                 var dicePage = new DicePage(count, tcs);
+                _isRollingDice = true;
                 await Navigation.PushModalAsync(dicePage, false);
 
                 var result = await tcs.Task;
+                _isRollingDice = false;
 
                 if (result != null)
                 {
@@ -337,10 +340,10 @@ namespace NortaVan.Pages
         {
             try
             {
-                var parts = url.Replace("eco://multiplayer/", "").Split('/');
+                var parts = url.Substring("eco://multiplayer/".Length).Split('/');
                 if (parts.Length < 1) return;
 
-                var action = parts[0];
+                var action = parts[0].ToLower();
                 var data = parts.Length > 1 ? parts[1] : "";
 
                 switch (action)
@@ -512,8 +515,9 @@ namespace NortaVan.Pages
                 if (!_isMultiplayer) return;
                 await _signalRService.SendMoveAsync("move", data);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                await DisplayAlert("خطأ", ex.Message, "موافق");
             }
         }
 
@@ -633,7 +637,9 @@ namespace NortaVan.Pages
         {
             base.OnDisappearing();
 
-            if (_isMultiplayer)
+            // The dice page covers this one without leaving it; a connection still searching or
+            // creating a room is closed too.
+            if (!_isRollingDice)
             {
                 await _signalRService.DisconnectAsync();
             }
