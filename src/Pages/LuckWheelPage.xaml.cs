@@ -110,8 +110,8 @@ namespace NortaVan.Pages
                                 var remainingMinutes = result.GetProperty("remainingMinutes").GetInt32();
                                 await LuckWheelWebView.EvaluateJavaScriptAsync($"handleCanSpin('false', '{remainingHours} ساعة و {remainingMinutes} دقيقة')");
                             }
+                            return;
                         }
-                        return;
                     }
                     catch { }
 
@@ -202,8 +202,9 @@ namespace NortaVan.Pages
                 _lastSpinTime = DateTime.Now;
                 Preferences.Set($"last_luck_spin_{_userId}", _lastSpinTime.ToString());
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                await DisplayAlert("خطأ", $"حدث خطأ: {ex.Message}", "حسناً");
             }
         }
     }
