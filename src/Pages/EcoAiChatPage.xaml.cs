@@ -108,7 +108,7 @@ namespace NortaVan.Pages
                 ChatBorder.IsVisible = true;
                 BackButton.IsVisible = true;
                 ChatContainer.Children.Clear();
-                _conversationHistory.Clear();
+                _conversationHistory = new();
 
                 ShowLoadingMessage();
 
@@ -205,6 +205,7 @@ namespace NortaVan.Pages
                 // never shown to the child.
                 _conversationHistory.Add(new UserChatMessage("ابدأ"));
                 string initialResponse = await GetAIResponse();
+                if (initialResponse == null) return;
                 DisplayAIMessage(initialResponse);
                 DisplayChoices(initialResponse);
             }
@@ -223,9 +224,12 @@ namespace NortaVan.Pages
         private async Task<string> GetAIResponse()
         {
             var client = new ChatClient("gpt-4o-mini", new System.ClientModel.ApiKeyCredential(_apiKey), new OpenAI.OpenAIClientOptions { Endpoint = new Uri(ApiConfig.Outside("https://api.openai.com/v1")) });
-            var response = await client.CompleteChatAsync(_conversationHistory);
+            var history = _conversationHistory;
+            var response = await client.CompleteChatAsync(history);
             string responseText = response.Value.Content[0].Text.Trim();
-            _conversationHistory.Add(new AssistantChatMessage(responseText));
+            // A reply to a chat restarted meanwhile (new chat, or the page shown again) is dropped.
+            if (history != _conversationHistory) return null;
+            history.Add(new AssistantChatMessage(responseText));
             return responseText;
         }
 
@@ -298,6 +302,7 @@ namespace NortaVan.Pages
             try
             {
                 var aiResponse = await GetAIResponse();
+                if (aiResponse == null) return;
                 DisplayAIMessage(aiResponse);
                 DisplayChoices(aiResponse);
             }
