@@ -1,7 +1,9 @@
+using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using NortaVan.Host;
 using NortaVan.Pages;
@@ -59,6 +61,13 @@ public class GameTests
         t.App.Web("eco://diceresult/3,5");
         t.Page<GamePlayerPage>();
         Until(t, () => t.App.Scripts.Contains("onDiceResult([3,5])"));
+
+        // the phone's back button closes the dice as the close button does
+        t.App.Web("eco://dice/2");
+        t.Page<DicePage>();
+        t.App.Back().Wait();
+        t.Page<GamePlayerPage>();
+        Until(t, () => t.App.Scripts.Contains("onDiceResult([0])"));
     }
 
     [Fact]
@@ -76,8 +85,14 @@ public class GameTests
         Assert.True(await friend.JoinRoomAsync(roomId, 2, "كريم"));
         Until(t, () => t.App.Scripts.Any(s => s.Contains("onGameStarted(") && s.Contains("\"symbol\":\"X\"")));
 
+        t.App.Web("eco://dice/1"); // the dice cover the game, which stays in the room
+        t.Page<DicePage>();
+        t.App.Web("eco://diceresult/6");
+        t.Page<GamePlayerPage>();
         t.App.Web("eco://multiplayer/move/4");
         Until(t, () => { lock (friendSaw) return friendSaw.Any(m => m.Contains("\"move\":\"4\"")); });
+        t.App.Web("eco://multiplayer/move/B2"); // another game's move, as it sends it
+        Until(t, () => { lock (friendSaw) return friendSaw.Any(m => m.Contains("\"move\":\"B2\"")); });
         await friend.SendMoveAsync("move", "0");
         Until(t, () => t.App.Scripts.Any(s => s.Contains("onMoveReceived({\"move\":\"0\"")));
         await friend.DisconnectAsync();
@@ -118,6 +133,11 @@ public class GameTests
 
         t.App.Web("eco://check_can_spin");
         Until(t, () => t.App.Scripts.Contains("handleCanSpin('false', '23 ساعة و 59 دقيقة')"));
+
+        // the server answers with an error (the account is gone): the phone's last spin decides
+        lock (t.Store.Lock) t.Store.Users.Remove(t.Store.FindUser(UserId)!);
+        t.App.Web("eco://check_can_spin");
+        Until(t, () => t.App.Scripts.Count(s => s == "handleCanSpin('false', '23 ساعة و 59 دقيقة')") == 2);
     }
 
     [Fact]
@@ -205,6 +225,20 @@ public class GameTests
         Shows(t, "تَحَدٍّ", "[علبة الألمنيوم]");
         t.App.Tap("علبة الألمنيوم");
         Shows(t, "أَحْسَنْتَ!");
+
+        // a new chat while a choice still waits for its reply: that reply is neither shown nor kept
+        using (var thinking = new HeldChatAnswer())
+        {
+            t.App.Tap("تحدي بيئي");
+            Until(t, () => thinking.Holding);
+            t.App.Tap("BackButton");
+            Shows(t, "مَرْحَبًا يَا سارة!");
+        }
+        bool LateReplyShown() => t.App.Log.SkipWhile(l => l != "tap: BackButton").Any(l => l.StartsWith("speak: تَحَدٍّ"));
+        t.App.WaitFor(LateReplyShown, TimeSpan.FromSeconds(2)); // its time to come back
+        Assert.False(t.App.Run(LateReplyShown));
+        t.App.Tap("حقيقة أخرى");
+        Shows(t, "اخْتَرْتَ: حقيقة أخرى. إِعَادَةُ تَدْوِيرِ عُلْبَةٍ");   // the new chat's second turn
     }
 
     [Fact]
@@ -283,6 +317,38 @@ public class GameTests
         Shows(t, game);
         t.App.Tap(game);
         t.Page<GamePlayerPage>();
+    }
+
+    /// <summary>The server stand-in holds its next chat model answer (the model still thinking) until disposed.</summary>
+    private sealed class HeldChatAnswer : IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object?>>, IDisposable
+    {
+        private readonly ManualResetEventSlim _release = new();
+        private readonly List<IDisposable> _subscriptions = [];
+        private int _held;
+
+        public HeldChatAnswer() => _subscriptions.Add(DiagnosticListener.AllListeners.Subscribe(this));
+
+        public bool Holding => Volatile.Read(ref _held) == 1;
+
+        public void OnNext(DiagnosticListener listener)
+        {
+            if (listener.Name == "Microsoft.AspNetCore") lock (_subscriptions) _subscriptions.Add(listener.Subscribe(this));
+        }
+
+        public void OnNext(KeyValuePair<string, object?> e)
+        {
+            if (e.Value is HttpContext { Request.Path.Value: "/v1/chat/completions" } && Interlocked.Exchange(ref _held, 1) == 0)
+                _release.Wait(TestApp.Wait);
+        }
+
+        public void Dispose()
+        {
+            _release.Set();
+            lock (_subscriptions) _subscriptions.ForEach(s => s.Dispose());
+        }
+
+        public void OnCompleted() { }
+        public void OnError(Exception error) { }
     }
 
     private static string Emotion(string level1, string action) => "eco://emotion_selected/" + Uri.EscapeDataString(
