@@ -57,25 +57,25 @@ public partial class QRScannerPage : ContentPage
             ShowLoading(Tr.L("جاري فك تشفير الرمز...", "کۆد دەکرێتەوە...", "Decoding code..."));
             await Task.Delay(500);
 
-            var manifest = DetectQrType(qrContent);
+            var qrType = DetectQrType(qrContent);
 
-            if (manifest == "AccessCard")
+            if (qrType == "AccessCard")
             {
                 await ProcessAccessCardQR(qrContent);
             }
-            else if (manifest == "Login")
+            else if (qrType == "Login")
             {
                 await ProcessLoginQR(qrContent);
             }
-            else if (manifest == "Task")
+            else if (qrType == "Task")
             {
                 await ProcessTaskQR(qrContent);
             }
-            else if (manifest == "EnvironmentalActivity")
+            else if (qrType == "EnvironmentalActivity")
             {
                 await ProcessEnvironmentalActivityQR(qrContent);
             }
-            else if (manifest == "Partner")
+            else if (qrType == "Partner")
             {
                 // رمز شريك (خام أو deep link eco://partner/). نوجّه المستخدم لصفحة الهدايا،
                 // لأن تسليم الهدية الحقيقي يتطلب اختيار الهدية أولًا ثم مسح رمزها.
@@ -87,7 +87,7 @@ public partial class QRScannerPage : ContentPage
                     Tr.L("الذهاب إلى الهدايا", "بڕۆ بۆ خەلاتەکان", "Go to rewards"));
                 await Shell.Current.GoToAsync("//partners");
             }
-            else if (manifest == "AddNfc")
+            else if (qrType == "AddNfc")
             {
                 // رمز إضافة جواز من هاتف بلا NFC: نمسح الجواز الجديد هنا ونربطه بحساب صاحب الرمز
                 HideLoading();
@@ -359,10 +359,10 @@ public partial class QRScannerPage : ContentPage
                 scanMethod = "Mobile"
             };
 
-            var json2 = System.Text.Json.JsonSerializer.Serialize(requestData);
-            System.Diagnostics.Debug.WriteLine($"📤 الطلب: {json2}");
+            var requestJson = System.Text.Json.JsonSerializer.Serialize(requestData);
+            System.Diagnostics.Debug.WriteLine($"📤 الطلب: {requestJson}");
 
-            var content = new StringContent(json2, System.Text.Encoding.UTF8, "application/json");
+            var content = new StringContent(requestJson, System.Text.Encoding.UTF8, "application/json");
 
             var response = await httpClient.PostAsync(
                 $"{ApiConfig.ApiUrl}/Tasks/complete-recycling",
