@@ -83,9 +83,8 @@ namespace NortaVan.Pages
                 var json = JsonSerializer.Serialize(activityData);
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                var response = await httpClient.PostAsync($"{ApiConfig.ApiUrl}/UserProgress", content);
+                await httpClient.PostAsync($"{ApiConfig.ApiUrl}/UserProgress", content);
                 // تحديث صامت - لا نعرض رسائل للمستخدم عند الفشل
-                var success = response.IsSuccessStatusCode;
             }
             catch (Exception)
             {

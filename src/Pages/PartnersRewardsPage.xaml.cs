@@ -83,8 +83,7 @@ namespace NortaVan.Pages
         // ✅ عند الضغط على الهدية → مباشرة بدون "إستبدال"
         private async void OnRewardTapped(object sender, ItemTappedEventArgs e)
         {
-            var selectedItem = e.Item;
-            var reward = selectedItem as Models.PartnerReward;
+            var reward = e.Item as Models.PartnerReward;
             if (reward == null) return;
 
             ((ListView)sender).SelectedItem = null;
