@@ -158,7 +158,7 @@ public partial class CarbonCalculatorPage : ContentPage
 
     private void HighlightButton(Button btn)
     {
-        btn.BackgroundColor = Color.FromArgb("#27AE60");
+        btn.BackgroundColor = AccentGreen;
         btn.TextColor = Colors.White;
     }
 
@@ -166,8 +166,8 @@ public partial class CarbonCalculatorPage : ContentPage
     {
         foreach (var btn in buttons)
         {
-            btn.BackgroundColor = Color.FromArgb("#ECF0F1");
-            btn.TextColor = Color.FromArgb("#2C3E50");
+            btn.BackgroundColor = OptionBackground;
+            btn.TextColor = DarkText;
         }
     }
 
@@ -250,7 +250,7 @@ public partial class CarbonCalculatorPage : ContentPage
             var label = new Label
             {
                 Text = tip,
-                TextColor = Color.FromArgb("#16A085"),
+                TextColor = AccentTeal,
                 FontSize = 13,
                 Margin = new Thickness(10, 5),
                 LineBreakMode = LineBreakMode.WordWrap
