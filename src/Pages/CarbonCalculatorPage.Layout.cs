@@ -249,7 +249,7 @@ public partial class CarbonCalculatorPage : ContentPage
         var extension = new NortaVan.Helpers.TranslateExtension { Key = key };
         // The markup extension is called with a null service provider, so this only works while
         // TranslateExtension ignores its provider.
-        return ((Microsoft.Maui.Controls.Xaml.IMarkupExtension<BindingBase>)extension).ProvideValue(null!);
+        return extension.ProvideValue(null!);
     }
 
     static Frame QuestionCard(string key, Grid options)
