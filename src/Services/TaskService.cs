@@ -97,8 +97,6 @@ public class TaskService : IDisposable
         try
         {
             // في النسخة الحقيقية، سيتم التحقق من السيرفر
-            var currentMonth = DateTime.Now.ToString("yyyy-MM");
-            
             // محاكاة للبساطة
             return true;
         }
