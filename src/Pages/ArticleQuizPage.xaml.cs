@@ -390,10 +390,10 @@ namespace NortaVan.Pages
                 // catch block, hides it again.
                 ShowLoading(Tr.L("جاري حفظ إجاباتك...", "وەڵامەکانت پاشەکەوت دەکرێن...", "Saving your answers..."));
 
-                var activityId = Preferences.Get("user_id", 0);
+                var userId = Preferences.Get("user_id", 0);
                 // A missing preference reads as 0. Throwing here sends control to the catch block,
                 // which shows the error alert and leaves the user on this page.
-                if (activityId == 0)
+                if (userId == 0)
                 {
                     throw new Exception(Tr.L("فشل في العثور على معرف المستخدم. يرجى تسجيل الدخول مرة أخرى.", "نەتوانرا ناسنامەی بەکارهێنەر بدۆزرێتەوە. تکایە دووبارە بچۆرە ژوورەوە.", "Failed to find user ID. Please log in again."));
                 }
@@ -432,7 +432,7 @@ namespace NortaVan.Pages
                 // Passed quiz - complete the article
                 var completionResult = await _articleService.CompleteArticle(
                     _articleInfo.Id,
-                    activityId,
+                    userId,
                     _quizProgress.UserAnswers
                 );
 
