@@ -34,8 +34,8 @@ namespace NortaVan.Pages
             _currentGame = game;
 
             // ربط الأحداث
-            webView2.Navigating += OnWebViewNavigating;
-            webView2.Navigated += OnWebViewNavigated;
+            gameWebView.Navigating += OnWebViewNavigating;
+            gameWebView.Navigated += OnWebViewNavigated;
 
             // تسجيل معالجات SignalR
             RegisterSignalRHandlers();
@@ -63,7 +63,7 @@ namespace NortaVan.Pages
                 if (!string.IsNullOrWhiteSpace(_currentGame.HtmlContent) &&
                     _currentGame.HtmlContent.Contains("<!DOCTYPE html>", StringComparison.OrdinalIgnoreCase))
                 {
-                    webView2.Source = new HtmlWebViewSource { Html = _currentGame.HtmlContent };
+                    gameWebView.Source = new HtmlWebViewSource { Html = _currentGame.HtmlContent };
                 }
                 else
                 {
@@ -86,7 +86,7 @@ namespace NortaVan.Pages
                 await MainThread.InvokeOnMainThreadAsync(async () =>
                 {
                     var json = System.Text.Json.JsonSerializer.Serialize(data.Data);
-                    await webView2.EvaluateJavaScriptAsync($"if(typeof onPlayerJoined === 'function') onPlayerJoined({json});");
+                    await gameWebView.EvaluateJavaScriptAsync($"if(typeof onPlayerJoined === 'function') onPlayerJoined({json});");
                 });
             };
 
@@ -95,7 +95,7 @@ namespace NortaVan.Pages
                 await MainThread.InvokeOnMainThreadAsync(async () =>
                 {
                     var json = System.Text.Json.JsonSerializer.Serialize(data.Data);
-                    await webView2.EvaluateJavaScriptAsync($"if(typeof onGameStarted === 'function') onGameStarted({json});");
+                    await gameWebView.EvaluateJavaScriptAsync($"if(typeof onGameStarted === 'function') onGameStarted({json});");
                 });
             };
 
@@ -104,7 +104,7 @@ namespace NortaVan.Pages
                 await MainThread.InvokeOnMainThreadAsync(async () =>
                 {
                     var json = System.Text.Json.JsonSerializer.Serialize(data.Data);
-                    await webView2.EvaluateJavaScriptAsync($"if(typeof onMoveReceived === 'function') onMoveReceived({json});");
+                    await gameWebView.EvaluateJavaScriptAsync($"if(typeof onMoveReceived === 'function') onMoveReceived({json});");
                 });
             };
 
@@ -113,7 +113,7 @@ namespace NortaVan.Pages
                 await MainThread.InvokeOnMainThreadAsync(async () =>
                 {
                     var json = System.Text.Json.JsonSerializer.Serialize(data.Data);
-                    await webView2.EvaluateJavaScriptAsync($"if(typeof onPlayerQuit === 'function') onPlayerQuit({json});");
+                    await gameWebView.EvaluateJavaScriptAsync($"if(typeof onPlayerQuit === 'function') onPlayerQuit({json});");
                 });
             };
 
@@ -122,7 +122,7 @@ namespace NortaVan.Pages
                 await MainThread.InvokeOnMainThreadAsync(async () =>
                 {
                     var json = System.Text.Json.JsonSerializer.Serialize(data.Data);
-                    await webView2.EvaluateJavaScriptAsync($"if(typeof onGameRestarted === 'function') onGameRestarted({json});");
+                    await gameWebView.EvaluateJavaScriptAsync($"if(typeof onGameRestarted === 'function') onGameRestarted({json});");
                 });
             };
 
@@ -131,7 +131,7 @@ namespace NortaVan.Pages
                 await MainThread.InvokeOnMainThreadAsync(async () =>
                 {
                     var json = System.Text.Json.JsonSerializer.Serialize(data.Data);
-                    await webView2.EvaluateJavaScriptAsync($"if(typeof onPlayerDisconnected === 'function') onPlayerDisconnected({json});");
+                    await gameWebView.EvaluateJavaScriptAsync($"if(typeof onPlayerDisconnected === 'function') onPlayerDisconnected({json});");
                 });
             };
 
@@ -147,7 +147,7 @@ namespace NortaVan.Pages
         private void ShowError(string message)
         {
             titleLabel.Text = "خطأ في التحميل";
-            webView2.Source = new HtmlWebViewSource { Html = CreateErrorHtml(message) };
+            gameWebView.Source = new HtmlWebViewSource { Html = CreateErrorHtml(message) };
         }
 
         private string CreateErrorHtml(string message)
@@ -262,7 +262,7 @@ namespace NortaVan.Pages
                 if (result != null)
                 {
                     var json = "[" + string.Join(",", result) + "]";
-                    await webView2.EvaluateJavaScriptAsync($"onDiceResult({json})");
+                    await gameWebView.EvaluateJavaScriptAsync($"onDiceResult({json})");
                 }
             }
             catch (Exception)
@@ -404,7 +404,7 @@ namespace NortaVan.Pages
                 if (roomId != null)
                 {
                     _isMultiplayer = true;
-                    await webView2.EvaluateJavaScriptAsync($"if(typeof onRoomCreated === 'function') onRoomCreated('{roomId}');");
+                    await gameWebView.EvaluateJavaScriptAsync($"if(typeof onRoomCreated === 'function') onRoomCreated('{roomId}');");
                     await DisplayAlert("تم إنشاء الغرفة", $"رقم الغرفة: {roomId}\nشارك هذا الرقم مع صديقك!", "موافق");
                 }
             }
@@ -423,7 +423,7 @@ namespace NortaVan.Pages
                 _isMultiplayer = true;
                 // إرسال للـ JavaScript
                 var json = System.Text.Json.JsonSerializer.Serialize(e.Data);
-                await webView2.EvaluateJavaScriptAsync($"if(typeof onMatchFound === 'function') onMatchFound({json});");
+                await gameWebView.EvaluateJavaScriptAsync($"if(typeof onMatchFound === 'function') onMatchFound({json});");
             });
         }
         private async Task HandleFindMatch()
@@ -454,7 +454,7 @@ namespace NortaVan.Pages
                 await _signalRService.FindMatchAsync(userId, userName, gameId);
 
                 // إخطار الـ JavaScript بأن البحث بدأ
-                await webView2.EvaluateJavaScriptAsync($"if(typeof onMatchSearching === 'function') onMatchSearching();");
+                await gameWebView.EvaluateJavaScriptAsync($"if(typeof onMatchSearching === 'function') onMatchSearching();");
             }
             catch (Exception ex)
             {
@@ -467,7 +467,7 @@ namespace NortaVan.Pages
             {
                 var gameId = _currentGame?.Id.ToString() ?? "0";
                 await _signalRService.CancelMatchAsync(gameId);
-                await webView2.EvaluateJavaScriptAsync("if(typeof onMatchCancelled === 'function') onMatchCancelled();");
+                await gameWebView.EvaluateJavaScriptAsync("if(typeof onMatchCancelled === 'function') onMatchCancelled();");
             }
             catch (Exception) { }
         }
@@ -623,7 +623,7 @@ namespace NortaVan.Pages
                         updatePoints({newPoints});
                     }}
                 ";
-                await webView2.EvaluateJavaScriptAsync(script);
+                await gameWebView.EvaluateJavaScriptAsync(script);
             }
             catch (Exception)
             {
