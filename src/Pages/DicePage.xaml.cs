@@ -37,8 +37,7 @@ namespace NortaVan.Pages
 
         private void LoadDiceHtml()
         {
-            var html = GetDiceHtml(_diceCount);
-            DiceWebView.Source = new HtmlWebViewSource { Html = html };
+            DiceWebView.Source = new HtmlWebViewSource { Html = GetDiceHtml(_diceCount) };
         }
 
         private async void OnShakeDetected(object sender, EventArgs e)

@@ -558,8 +558,7 @@ namespace NortaVan.Pages
         {
             try
             {
-                var requestData = new { userId = userId };
-                var json = System.Text.Json.JsonSerializer.Serialize(requestData);
+                var json = System.Text.Json.JsonSerializer.Serialize(new { userId = userId });
                 var content = new System.Net.Http.StringContent(json, System.Text.Encoding.UTF8, "application/json");
 
                 using var httpClient = new System.Net.Http.HttpClient();
@@ -568,11 +567,10 @@ namespace NortaVan.Pages
                 if (response.IsSuccessStatusCode)
                 {
                     var responseJson = await response.Content.ReadAsStringAsync();
-                    var result = System.Text.Json.JsonSerializer.Deserialize<NortaVan.Models.ArticleCompletionResult>(
+                    return System.Text.Json.JsonSerializer.Deserialize<NortaVan.Models.ArticleCompletionResult>(
                         responseJson,
                         new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true }
                     );
-                    return result;
                 }
 
                 return null;

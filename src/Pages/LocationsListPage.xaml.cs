@@ -101,8 +101,7 @@ namespace NortaVan.Pages
 
                 foreach (var location in _locations)
                 {
-                    var locationCard = CreateLocationCard(location);
-                    LocationsContainer.Children.Add(locationCard);
+                    LocationsContainer.Children.Add(CreateLocationCard(location));
                 }
 
                 LoggingService.LogInfo($"تم عرض {_locations.Count} موقع في الواجهة");

@@ -92,8 +92,7 @@ namespace NortaVan.Pages
                     // فحص إذا كان بإمكان المستخدم تدوير العجلة
                     try
                     {
-                        var handler = new HttpClientHandler();
-                        using var http = new HttpClient(handler);
+                        using var http = new HttpClient(new HttpClientHandler());
                         
                         var response = await http.GetAsync($"{ApiConfig.ApiUrl}/Users/{_userId}/luck-wheel-status");
                         if (response.IsSuccessStatusCode)
@@ -170,8 +169,7 @@ namespace NortaVan.Pages
 
                 if (_userId > 0)
                 {
-                    var handler = new HttpClientHandler();
-                    using var httpClient = new HttpClient(handler);
+                    using var httpClient = new HttpClient(new HttpClientHandler());
                     
                     httpClient.DefaultRequestHeaders.UserAgent.ParseAdd("NortaVan/1.0");
 
