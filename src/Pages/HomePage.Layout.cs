@@ -28,7 +28,7 @@ namespace NortaVan.Pages
         private Label FlyingPointsLabel;
         private Border AvatarBorder;
         private WebView AvatarWebView;
-        private Image AvatarLabel;
+        private Image AvatarPlaceholderImage;
         private Label WelcomeLabel;
         private Label LevelLabel;
         private Label CityLabel;
@@ -145,7 +145,7 @@ namespace NortaVan.Pages
                 IsVisible = true,
                 InputTransparent = true
             };
-            AvatarLabel = new Image
+            AvatarPlaceholderImage = new Image
             {
                 Source = ImageSource.FromFile("eco_symbol.png"),
                 WidthRequest = 40,
@@ -162,7 +162,7 @@ namespace NortaVan.Pages
                 WidthRequest = 80,
                 HeightRequest = 80,
                 StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = new CornerRadius(40) },
-                Content = new Grid { Children = { AvatarWebView, AvatarLabel } }
+                Content = new Grid { Children = { AvatarWebView, AvatarPlaceholderImage } }
             };
             var profileTap = new TapGestureRecognizer();
             profileTap.Tapped += OnProfileClicked;

@@ -414,7 +414,7 @@ namespace NortaVan.Pages
                     };
 
                     AvatarWebView.IsVisible = true;
-                    AvatarLabel.IsVisible = false;
+                    AvatarPlaceholderImage.IsVisible = false;
                 });
 
                 return true;
@@ -528,7 +528,7 @@ namespace NortaVan.Pages
                     };
 
                     AvatarWebView.IsVisible = true;
-                    AvatarLabel.IsVisible = false;
+                    AvatarPlaceholderImage.IsVisible = false;
                 });
             }
             catch (Exception ex)
@@ -551,7 +551,7 @@ namespace NortaVan.Pages
             };
 
             AvatarWebView.IsVisible = true;
-            AvatarLabel.IsVisible = false;
+            AvatarPlaceholderImage.IsVisible = false;
 
         }
         private string OptimizeSvgForHomePage(string svgContent)
