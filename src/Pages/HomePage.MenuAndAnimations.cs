@@ -61,7 +61,7 @@ public partial class HomePage : ContentPage
 
         circleBorder.Content = innerStack;
 
-        var menuItemBorder = new VerticalStackLayout
+        var menuItemStack = new VerticalStackLayout
         {
             Spacing = 8,
             HorizontalOptions = LayoutOptions.Center,
@@ -69,8 +69,8 @@ public partial class HomePage : ContentPage
             WidthRequest = 110 // Increased width to prevent text wrapping/stretching circles
         };
 
-        menuItemBorder.Children.Add(circleBorder);
-        menuItemBorder.Children.Add(new Label
+        menuItemStack.Children.Add(circleBorder);
+        menuItemStack.Children.Add(new Label
         {
             Text = item.Title,
             FontSize = 12,
@@ -89,7 +89,7 @@ public partial class HomePage : ContentPage
             StrokeThickness = 0,
             WidthRequest = 110, // Allocate standard width for each item slot
             HeightRequest = 145,
-            Content = menuItemBorder
+            Content = menuItemStack
         };
     }
 
