@@ -107,7 +107,7 @@ private async void OnMenuItemTapped(string actionName)
                 break;
             case "Tasks":
                 _ = ShowSplashScreen("#2C3E50", "carboon_calc_48_white.png");
-                OnTasksClicked(null, null);
+                OnCarbonCalculatorClicked(null, null);
                 break;
             case "Map":
                 _ = ShowSplashScreen("#4ECDC4", "map_48_white_fill.png");

@@ -668,7 +668,7 @@ namespace NortaVan.Pages
             try { await Shell.Current.GoToAsync("articles"); }
             catch (Exception ex) { await DisplayAlert(Tr.L("خطأ", "هەڵە", "Error"), ex.Message, Tr.L("موافق", "باشە", "OK")); }
         }
-        private async void OnTasksClicked(object sender, EventArgs e)
+        private async void OnCarbonCalculatorClicked(object sender, EventArgs e)
         {
             try { await Navigation.PushAsync(new CarbonCalculatorPage()); }
             catch (Exception ex) { await DisplayAlert(Helpers.Tr.L("خطأ", "هەڵە", "Error"), ex.Message, Helpers.Tr.L("موافق", "باشە", "OK")); }
