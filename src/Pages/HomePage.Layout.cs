@@ -199,7 +199,7 @@ namespace NortaVan.Pages
             PointsLabel = new Label
             {
                 Text = "0",
-                FontSize = WaveAmplitude,
+                FontSize = 18,
                 FontAttributes = FontAttributes.Bold,
                 TextColor = Colors.White,
                 HorizontalOptions = LayoutOptions.Center
@@ -351,7 +351,7 @@ namespace NortaVan.Pages
             // آخر الأنشطة
             var recentActivitiesTitle = new Label
             {
-                FontSize = WaveAmplitude,
+                FontSize = 18,
                 FontAttributes = FontAttributes.Bold,
                 TextColor = Color.FromArgb("#333333")
             };
