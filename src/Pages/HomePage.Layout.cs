@@ -568,7 +568,7 @@ namespace NortaVan.Pages
         {
             // ProvideValue is called with a null service provider, so TranslateExtension must not
             // use it; the returned binding is applied with SetBinding on each label.
-            return ((IMarkupExtension<BindingBase>)new TranslateExtension { Key = key }).ProvideValue(null!);
+            return new TranslateExtension { Key = key }.ProvideValue(null!);
         }
     }
 }

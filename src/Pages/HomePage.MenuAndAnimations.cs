@@ -369,7 +369,7 @@ private async void OnMenuItemTapped(string actionName)
             // The loop runs 31 times, with i going from 0 to steps, so the first value is the
             // start and the last is start plus pointsGained. Starting at 70 with 50 gained, step
             // 15 shows 70 + 25 = 95.
-            int currentPoints = startPoints + (int)((pointsGained * i) / steps);
+            int currentPoints = startPoints + (pointsGained * i) / steps;
             PointsLabel.Text = $"{currentPoints}";
             await Task.Delay(stepDuration);
         }
