@@ -414,7 +414,7 @@ namespace NortaVan.Pages
                     };
 
                     AvatarWebView.IsVisible = true;
-                    AvatarLabel.IsVisible = false;
+                    AvatarPlaceholderImage.IsVisible = false;
                 });
 
                 return true;
@@ -528,7 +528,7 @@ namespace NortaVan.Pages
                     };
 
                     AvatarWebView.IsVisible = true;
-                    AvatarLabel.IsVisible = false;
+                    AvatarPlaceholderImage.IsVisible = false;
                 });
             }
             catch (Exception ex)
@@ -551,7 +551,7 @@ namespace NortaVan.Pages
             };
 
             AvatarWebView.IsVisible = true;
-            AvatarLabel.IsVisible = false;
+            AvatarPlaceholderImage.IsVisible = false;
 
         }
         private string OptimizeSvgForHomePage(string svgContent)
@@ -668,7 +668,7 @@ namespace NortaVan.Pages
             try { await Shell.Current.GoToAsync("articles"); }
             catch (Exception ex) { await DisplayAlert(Tr.L("خطأ", "هەڵە", "Error"), ex.Message, Tr.L("موافق", "باشە", "OK")); }
         }
-        private async void OnTasksClicked(object sender, EventArgs e)
+        private async void OnCarbonCalculatorClicked(object sender, EventArgs e)
         {
             try { await Navigation.PushAsync(new CarbonCalculatorPage()); }
             catch (Exception ex) { await DisplayAlert(Helpers.Tr.L("خطأ", "هەڵە", "Error"), ex.Message, Helpers.Tr.L("موافق", "باشە", "OK")); }

@@ -28,7 +28,7 @@ namespace NortaVan.Pages
         private Label FlyingPointsLabel;
         private Border AvatarBorder;
         private WebView AvatarWebView;
-        private Image AvatarLabel;
+        private Image AvatarPlaceholderImage;
         private Label WelcomeLabel;
         private Label LevelLabel;
         private Label CityLabel;
@@ -145,7 +145,7 @@ namespace NortaVan.Pages
                 IsVisible = true,
                 InputTransparent = true
             };
-            AvatarLabel = new Image
+            AvatarPlaceholderImage = new Image
             {
                 Source = ImageSource.FromFile("eco_symbol.png"),
                 WidthRequest = 40,
@@ -162,7 +162,7 @@ namespace NortaVan.Pages
                 WidthRequest = 80,
                 HeightRequest = 80,
                 StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = new CornerRadius(40) },
-                Content = new Grid { Children = { AvatarWebView, AvatarLabel } }
+                Content = new Grid { Children = { AvatarWebView, AvatarPlaceholderImage } }
             };
             var profileTap = new TapGestureRecognizer();
             profileTap.Tapped += OnProfileClicked;
@@ -199,7 +199,7 @@ namespace NortaVan.Pages
             PointsLabel = new Label
             {
                 Text = "0",
-                FontSize = WaveAmplitude,
+                FontSize = 18,
                 FontAttributes = FontAttributes.Bold,
                 TextColor = Colors.White,
                 HorizontalOptions = LayoutOptions.Center
@@ -351,7 +351,7 @@ namespace NortaVan.Pages
             // آخر الأنشطة
             var recentActivitiesTitle = new Label
             {
-                FontSize = WaveAmplitude,
+                FontSize = 18,
                 FontAttributes = FontAttributes.Bold,
                 TextColor = Color.FromArgb("#333333")
             };
@@ -568,7 +568,7 @@ namespace NortaVan.Pages
         {
             // ProvideValue is called with a null service provider, so TranslateExtension must not
             // use it; the returned binding is applied with SetBinding on each label.
-            return ((IMarkupExtension<BindingBase>)new TranslateExtension { Key = key }).ProvideValue(null!);
+            return new TranslateExtension { Key = key }.ProvideValue(null!);
         }
     }
 }

@@ -61,7 +61,7 @@ public partial class HomePage : ContentPage
 
         circleBorder.Content = innerStack;
 
-        var menuItemBorder = new VerticalStackLayout
+        var menuItemStack = new VerticalStackLayout
         {
             Spacing = 8,
             HorizontalOptions = LayoutOptions.Center,
@@ -69,8 +69,8 @@ public partial class HomePage : ContentPage
             WidthRequest = 110 // Increased width to prevent text wrapping/stretching circles
         };
 
-        menuItemBorder.Children.Add(circleBorder);
-        menuItemBorder.Children.Add(new Label
+        menuItemStack.Children.Add(circleBorder);
+        menuItemStack.Children.Add(new Label
         {
             Text = item.Title,
             FontSize = 12,
@@ -89,7 +89,7 @@ public partial class HomePage : ContentPage
             StrokeThickness = 0,
             WidthRequest = 110, // Allocate standard width for each item slot
             HeightRequest = 145,
-            Content = menuItemBorder
+            Content = menuItemStack
         };
     }
 
@@ -107,7 +107,7 @@ private async void OnMenuItemTapped(string actionName)
                 break;
             case "Tasks":
                 _ = ShowSplashScreen("#2C3E50", "carboon_calc_48_white.png");
-                OnTasksClicked(null, null);
+                OnCarbonCalculatorClicked(null, null);
                 break;
             case "Map":
                 _ = ShowSplashScreen("#4ECDC4", "map_48_white_fill.png");
@@ -369,7 +369,7 @@ private async void OnMenuItemTapped(string actionName)
             // The loop runs 31 times, with i going from 0 to steps, so the first value is the
             // start and the last is start plus pointsGained. Starting at 70 with 50 gained, step
             // 15 shows 70 + 25 = 95.
-            int currentPoints = startPoints + (int)((pointsGained * i) / steps);
+            int currentPoints = startPoints + (pointsGained * i) / steps;
             PointsLabel.Text = $"{currentPoints}";
             await Task.Delay(stepDuration);
         }
