@@ -326,8 +326,6 @@ public partial class ArticleReaderPage : ContentPage
     {
         try
         {
-            var readingTime = DateTime.Now - _startReadingTime;
-            
             MainThread.BeginInvokeOnMainThread(() =>
             {
             });
