@@ -40,16 +40,16 @@ namespace NortaVan.Pages
             DiceWebView.Source = new HtmlWebViewSource { Html = GetDiceHtml(_diceCount) };
         }
 
-        private async void OnShakeDetected(object sender, EventArgs e)
+        private void OnShakeDetected(object sender, EventArgs e)
         {
             // Shake events arrive off the UI thread, and the WebView must be scripted on the main
             // thread. rollDice ignores calls while a roll is still animating, so repeated shakes
-            // do not restart it.
+            // do not restart it; a roll it accepts sends eco://diceroll, which vibrates and plays
+            // the sound once.
             MainThread.BeginInvokeOnMainThread(async () =>
             {
                 await DiceWebView.EvaluateJavaScriptAsync("rollDice()");
             });
-            await PlayDiceSound();
         }
 
         private async void OnWebViewNavigating(object sender, WebNavigatingEventArgs e)

@@ -56,7 +56,9 @@ public class GameTests
         t.App.Web("eco://dice/2");
         t.Page<DicePage>();
         t.App.Run(() => t.App.Accelerometer.Shake());
-        Until(t, () => t.App.Scripts.Contains("rollDice()") && t.App.Vibrations.Contains(TimeSpan.FromMilliseconds(200)));
+        Until(t, () => t.App.Scripts.Contains("rollDice()"));
+        t.App.Web("eco://diceroll"); // the roll the shake started, as the dice page's script sends it
+        Until(t, () => t.App.Vibrations.Contains(TimeSpan.FromMilliseconds(200)));
 
         t.App.Web("eco://diceresult/3,5");
         t.Page<GamePlayerPage>();
