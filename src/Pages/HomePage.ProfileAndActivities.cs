@@ -28,10 +28,12 @@ namespace NortaVan.Pages
                 await ShowDetailedStats();
             else if (action == Tr.L("تحديث البيانات", "نوێکردنەوەی زانیاری", "Refresh Data"))
             {
-                // The refresh is awaited first, so the success alert only appears once it has
-                // completed without throwing.
-                await RefreshUserPointsAsync();
-                await DisplayAlert(Tr.L("تم التحديث", "نوێکراوەتەوە", "Updated"), Tr.L("تم تحديث بياناتك بنجاح!", "زانیارییەکانت بە سەرکەوتوویی نوێکراونەتەوە!", "Your data updated successfully!"), Tr.L("ممتاز", "نایابە", "Excellent"));
+                // The refresh is awaited first, so the success alert only appears once the points
+                // were read from the server; a failed refresh says so instead.
+                if (await RefreshUserPointsAsync())
+                    await DisplayAlert(Tr.L("تم التحديث", "نوێکراوەتەوە", "Updated"), Tr.L("تم تحديث بياناتك بنجاح!", "زانیارییەکانت بە سەرکەوتوویی نوێکراونەتەوە!", "Your data updated successfully!"), Tr.L("ممتاز", "نایابە", "Excellent"));
+                else
+                    await DisplayAlert(Tr.L("خطأ", "هەڵە", "Error"), Tr.L("تعذر تحديث بياناتك. تحقق من الاتصال بالإنترنت.", "نەتوانرا زانیارییەکانت نوێ بکرێنەوە. لە پەیوەندی ئینتەرنێت دڵنیابە.", "Couldn't update your data. Check your internet connection."), Tr.L("موافق", "باشە", "OK"));
             }
             else if (action == Tr.L("تسجيل الخروج", "چوونەدەرەوە", "Log Out"))
                 await LogOut();

@@ -291,7 +291,10 @@ namespace NortaVan.Pages
             });
         }
 
-        private async Task RefreshUserPointsAsync()
+        /// <summary>
+        /// True once the points were read from the server; false when the request failed.
+        /// </summary>
+        private async Task<bool> RefreshUserPointsAsync()
         {
             try
             {
@@ -315,11 +318,13 @@ namespace NortaVan.Pages
                                 Preferences.Set("user_points", _userPoints);
                                 Device.BeginInvokeOnMainThread(() => UpdateUI());
                             }
+                            return true;
                         }
                     }
                 }
             }
             catch { }
+            return false;
         }
         private void UpdateUI()
         {

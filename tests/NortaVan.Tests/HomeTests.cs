@@ -163,6 +163,11 @@ public class HomeTests
         Answer(t, "", "View Detailed Stats");
         Assert.Contains("Rima", Answer(t, "", "OK"));
 
+        t.Server!.StopAsync().Wait(); // offline: a refresh can't succeed
+        t.App.Tap("My Profile");
+        Answer(t, "", "Refresh Data");
+        Answer(t, "Error", "OK");
+
         t.App.Tap("My Profile");
         Answer(t, "", "Log Out");
         Answer(t, "", "yes");
