@@ -74,7 +74,8 @@ public partial class VideoPlayerPage : ContentPage
         if (questionsCount > 0)
         {
             StartQuizButton.Text = $"ابدأ الأسئلة ({questionsCount} أسئلة)";
-            StartQuizButton.IsEnabled = false;
+            // A video already watched (back from its quiz) keeps its quiz open.
+            StartQuizButton.IsEnabled = _videoCompleted;
         }
         else
         {

@@ -223,6 +223,11 @@ public class ArticleTests
         t.App.Tap("StartQuizButton");
         var quiz = t.Page<ArticleQuizPage>();
         Assert.Equal("يمكن أن تصبح علبة البلاستيك شيئاً جديداً.", Text(t, quiz, "QuestionTextLabel"));
+
+        // back from the quiz, the video reloads and its quiz stays open
+        t.App.Back().Wait();
+        Shown(t, t.Page<VideoPlayerPage>(), "MainScrollView");
+        Assert.True(t.App.Run(() => start.IsEnabled));
     }
 
     [Fact]
