@@ -524,7 +524,8 @@ namespace NortaVan.Pages
                     Name = name.Trim(),
                     School = school.Trim(),
                     City = city.Trim(),
-                    Gender = gender,
+                    // تُحفظ بالعربية مهما كانت لغة العرض، كما يقرؤها باقي التطبيق
+                    Gender = gender == Helpers.Tr.L("أنثى", "مێ", "Female") ? "أنثى" : "ذكر",
                     Avatar = "🌱"
                 };
             }

@@ -717,7 +717,8 @@ public partial class QRScannerPage : ContentPage
             return;
         }
 
-        var gender = FemaleRadio.IsChecked ? Tr.L("أنثى", "مێ", "Female") : Tr.L("ذكر", "نێر", "Male");
+        // The gender is stored in Arabic whatever the language shown, as the rest of the app reads it
+        var gender = FemaleRadio.IsChecked ? "أنثى" : "ذكر";
 
         RegisterFormScroll.IsVisible = false;
 

@@ -38,7 +38,7 @@ public class QrPartnerTests
         Assert.Contains("50 welcome points", Answer(t, "Welcome Rebin", "Start the journey"));
         AtHome(t);
         var rebin = t.Store.OwnerOf("NFC005")!;
-        Assert.Equal(("Rebin", "Erbil", "Female", 50), (rebin.Name, rebin.City, rebin.Gender, rebin.CurrentPoints));
+        Assert.Equal(("Rebin", "Erbil", "أنثى", 50), (rebin.Name, rebin.City, rebin.Gender, rebin.CurrentPoints));
         Assert.Equal(rebin.Id, t.App.Preferences["user_id"]);
     }
 

@@ -112,7 +112,7 @@ public class SmartPassportTests
 
         Assert.True(AtHome(t));
         var user = t.Store.OwnerOf("NFC002")!;
-        Assert.Equal(("Lana", 50, "Erbil"), (user.Name, user.CurrentPoints, user.City));
+        Assert.Equal(("Lana", 50, "Erbil", "أنثى"), (user.Name, user.CurrentPoints, user.City, user.Gender));
         Assert.Equal(user.Id, t.App.Preferences["user_id"]);
         Assert.Single(t.Store.Users, u => u.NfcId == "NFC002");
     }
