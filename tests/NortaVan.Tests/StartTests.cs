@@ -9,7 +9,7 @@ public class StartTests
     public void FirstStartChoosesTheLanguageAndStoresIt()
     {
         using var t = TestApp.Start();
-        var page = t.Page<LanguageSelectionPage>();
+        t.Page<LanguageSelectionPage>();
 
         t.App.Tap("Kurdish");
         Assert.Equal(FlowDirection.RightToLeft, t.App.Run(() => Shell.Current.FlowDirection));
