@@ -70,10 +70,8 @@ namespace NortaVan.Services
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var options = GetJsonOptions();
                     // Returns null when the success body is the JSON literal null.
-                    var result = JsonSerializer.Deserialize<AuthResponse>(jsonResponse, options);
-                    return result;
+                    return JsonSerializer.Deserialize<AuthResponse>(jsonResponse, GetJsonOptions());
                 }
                 else
                 {
@@ -109,9 +107,7 @@ namespace NortaVan.Services
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var options = GetJsonOptions();
-                    var result = JsonSerializer.Deserialize<AuthResponse>(jsonResponse, options);
-                    return result;
+                    return JsonSerializer.Deserialize<AuthResponse>(jsonResponse, GetJsonOptions());
                 }
                 else
                 {
@@ -181,8 +177,7 @@ namespace NortaVan.Services
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var user = JsonSerializer.Deserialize<User>(jsonResponse, GetJsonOptions());
-                    return user;
+                    return JsonSerializer.Deserialize<User>(jsonResponse, GetJsonOptions());
                 }
                 else
                 {
@@ -215,8 +210,7 @@ namespace NortaVan.Services
                         return new List<Location>();
                     }
 
-                    var options = GetJsonOptions();
-                    var locations = JsonSerializer.Deserialize<List<Location>>(jsonResponse, options);
+                    var locations = JsonSerializer.Deserialize<List<Location>>(jsonResponse, GetJsonOptions());
                     // Inactive locations are dropped on the client. A JSON null body gives an
                     // empty list, not an exception.
                     var activeLocations = locations?.Where(l => l.IsActive == true).ToList() ?? new List<Location>();
@@ -271,8 +265,7 @@ namespace NortaVan.Services
                         return null;
                     }
 
-                    var options = GetJsonOptions();
-                    var location = JsonSerializer.Deserialize<Location>(jsonResponse, options);
+                    var location = JsonSerializer.Deserialize<Location>(jsonResponse, GetJsonOptions());
                     LoggingService.LogInfo($"تم جلب الموقع: {location?.Name}");
                     return location;
                 }
@@ -312,8 +305,7 @@ namespace NortaVan.Services
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var user = JsonSerializer.Deserialize<User>(jsonResponse, GetJsonOptions());
-                    return user;
+                    return JsonSerializer.Deserialize<User>(jsonResponse, GetJsonOptions());
                 }
                 return null;
             }
@@ -335,8 +327,7 @@ namespace NortaVan.Services
             {
                 AddAuthorizationHeader();
 
-                var requestBody = new { Points = newPoints };
-                var jsonRequest = JsonSerializer.Serialize(requestBody);
+                var jsonRequest = JsonSerializer.Serialize(new { Points = newPoints });
                 var content = new StringContent(jsonRequest, System.Text.Encoding.UTF8, "application/json");
 
                 LoggingService.LogInfo($"محاولة تحديث نقاط المستخدم {userId} إلى {newPoints}");
@@ -377,13 +368,11 @@ namespace NortaVan.Services
                 var progressActivities = await GetRecentProgressActivitiesAsync(userId, limit);
 
                 // دمج الإنجازات وترتيبها حسب التاريخ
-                var allActivities = articleActivities
+                return articleActivities
                     .Concat(progressActivities)
                     .OrderByDescending(a => a.Date)
                     .Take(limit)
                     .ToList();
-
-                return allActivities;
             }
             catch (Exception ex)
             {

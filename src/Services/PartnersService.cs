@@ -40,11 +40,10 @@ namespace NortaVan.Services
                 if (response.IsSuccessStatusCode)
                 {
                     var content = await response.Content.ReadAsStringAsync();
-                    var result = JsonSerializer.Deserialize<PartnerRewardsResponse>(content, new JsonSerializerOptions
+                    return JsonSerializer.Deserialize<PartnerRewardsResponse>(content, new JsonSerializerOptions
                     {
                         PropertyNameCaseInsensitive = true
                     });
-                    return result;
                 }
 
                 return null;
@@ -77,11 +76,10 @@ namespace NortaVan.Services
                         // case-insensitive names; a missing "availableRewards" property throws and
                         // ends in the catch, returning null.
                         var rewardsJson = JsonSerializer.Serialize(((JsonElement)data).GetProperty("availableRewards"));
-                        var rewards = JsonSerializer.Deserialize<List<PartnerReward>>(rewardsJson, new JsonSerializerOptions
+                        return JsonSerializer.Deserialize<List<PartnerReward>>(rewardsJson, new JsonSerializerOptions
                         {
                             PropertyNameCaseInsensitive = true
                         });
-                        return rewards;
                     }
                 }
 
@@ -105,11 +103,10 @@ namespace NortaVan.Services
                 if (response.IsSuccessStatusCode)
                 {
                     var content = await response.Content.ReadAsStringAsync();
-                    var partners = JsonSerializer.Deserialize<List<Partner>>(content, new JsonSerializerOptions
+                    return JsonSerializer.Deserialize<List<Partner>>(content, new JsonSerializerOptions
                     {
                         PropertyNameCaseInsensitive = true
                     });
-                    return partners;
                 }
 
                 return null;
@@ -159,8 +156,7 @@ namespace NortaVan.Services
             {
                 // Anonymous-type property names serialize as written, so the body is
                 // {"userId":…,"rewardId":…}; the partner id travels only in the URL.
-                var data = new { userId, rewardId };
-                var json = JsonSerializer.Serialize(data);
+                var json = JsonSerializer.Serialize(new { userId, rewardId });
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
 
                 var response = await _httpClient.PostAsync($"{_baseUrl}/Partners/{partnerId}/app-redeem", content);
