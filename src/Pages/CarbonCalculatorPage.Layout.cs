@@ -246,10 +246,9 @@ public partial class CarbonCalculatorPage : ContentPage
 
     static BindingBase Translate(string key)
     {
-        var extension = new NortaVan.Helpers.TranslateExtension { Key = key };
         // The markup extension is called with a null service provider, so this only works while
         // TranslateExtension ignores its provider.
-        return extension.ProvideValue(null!);
+        return new NortaVan.Helpers.TranslateExtension { Key = key }.ProvideValue(null!);
     }
 
     static Frame QuestionCard(string key, Grid options)
