@@ -1287,9 +1287,9 @@ namespace NortaVan.Pages
                 {
                     return genderElement.GetString();
                 }
-                else if (userData.RootElement.TryGetProperty("Gender", out var genderElement2))
+                else if (userData.RootElement.TryGetProperty("Gender", out var pascalCaseGenderElement))
                 {
-                    return genderElement2.GetString();
+                    return pascalCaseGenderElement.GetString();
                 }
                 
                 // Returning null means "unknown" and makes LoadUserData fall back to the stored
