@@ -1171,9 +1171,8 @@ namespace NortaVan.Pages
                 // replace, and that is harmless once the text is gone.
                 svgContent = svgContent.Replace("svg width=\"264px\" height=\"280px\"", "svg width=\"156px\" height=\"156px\" viewBox=\"0 0 264 280\" preserveAspectRatio=\"xMidYMid meet\"");
 
-                var appDataPath = FileSystem.AppDataDirectory;
                 // There is one file per user id, and each save overwrites it.
-                var avatarPath = Path.Combine(appDataPath, $"avatar_{_userId}.svg");
+                var avatarPath = Path.Combine(FileSystem.AppDataDirectory, $"avatar_{_userId}.svg");
                 
                 await File.WriteAllTextAsync(avatarPath, svgContent);
 
@@ -1257,8 +1256,7 @@ namespace NortaVan.Pages
                     throw new Exception("محتوى SVG غير صالح");
                 }
 
-                var appDataPath = FileSystem.AppDataDirectory;
-                var avatarPath = Path.Combine(appDataPath, $"avatar_{_userId}.svg");
+                var avatarPath = Path.Combine(FileSystem.AppDataDirectory, $"avatar_{_userId}.svg");
                 
                 await File.WriteAllTextAsync(avatarPath, svgContent);
                 Preferences.Set($"user_avatar_svg_path_{_userId}", avatarPath);
