@@ -112,8 +112,8 @@ namespace NortaVan.Pages
 
                 ShowLoadingMessage();
 
-                var (emo, emj) = GetEmotionContext();
-                _emotionContext = emo ?? "";
+                var (emotion, emoji) = GetEmotionContext();
+                _emotionContext = emotion ?? "";
                 string genderInfo = _isMale ? "ذكر، خاطبه بالمذكر" : "أنثى، خاطبها بالمؤنث";
 
                 string systemPrompt;
@@ -135,7 +135,7 @@ namespace NortaVan.Pages
 - يجب تشكيل كل الكلمات بالحركات (فتحة ضمة كسرة سكون شدة تنوين)
 - هذا ضروري لأن النص سيُقرأ بصوت عالٍ للطفل
 
-الطفل اختار من عجلة المشاعر أنه يشعر بـ: {_emotionContext} {emj}
+الطفل اختار من عجلة المشاعر أنه يشعر بـ: {_emotionContext} {emoji}
 
 === معلومات مرجعية (للفهم فقط، لا تذكرها للطفل حرفياً) ===
 {emotionInfo}
