@@ -161,7 +161,7 @@ namespace NortaVan.Pages
                 // Without a positive user id nothing is fetched and the activity area is left
                 // untouched.
                 if (_userId <= 0) return;
-                var activities = await _activitiesService.GetUserActivities(_userId, 10);
+                var activities = await _apiService.GetUserActivities(_userId, 10);
                 // The await may resume off the UI thread, so the view changes are posted to the
                 // main thread.
                 MainThread.BeginInvokeOnMainThread(() => UpdateActivitiesUI(activities));

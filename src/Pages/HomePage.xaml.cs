@@ -17,7 +17,7 @@ namespace NortaVan.Pages
         private string _userGender;
         private string _userCity;
         private int _userPoints;
-        private readonly ApiService _activitiesService;
+        private readonly ApiService _apiService;
         private readonly WeatherService _weatherService;
         private readonly IPedometer _pedometer;
         private readonly PointsAnimationService _pointsAnimationService;
@@ -39,7 +39,7 @@ namespace NortaVan.Pages
             InitializeComponent();
 
             // Initialize services
-            _activitiesService = new ApiService();
+            _apiService = new ApiService();
             _weatherService = new WeatherService();
             _pedometer = IPlatformApplication.Current.Services.GetService<IPedometer>();
             _pointsAnimationService = IPlatformApplication.Current.Services.GetService<PointsAnimationService>();
