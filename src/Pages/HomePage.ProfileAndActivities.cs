@@ -196,8 +196,7 @@ namespace NortaVan.Pages
                 var displayCount = Math.Min(activities.Count, 5);
                 for (int i = 0; i < displayCount; i++)
                 {
-                    var activityItem = CreateActivityBorder(activities[i]);
-                    ActivitiesContainer.Children.Add(activityItem);
+                    ActivitiesContainer.Children.Add(CreateActivityBorder(activities[i]));
                 }
 
                 ViewAllActivitiesButton.IsVisible = activities.Count > 0;

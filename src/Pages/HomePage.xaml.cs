@@ -70,9 +70,7 @@ namespace NortaVan.Pages
             
             // حساب الإزاحة العمودية باستخدام دالة الجيب
             double frequency = Math.PI / ItemWidth; // تحكم في "تكرار" الموجة
-            double offsetY = Math.Sin(relativeX * frequency) * WaveAmplitude;
-            
-            return offsetY;
+            return Math.Sin(relativeX * frequency) * WaveAmplitude;
         }
         private void UpdateWaveAnimation(double scrollX)
         {
@@ -81,11 +79,8 @@ namespace NortaVan.Pages
                 if (_menuItemBorders.Count == 0) return;
                 for (int i = 0; i < _menuItemBorders.Count; i++)
                 {
-                    var border = _menuItemBorders[i];
-                    double offsetY = CalculateWaveOffset(scrollX, i);
-                    
                     // تحديث TranslationY (الحركة العمودية فقط)
-                    border.TranslationY = offsetY;
+                    _menuItemBorders[i].TranslationY = CalculateWaveOffset(scrollX, i);
                 }
             }
             catch (Exception ex)
@@ -498,8 +493,7 @@ namespace NortaVan.Pages
                 }
 
                 // حفظ الملف في مجلد التطبيق
-                var appDataDirectory = FileSystem.AppDataDirectory;
-                var avatarPath = Path.Combine(appDataDirectory, $"avatar_{_userId}.svg");
+                var avatarPath = Path.Combine(FileSystem.AppDataDirectory, $"avatar_{_userId}.svg");
                 await File.WriteAllTextAsync(avatarPath, svgContent);
 
                 // حفظ مسار الملف في التفضيلات
