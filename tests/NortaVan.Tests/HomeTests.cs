@@ -82,7 +82,7 @@ public class HomeTests
             .Select(a => new { questionId = a.Item1, selectedAnswer = a.Item2 });
         t.Http.PostAsJsonAsync("/api/Articles/1/complete", new { userId = Sara, answers }).Result.EnsureSuccessStatusCode();
 
-        t.App.Run(() => { ((IPageController)t.App.CurrentPage!).SendDisappearing(); ((IPageController)t.App.CurrentPage!).SendAppearing(); });
+        t.App.Run(() => { t.App.CurrentPage!.SendDisappearing(); t.App.CurrentPage!.SendAppearing(); });
         Shows(t, "إعادة التدوير في البيت", "+10 🌱", "View all");
         t.App.Tap("إعادة التدوير في البيت");
         var reader = t.Page<ArticleReaderPage>();
